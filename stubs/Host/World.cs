@@ -1,0 +1,167 @@
+// Stand-in for the game's executable: boots the engine and the game's managers, loads the plug-in, makes the player and loads scenes from their files.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using SideLoader;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    internal static class World
+    {
+        internal static string Data => Path.Combine(AppContext.BaseDirectory, "Scenes");
+        internal static Character Player;
+
+        internal static void Boot()
+        {
+            Debug.Sink = (type, line) => Console.WriteLine(type == LogType.Log ? line : "[" + (type == LogType.Warning ? "Warning" : "Error") + ":Unity Log] " + line);
+            BepInEx.Logging.Logger.Listener = Console.WriteLine;
+
+            var global = new GameObject("Global");
+            UnityEngine.Object.DontDestroyOnLoad(global);
+            global.AddComponent<EnvironmentConditions>();
+            global.AddComponent<QuestEventManager>();
+            global.AddComponent<CharacterManager>();
+            global.AddComponent<NetworkLevelLoader>();
+            global.AddComponent<GlobalAudioManager>();
+            foreach (string uid in Lines(Path.Combine(Data, "events.txt"))) QuestEventDictionary.RegisterEvent(new QuestEventSignature(uid));
+
+            Player = MakePlayer();
+
+            string root = Path.Combine(Environment.CurrentDirectory, "BepInEx");
+            string plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
+            Chainloader.Start(root, plugins);
+            SL.LoadPacks(plugins);
+        }
+
+        private static Character MakePlayer()
+        {
+            var go = new GameObject("PlayerChar");
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            var sys = go.AddComponent<PlayerSystem>();
+            var c = go.AddComponent<Character>();
+            c.Name = "Player";
+            c.UID = "player0";
+            c.Faction = Character.Factions.Player;
+            c.OwnerPlayerSys = sys;
+            sys.ControlledCharacter = c;
+            sys.UID = c.UID;
+            CharacterManager.Instance.AddCharacter(c);
+            CharacterManager.Instance.PlayerCharacters.Add(sys);
+            return c;
+        }
+
+        /// <summary>A scene file's lines, without comments and blank lines.</summary>
+        internal static IEnumerable<string> Lines(string file)
+        {
+            if (!File.Exists(file)) yield break;
+            foreach (string raw in File.ReadAllLines(file))
+            {
+                string line = raw.Trim();
+                if (line.Length > 0 && !line.StartsWith("#")) yield return line;
+            }
+        }
+
+        internal static bool LoadScene(string name)
+        {
+            string file = Path.Combine(Data, name + ".txt");
+            if (!File.Exists(file)) { Console.WriteLine("No scene named " + name + "."); return false; }
+            NetworkLevelLoader loader = NetworkLevelLoader.Instance;
+            loader.IsOverallLoadingDone = false;
+            loader.RequestedArea = null;
+            Scene old = Engine.BeginScene(name);
+            foreach (string line in Lines(file)) Build(line);
+            Console.WriteLine("Scene " + name + " loaded.");
+            Engine.EndScene(old, SceneManager.GetActiveScene());
+            loader.IsOverallLoadingDone = true;
+            return true;
+        }
+
+        /// <summary>One line of a scene file: "kind path | key=value ...".</summary>
+        private static void Build(string line)
+        {
+            int space = line.IndexOf(' ');
+            string kind = space < 0 ? line : line.Substring(0, space);
+            string rest = space < 0 ? "" : line.Substring(space + 1);
+            string[] halves = rest.Split(new[] { " | " }, 2, StringSplitOptions.None);
+            string path = halves[0].Trim();
+            Dictionary<string, string> args = Args(halves.Length > 1 ? halves[1] : "");
+            switch (kind)
+            {
+                case "player":
+                    Player.transform.position = Vec(args, "pos");
+                    return;
+                case "object":
+                    Place(Make(path), args);
+                    return;
+                case "character":
+                    MakeCharacter(path, args);
+                    return;
+                default:
+                    Console.WriteLine("[Error:Host] Unknown scene line: " + line);
+                    return;
+            }
+        }
+
+        internal static Dictionary<string, string> Args(string text)
+        {
+            var args = new Dictionary<string, string>();
+            foreach (string part in text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int eq = part.IndexOf('=');
+                args[eq < 0 ? part : part.Substring(0, eq)] = eq < 0 ? "" : part.Substring(eq + 1).Replace('_', ' ');
+            }
+            return args;
+        }
+
+        internal static Vector3 Vec(Dictionary<string, string> args, string key)
+        {
+            if (!args.TryGetValue(key, out string text)) return Vector3.zero;
+            float[] v = text.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
+        }
+
+        /// <summary>The object at a path of the active scene, made with its parents where missing.</summary>
+        internal static GameObject Make(string path)
+        {
+            Transform parent = null;
+            foreach (string part in path.Split('/'))
+            {
+                Transform next = parent != null
+                    ? parent.Find(part)
+                    : SceneManager.GetActiveScene().GetRootGameObjects().FirstOrDefault(g => g.name == part)?.transform;
+                if (next == null)
+                {
+                    next = new GameObject(part).transform;
+                    next.SetParent(parent, false);
+                }
+                parent = next;
+            }
+            return parent.gameObject;
+        }
+
+        private static void Place(GameObject go, Dictionary<string, string> args)
+        {
+            go.transform.position = Vec(args, "pos");
+            if (args.TryGetValue("rot", out string rot)) go.transform.rotation = Quaternion.Euler(0f, float.Parse(rot, CultureInfo.InvariantCulture), 0f);
+            if (args.ContainsKey("inactive")) go.SetActive(false);
+        }
+
+        private static Character MakeCharacter(string path, Dictionary<string, string> args)
+        {
+            GameObject go = Make(path);
+            Place(go, args);
+            var c = go.AddComponent<Character>();
+            c.Name = args.TryGetValue("name", out string name) ? name : go.name;
+            c.UID = args.TryGetValue("uid", out string uid) ? uid : go.name;
+            if (args.TryGetValue("faction", out string faction)) c.Faction = (Character.Factions)Enum.Parse(typeof(Character.Factions), faction);
+            if (args.ContainsKey("ai")) go.AddComponent<CharacterAI>();
+            CharacterManager.Instance.AddCharacter(c);
+            return c;
+        }
+    }
+}

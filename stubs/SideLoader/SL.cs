@@ -1,0 +1,19 @@
+// Stand-in for SideLoader's entry: loads the packs once the plug-ins have started and tells its listeners.
+using System;
+
+namespace SideLoader
+{
+    public static class SL
+    {
+        public static event Action OnPacksLoaded;
+        public static bool PacksLoaded { get; private set; }
+
+        /// <summary>Loads the packs of every plug-in folder, then raises OnPacksLoaded.</summary>
+        public static void LoadPacks(string pluginPath)
+        {
+            Managers.PackLoader.LoadAll(pluginPath);
+            PacksLoaded = true;
+            OnPacksLoaded?.Invoke();
+        }
+    }
+}
