@@ -140,6 +140,53 @@ namespace VendavelRising
         {
             CopyLoot(ally, realName);
         }
+
+        // Builds the ambush's templates: Burac's key and the guards' drops, Burac and his guards
+        // against the players, and the three bandits who fight on the players' side.
+        public static void Init()
+        {
+            _buracKey = new SL_DropTable { UID = DropBuracKey, GuaranteedDrops = new List<SL_ItemDrop> { new SL_ItemDrop { DroppedItemID = VendavelEvents.CierzoTownKey, MinQty = 1, MaxQty = 1 } } };
+            _buracKey.ApplyTemplate();
+            GuardDrops(DropBurac, Figures[3].Look.Helmet);
+            GuardDrops(DropGuard1, Figures[4].Look.Helmet);
+            GuardDrops(DropGuard2, Figures[5].Look.Helmet);
+            _burac = Guard("prirabex.vendavel.tpl.burac", Figures[3].Look.Helmet, DropBurac, null);
+            _burac.Name = BuracName;
+            _burac.Chest_ID = Figures[3].Look.Chest;
+            _burac.Boots_ID = Figures[3].Look.Boots;
+            _guard1 = Guard("prirabex.vendavel.tpl.guard1", Figures[4].Look.Helmet, DropGuard1, null);
+            _guard2 = Guard("prirabex.vendavel.tpl.guard2", Figures[5].Look.Helmet, DropGuard2, null);
+            _bandit0 = Ally("prirabex.vendavel.tpl.bandit0", Figures[0].Look.Name, 100, 2000010, null, Figures[0].Look.Helmet, Figures[0].Look.Chest, Figures[0].Look.Boots, null);
+            _bandit1 = Ally("prirabex.vendavel.tpl.bandit1", Figures[1].Look.Name, 100, 2000010, 2300000, Figures[1].Look.Helmet, Figures[1].Look.Chest, Figures[1].Look.Boots, null);
+            _bandit2 = Ally("prirabex.vendavel.tpl.bandit2", Figures[2].Look.Name, 100, 2020010, null, Figures[2].Look.Helmet, Figures[2].Look.Chest, Figures[2].Look.Boots, null);
+            foreach (var t in new[] { _burac, _guard1, _guard2 })
+            {
+                var who = t.Name;
+                t.ApplyTemplate();
+                t.OnSpawn += (c, _) =>
+                {
+                    if (c == null) return;
+                    SpawnedCharacters.Settle(c, Character.SpellCastType.NONE);
+                    if (who == BuracName) { KeyUnlessGiven(c); FighterAI.Apply(c, FighterAI.Burac, "Burac's ambush: Burac"); }
+                    else FighterAI.Apply(c, FighterAI.Soldier, "Burac's ambush: " + who);
+                    CoopScaling.Apply(c);
+                };
+            }
+            foreach (var t in new[] { _bandit0, _bandit1, _bandit2 })
+            {
+                // The real gate bandit of the same kind; its object's name has no spaces.
+                var realName = t.Name.Replace(" ", "");
+                t.ApplyTemplate();
+                t.OnSpawn += (c, _) =>
+                {
+                    if (c == null) return;
+                    SpawnedCharacters.Settle(c, Character.SpellCastType.NONE);
+                    FighterAI.Apply(c, FighterAI.Bandit, "Burac's ambush: " + c.Name);
+                    FriendlyFire.Ally(c);
+                    LootSoon(c, realName);
+                };
+            }
+        }
         static void CopyLoot(Character ally, string realName)
         {
             if (ally == null) return;

@@ -512,6 +512,7 @@ namespace VendavelRising
             {
                 if (c == null) SceneLog.Warn("Gathering Winds: " + name + "'s fighter spawned without a character on this screen.");
                 else FighterSpawned(name);
+                SpawnedCharacters.Settle(c, Character.SpellCastType.NONE);
                 CoopScaling.Apply(c);
                 if (c != null && gender == Character.Gender.Female) VendavelRisingPlugin.Instance.StartCoroutine(FemaleCut(c, chest));
             };

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class GlobalAudioManager : MonoBehaviour
 {
-    public enum Sounds { None = 0, Hostile_2 = 10102, CHEST_Ruins_Desert_01_Open = 10450 }
+    public enum Sounds { None = 0, Hostile_2 = 10102, CHEST_Ruins_Desert_01_Open = 10450, UI_MERCHANT_CompleteTransaction = 10600 }
 
     public void Awake() => Global.AudioManager = this;
     public void PlayEventMusic(Sounds _sound) => Debug.Log("(music) " + _sound);
@@ -11,7 +11,7 @@ public class GlobalAudioManager : MonoBehaviour
     public void PlaySoundAtPosition(Sounds _sound, Vector3 _position, float _delay = 0f, float _volume = 1f, float _pitch = 1f, float _minPitch = 1f, float _maxPitch = 1f) => Debug.Log("(sound) " + _sound + " at " + _position);
 }
 
-public static class Global
+public static partial class Global
 {
     public static GlobalAudioManager AudioManager;
 }

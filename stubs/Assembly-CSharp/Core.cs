@@ -121,39 +121,48 @@ public class PlayerSystem : MonoBehaviour
 public partial class Character : MonoBehaviour
 {
     public enum Factions { NONE, Player, Bandits, Deer, Mercs, Tribe, Vendavel, Golden, Hunt, EliteBandits, Monster, Animal }
+    public enum Gender { Male, Female }
+    public enum SpellCastType { NONE = -1, SLEEP = 20 }
+    public enum SpellCastModifier { NONE = 0 }
 
     public string Name;
     public Factions Faction;
     public UID UID;
     public PlayerSystem OwnerPlayerSys;
-    public float Health = 100f;
-    public float MaxHealth = 100f;
 
     public bool IsAI => GetComponent<CharacterAI>() != null;
     public bool IsLocalPlayer => OwnerPlayerSys != null && OwnerPlayerSys.IsLocalPlayer;
+    public float Health => Stats != null ? Stats.CurrentHealth : 0f;
     public bool Alive => Health > 0f;
-    public bool IsDead => Health <= 0f;
-    public CharacterAI AI => GetComponent<CharacterAI>();
+    public bool IsDead => !Alive;
 
     public void ChangeFaction(Factions _faction, bool _forceEvent = true) => Faction = _faction;
 
-    /// <summary>A hit: the health goes down and the victim's AI hears of the dealer.</summary>
-    public void ReceiveDamage(float _damage, Character _dealerChar)
+    /// <summary>A hit: the stats take the damage and the victim's AI hears of the dealer.</summary>
+    public void ReceiveHit(float _damage, Character _dealerChar)
     {
-        Health = Math.Max(0f, Health - _damage);
-        CharacterAI ai = AI;
-        if (ai != null) ai.CharHurt(_dealerChar, _damage);
-        if (Health <= 0f) Die();
+        if (!Alive) return;
+        Stats.ReceiveDamage(_damage);
+        CharacterAI ai = GetComponent<CharacterAI>();
+        if (ai != null && !ai.Disabled) ai.CharHurt(_dealerChar, _damage);
+        if (!Alive) Die();
     }
 
-    public void Die() => Health = 0f;
+    public void Die()
+    {
+        Debug.Log(Name + " is down.");
+        if (IsLocalPlayer && CharacterManager.Instance.Characters.Where(c => c.IsLocalPlayer).All(c => !c.Alive) && DefeatScenariosManager.Instance != null)
+            DefeatScenariosManager.Instance.OnAllPlayersDefeated();
+    }
 }
 
-public class CharacterAI : MonoBehaviour
+public partial class CharacterAI : MonoBehaviour
 {
     public Character Character => GetComponent<Character>();
     /// <summary>The character that hurt this one last: the AI turns on it.</summary>
     public Character Target;
+    private bool m_disableAIRoot;
+    public bool Disabled => m_disableAIRoot;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void CharHurt(Character _dealerChar, float _damage)
@@ -163,11 +172,12 @@ public class CharacterAI : MonoBehaviour
     }
 }
 
-public class CharacterManager : MonoBehaviour
+public partial class CharacterManager : MonoBehaviour
 {
     public static CharacterManager Instance;
     private readonly List<Character> _characters = new List<Character>();
-    public readonly List<PlayerSystem> PlayerCharacters = new List<PlayerSystem>();
+    /// <summary>The players, by their player system's UID: each value is the character's UID.</summary>
+    public readonly Dictionary<string, string> PlayerCharacters = new Dictionary<string, string>();
 
     public void Awake() => Instance = this;
 
@@ -179,8 +189,8 @@ public class CharacterManager : MonoBehaviour
         return _characters.FirstOrDefault(c => c.UID == _charUID) ?? Resources.FindObjectsOfTypeAll<Character>().FirstOrDefault(c => c.UID == _charUID);
     }
 
-    public Character GetFirstLocalCharacter() => PlayerCharacters.Select(p => p.ControlledCharacter).FirstOrDefault(c => c != null && c.IsLocalPlayer);
-    public Character GetWorldHostCharacter() => PlayerCharacters.Count > 0 ? PlayerCharacters[0].ControlledCharacter : null;
+    public Character GetFirstLocalCharacter() => PlayerCharacters.Values.Select(GetCharacter).FirstOrDefault(c => c != null && c.IsLocalPlayer);
+    public Character GetWorldHostCharacter() => PlayerCharacters.Count > 0 ? GetCharacter(PlayerCharacters.Values.First()) : null;
     public IEnumerable<Character> Characters { get { _characters.RemoveAll(c => c == null); return _characters.ToList(); } }
 }
 

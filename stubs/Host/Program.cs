@@ -71,11 +71,18 @@ namespace Host
                         string who = string.Join(" ", words.Take(words.Length - 1));
                         Character target = Find(who);
                         if (target == null) { Console.WriteLine("No character " + who + "."); break; }
-                        target.ReceiveDamage(F(words[words.Length - 1]), World.Player);
+                        target.ReceiveHit(F(words[words.Length - 1]), World.Player);
                         Console.WriteLine("You hit " + target.Name + ": health " + target.Health + ".");
                         Frames(1);
                         break;
                     }
+                case "draws":
+                    foreach (MeshDraw d in Graphics.Draws)
+                        Console.WriteLine("  " + d.Mesh.name + " | " + (d.Material != null ? d.Material.name : "no material") + " | at " + d.Position.ToString("F2"));
+                    if (Graphics.Draws.Count == 0) Console.WriteLine("  No draws.");
+                    break;
+                case "talk": Talk.Start(arg); break;
+                case "choose": Talk.Choose(arg); break;
                 case "guest": PhotonNetwork.isNonMasterClientInRoom = arg == "on"; break;
                 default: Console.WriteLine("Unknown command: " + cmd); break;
             }

@@ -28,7 +28,14 @@ namespace Host
             global.AddComponent<CharacterManager>();
             global.AddComponent<NetworkLevelLoader>();
             global.AddComponent<GlobalAudioManager>();
+            global.AddComponent<ResourcesPrefabManager>();
+            global.AddComponent<ItemManager>();
             foreach (string uid in Lines(Path.Combine(Data, "events.txt"))) QuestEventDictionary.RegisterEvent(new QuestEventSignature(uid));
+            foreach (string line in Lines(Path.Combine(Data, "items.txt"))) Prefab(line);
+            LayerMask.NameLayer(20, "LargeEnvironment");
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            UnityEngine.Object.DontDestroyOnLoad(camera);
 
             Player = MakePlayer();
 
@@ -38,20 +45,52 @@ namespace Host
             SL.LoadPacks(plugins);
         }
 
+        /// <summary>One line of the item table: "KIND ID|IDENTIFIER [SLOT] NAME", kept as an inactive prefab outside any scene.</summary>
+        private static void Prefab(string line)
+        {
+            string[] w = line.Split(new[] { ' ' }, 3);
+            var go = new GameObject(w[1]);
+            go.SetActive(false);
+            SceneManager.MoveGameObjectToScene(go, default(Scene));
+            if (w[0] == "status")
+            {
+                var effect = go.AddComponent<StatusEffect>();
+                effect.IdentifierName = w[1];
+                effect.StatusName = w[2];
+                ResourcesPrefabManager.Instance.AddStatusEffectPrefab(effect);
+                return;
+            }
+            Item item;
+            string name = w[2];
+            switch (w[0])
+            {
+                case "quest": item = go.AddComponent<Quest>(); go.AddComponent<QuestProgress>(); break;
+                case "skill": item = go.AddComponent<Skill>(); break;
+                case "weapon": item = go.AddComponent<Weapon>(); ((Weapon)item).EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand; break;
+                case "armor":
+                    string[] slotName = name.Split(new[] { ' ' }, 2);
+                    item = go.AddComponent<Armor>();
+                    ((Armor)item).EquipSlot = (EquipmentSlot.EquipmentSlotIDs)Enum.Parse(typeof(EquipmentSlot.EquipmentSlotIDs), slotName[0]);
+                    name = slotName[1];
+                    break;
+                default: item = go.AddComponent<Item>(); break;
+            }
+            item.ItemID = int.Parse(w[1]);
+            item.Name = name;
+            go.name = item.ItemID + "_" + name.Replace(" ", "");
+            ResourcesPrefabManager.Instance.AddItemPrefab(item);
+        }
+
         private static Character MakePlayer()
         {
             var go = new GameObject("PlayerChar");
             UnityEngine.Object.DontDestroyOnLoad(go);
             var sys = go.AddComponent<PlayerSystem>();
-            var c = go.AddComponent<Character>();
-            c.Name = "Player";
-            c.UID = "player0";
-            c.Faction = Character.Factions.Player;
+            Character c = Character.Create(go, "player0", "Player", Character.Factions.Player, 100f);
             c.OwnerPlayerSys = sys;
             sys.ControlledCharacter = c;
-            sys.UID = c.UID;
-            CharacterManager.Instance.AddCharacter(c);
-            CharacterManager.Instance.PlayerCharacters.Add(sys);
+            sys.UID = "playersystem0";
+            CharacterManager.Instance.PlayerCharacters[sys.UID] = c.UID;
             return c;
         }
 
@@ -155,12 +194,10 @@ namespace Host
         {
             GameObject go = Make(path);
             Place(go, args);
-            var c = go.AddComponent<Character>();
-            c.Name = args.TryGetValue("name", out string name) ? name : go.name;
-            c.UID = args.TryGetValue("uid", out string uid) ? uid : go.name;
-            if (args.TryGetValue("faction", out string faction)) c.Faction = (Character.Factions)Enum.Parse(typeof(Character.Factions), faction);
+            var faction = args.TryGetValue("faction", out string f) ? (Character.Factions)Enum.Parse(typeof(Character.Factions), f) : Character.Factions.NONE;
+            float health = args.TryGetValue("health", out string h) ? float.Parse(h, CultureInfo.InvariantCulture) : 100f;
+            Character c = Character.Create(go, args.TryGetValue("uid", out string uid) ? uid : go.name, args.TryGetValue("name", out string name) ? name : go.name, faction, health);
             if (args.ContainsKey("ai")) go.AddComponent<CharacterAI>();
-            CharacterManager.Instance.AddCharacter(c);
             return c;
         }
     }

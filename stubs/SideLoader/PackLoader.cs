@@ -1,5 +1,7 @@
-// Stand-in for SideLoader's pack loading: reads each plug-in folder's SideLoader pack.
+// Stand-in for SideLoader's pack loading: reads each plug-in folder's SideLoader pack of items and status effects.
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 
 namespace SideLoader.Managers
 {
@@ -15,8 +17,43 @@ namespace SideLoader.Managers
             }
         }
 
+        /// <summary>A pack holds Items/NAME/*.xml and StatusEffects/NAME/*.xml, one template a file.</summary>
         private static void Load(string pack)
         {
+            int items = 0, effects = 0;
+            foreach (XElement x in Files(pack, "Items"))
+            {
+                var item = new SL_Item
+                {
+                    Target_ItemID = (int)x.Element("Target_ItemID"),
+                    New_ItemID = (int)x.Element("New_ItemID"),
+                    Name = (string)x.Element("Name"),
+                    Description = (string)x.Element("Description"),
+                };
+                item.ApplyTemplate();
+                items++;
+            }
+            foreach (XElement x in Files(pack, "StatusEffects"))
+            {
+                var effect = new SL_StatusEffect
+                {
+                    TargetStatusIdentifier = (string)x.Element("TargetStatusIdentifier"),
+                    StatusIdentifier = (string)x.Element("StatusIdentifier"),
+                    Name = (string)x.Element("Name"),
+                    Description = (string)x.Element("Description"),
+                    Lifespan = (float?)x.Element("Lifespan") ?? 0f,
+                };
+                effect.ApplyTemplate();
+                effects++;
+            }
+            SL.Log.LogMessage("Pack " + Path.GetFileName(Path.GetDirectoryName(pack)) + ": " + items + " item(s), " + effects + " status effect(s).");
+        }
+
+        private static XElement[] Files(string pack, string kind)
+        {
+            string dir = Path.Combine(pack, kind);
+            if (!Directory.Exists(dir)) return new XElement[0];
+            return Directory.GetFiles(dir, "*.xml", SearchOption.AllDirectories).OrderBy(f => f).Select(f => XDocument.Load(f).Root).ToArray();
         }
     }
 }

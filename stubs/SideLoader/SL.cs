@@ -1,10 +1,12 @@
 // Stand-in for SideLoader's entry: loads the packs once the plug-ins have started and tells its listeners.
 using System;
+using BepInEx.Logging;
 
 namespace SideLoader
 {
     public static class SL
     {
+        internal static readonly ManualLogSource Log = Logger.CreateLogSource("SideLoader");
         public static event Action OnPacksLoaded;
         public static bool PacksLoaded { get; private set; }
 

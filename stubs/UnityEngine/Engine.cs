@@ -47,7 +47,7 @@ namespace UnityEngine
 
         internal static IEnumerable<GameObject> Roots() => Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && g.scene.isLoaded).ToList();
 
-        /// <summary>Runs one frame: time moves on, then Start, Update, coroutines, LateUpdate, rendering and destroys.</summary>
+        /// <summary>Runs one frame: time moves on, then Start, Update, coroutines, navigation, LateUpdate, rendering and destroys.</summary>
         public static void Frame()
         {
             Time.Advance(Step);
@@ -65,9 +65,11 @@ namespace UnityEngine
                     if (c.Done || !mb.gameObject.activeInHierarchy) continue;
                     c.Step();
                 }
+            AI.NavMeshAgent.Walk();
             BeforeLateUpdate?.Invoke();
             foreach (MonoBehaviour mb in Behaviours.ToList())
                 if (mb != null && mb.isActiveAndEnabled) mb.Call("LateUpdate");
+            Camera.Render();
             Rendering?.Invoke();
             foreach (Action a in FrameEnd.ToList()) { FrameEnd.Remove(a); a(); }
             Time.frameCount++;

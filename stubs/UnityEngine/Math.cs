@@ -68,6 +68,7 @@ namespace UnityEngine
         }
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * Math.Sign(Dot(axis, Cross(from, to)) < 0f ? -1f : 1f);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+        public string ToString(string format) => "(" + x.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + y.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + z.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ")";
     }
 
     public struct Vector4
@@ -187,6 +188,21 @@ namespace UnityEngine
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(M[0] * v.x + M[1] * v.y + M[2] * v.z, M[4] * v.x + M[5] * v.y + M[6] * v.z, M[8] * v.x + M[9] * v.y + M[10] * v.z);
         public Vector3 GetColumn3(int c) => new Vector3(M[c], M[4 + c], M[8 + c]);
         public Vector4 GetColumn(int c) => new Vector4(M[c], M[4 + c], M[8 + c], M[12 + c]);
+
+        /// <summary>The rotation of an affine matrix, its scale taken out of the columns.</summary>
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 x = GetColumn3(0).normalized, y = GetColumn3(1).normalized, z = GetColumn3(2).normalized;
+                float trace = x.x + y.y + z.z;
+                if (trace > 0f) { float s = (float)Math.Sqrt(trace + 1f) * 2f; return new Quaternion((y.z - z.y) / s, (z.x - x.z) / s, (x.y - y.x) / s, s / 4f); }
+                if (x.x > y.y && x.x > z.z) { float s = (float)Math.Sqrt(1f + x.x - y.y - z.z) * 2f; return new Quaternion(s / 4f, (y.x + x.y) / s, (z.x + x.z) / s, (y.z - z.y) / s); }
+                if (y.y > z.z) { float s = (float)Math.Sqrt(1f + y.y - x.x - z.z) * 2f; return new Quaternion((y.x + x.y) / s, s / 4f, (z.y + y.z) / s, (z.x - x.z) / s); }
+                float t = (float)Math.Sqrt(1f + z.z - x.x - y.y) * 2f;
+                return new Quaternion((z.x + x.z) / t, (z.y + y.z) / t, t / 4f, (x.y - y.x) / t);
+            }
+        }
 
         /// <summary>The inverse of an affine matrix (rotation, scale and translation).</summary>
         public Matrix4x4 inverse

@@ -94,6 +94,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(MonoBehaviour) || f.DeclaringType == typeof(Transform)) continue;
+                    if (f.IsNotSerialized) continue;
                     object v = f.GetValue(from);
                     f.SetValue(to, Remap(v, map));
                 }
@@ -350,8 +351,15 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.Done = true; Routines.Remove(routine); } }
         public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in Routines.Where(c => c.Root == routine).ToList()) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (Coroutine c in Routines.ToList()) StopCoroutine(c); }
-        public void Invoke(string method, float time) => Engine.Later(time, () => { if (this != null) Call(method); });
-        public void CancelInvoke() { }
+        private readonly List<string> _invokes = new List<string>();
+        public void Invoke(string method, float time)
+        {
+            _invokes.Add(method);
+            Engine.Later(time, () => { if (this != null && _invokes.Remove(method)) Call(method); });
+        }
+        public void CancelInvoke() => _invokes.Clear();
+        public void CancelInvoke(string method) => _invokes.RemoveAll(m => m == method);
+        public bool IsInvoking(string method) => _invokes.Contains(method);
         public static void print(object message) => Debug.Log(message);
     }
 

@@ -8,11 +8,16 @@ namespace VendavelRising.Tests
     public class JobTests
     {
         [Fact]
-        public void Start_loads_the_plugin_and_registers_its_events()
+        public void Start_loads_the_plugin_its_pack_and_quests_and_every_scene_runs()
         {
-            string output = HostRun.Run("");
+            string output = HostRun.Run("scene ChersoneseNewTerrain; tick 50; scene Chersonese_Dungeon1; tick 50; scene Chersonese_Dungeon9; tick 50; scene CierzoNewTerrain; tick 50; scene Berg; tick 50");
             Assert.Contains("[Message:Vendavel Rising] Registered 75 quest events", output);
+            Assert.Contains("[Message:Vendavel Rising] Item -88210 'Cierzo Defense Schematics' loaded from the pack.", output);
+            Assert.Contains("[Message:Vendavel Rising] Quest -88200 'Initiation' built (10 journal lines).", output);
+            Assert.Contains("[Message:Vendavel Rising] Quest -88201 'Gathering Winds' built (44 journal lines).", output);
+            Assert.Contains("Scene Berg loaded.", output);
             Assert.DoesNotContain("Exception", output);
+            Assert.DoesNotContain("[Error:", output);
         }
 
         [Fact]

@@ -1,0 +1,38 @@
+// Stand-in for SideLoader's character spawning: templates made into characters of the scene, and their removal.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace SideLoader
+{
+    public static class CustomCharacters
+    {
+        internal static readonly Dictionary<string, SL_Character> Templates = new Dictionary<string, SL_Character>();
+
+        internal static Character Make(SL_Character t, Vector3 position, Quaternion rotation, string uid)
+        {
+            var go = new GameObject(t.Name);
+            go.transform.SetPositionAndRotation(position, rotation);
+            Character c = Character.Create(go, uid, t.Name, t.Faction, t.Health);
+            if (t.CharacterVisualsData != null) c.Sex = t.CharacterVisualsData.Gender;
+            if (t.TargetableFactions != null) c.TargetingSystem.TargetableFactions = t.TargetableFactions;
+            if (t.AI != null) go.AddComponent<CharacterAI>();
+            foreach (int? id in new[] { t.Weapon_ID, t.Shield_ID, t.Helmet_ID, t.Chest_ID, t.Boots_ID, t.Backpack_ID })
+            {
+                if (id.HasValue && id.Value > 0 && ItemManager.Instance.GenerateItem(id.Value) is Equipment gear) c.Inventory.Equip(gear);
+            }
+            if (t.LootableOnDeath) go.AddComponent<LootableOnDeath>();
+            foreach (string table in t.DropTableUIDs ?? new string[0])
+            {
+                if (SL_DropTable.Tables.TryGetValue(table, out SL_DropTable drops)) drops.GenerateDrops(c.Inventory.Pouch.transform);
+            }
+            return c;
+        }
+
+        /// <summary>Removes a spawned character on every screen.</summary>
+        public static void DestroyCharacterRPC(string uid)
+        {
+            Character c = CharacterManager.Instance.GetCharacter(uid);
+            if (c != null) Object.Destroy(c.gameObject);
+        }
+    }
+}
