@@ -5,8 +5,23 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
 
+public partial class EquipmentSlot : MonoBehaviour
+{
+    public enum EquipmentSlotIDs { Helmet, Chest, Legs, Foot, Hands, RightHand, LeftHand, Back, Quiver, Count }
+}
+
 public partial class Character
 {
+    public Gender Sex;
+    /// <summary>The bed the character lies in, if any.</summary>
+    public Sleepable Bed;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void EnterBed(Sleepable _sleepable) => Bed = _sleepable;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ExitBed(bool _skipAnim) => Bed = null;
+
     public CharacterUI CharacterUI => GetComponent<CharacterUI>();
     public CharacterCamera CharacterCamera => GetComponent<CharacterCamera>();
     public CharAIDisable CharAIDisable => GetComponent<CharAIDisable>();

@@ -15,7 +15,6 @@ public partial class Item : MonoBehaviour
     public bool IsStuck;
 
     public ItemContainer ParentContainer => transform.parent != null ? transform.parent.GetComponent<ItemContainer>() : null;
-    public string DisplayName => Name;
     /// <summary>An item lying in the scene, not held by a container or a character.</summary>
     public bool IsInWorld => transform.parent == null || (ParentContainer == null && GetComponentInParent<Character>() == null);
 

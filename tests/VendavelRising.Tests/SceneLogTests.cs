@@ -5,6 +5,7 @@ using Xunit;
 
 namespace VendavelRising.Tests
 {
+    [Collection("plug-in state")]
     public class SceneLogTests
     {
         [Fact]
