@@ -113,7 +113,6 @@ public class UID
 public class PlayerSystem : MonoBehaviour
 {
     public Character ControlledCharacter;
-    public int PlayerID;
     public bool IsLocalPlayer => true;
     public string UID;
 }
@@ -134,7 +133,6 @@ public partial class Character : MonoBehaviour
     public bool IsLocalPlayer => OwnerPlayerSys != null && OwnerPlayerSys.IsLocalPlayer;
     public float Health => Stats != null ? Stats.CurrentHealth : 0f;
     public bool Alive => Health > 0f;
-    public bool IsDead => !Alive;
 
     public void ChangeFaction(Factions _faction, bool _forceEvent = true) => Faction = _faction;
 
@@ -222,6 +220,4 @@ public class NetworkLevelLoader : MonoBehaviour
 public static class PhotonNetwork
 {
     public static bool isNonMasterClientInRoom { get; set; }
-    public static bool isMasterClient => !isNonMasterClientInRoom;
-    public static bool offlineMode => !isNonMasterClientInRoom;
 }

@@ -263,7 +263,6 @@ public static partial class ControlsInput
 {
     private static readonly Dictionary<(int, string), bool> Maps = new Dictionary<(int, string), bool>();
     public static bool IsInputReady => true;
-    public static bool IsActive(int _playerID, string map) => !Maps.TryGetValue((_playerID, map), out bool on) || on;
     public static void SetMovementActive(int _playerID, bool _active) => Maps[(_playerID, "Movement")] = _active;
     public static void SetCameraActive(int _playerID, bool _active) => Maps[(_playerID, "Camera")] = _active;
     public static void SetActionActive(int _playerID, bool _active) => Maps[(_playerID, "Action")] = _active;
@@ -338,7 +337,6 @@ public partial class InteractionTriggerBase : MonoBehaviour
 public partial class InteractionActivator : MonoBehaviour
 {
     private InteractionBase m_sceneBasicInteraction;
-    public InteractionBase BasicInteraction => m_sceneBasicInteraction;
 }
 
 /// <summary>A switch of the scene with a state, such as a trapdoor's lever, synced and saved.</summary>

@@ -82,7 +82,6 @@ public partial class ItemContainer : Item
 
     public int ItemCount => GetContainedItems().Count;
     public void AddSilver(int amount) => ContainedSilver += amount;
-    public bool RemoveSilver(int amount) { if (ContainedSilver < amount) return false; ContainedSilver -= amount; return true; }
     public void AddItem(Item item) { item.transform.SetParent(transform, false); item.gameObject.SetActive(false); }
     public List<Item> GetContainedItems() => transform.Cast<Transform>().Select(t => t.GetComponent<Item>()).Where(i => i != null).ToList();
     public int ItemStackCount(int itemID) => GetContainedItems().Count(i => i.ItemID == itemID);
@@ -130,7 +129,6 @@ public partial class QuestProgress : MonoBehaviour
     public List<QuestLogEntry> LogEntries => m_logEntries;
     public bool IsCompleted => State == ProgressState.Successful || State == ProgressState.Failed;
     public bool IsProcessing => State == ProgressState.InProgress;
-    public bool IsSuccessful => State == ProgressState.Successful;
 
     public void EnableQuest() { State = ProgressState.InProgress; Notify(); }
 

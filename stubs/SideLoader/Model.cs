@@ -139,7 +139,6 @@ namespace SideLoader
         private static readonly List<SL_DropTableAddition> s_registeredDropTableSources = new List<SL_DropTableAddition>();
 
         public List<string> SelectorTargets = new List<string>();
-        public List<string> DropTableUIDsToAdd = new List<string>();
 
         public void ApplyTemplate() { if (!s_registeredDropTableSources.Contains(this)) s_registeredDropTableSources.Add(this); }
     }

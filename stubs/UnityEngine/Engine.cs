@@ -86,7 +86,6 @@ namespace UnityEngine
         /// <summary>Raises sceneLoaded and activeSceneChanged for a scene whose content is built.</summary>
         public static void EndScene(Scene old, Scene scene) => SceneManager.Raise(old, scene);
 
-        public static void Log(string line) => Debug.Write(line);
     }
 
     public class Coroutine : YieldInstruction
@@ -162,12 +161,8 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float unscaledTime => time;
         public static float realtimeSinceStartup { get; private set; }
-        public static float timeSinceLevelLoad => time;
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
         internal static void Advance(float step) { deltaTime = step * timeScale; time += deltaTime; realtimeSinceStartup += step; }
     }
@@ -182,7 +177,6 @@ namespace UnityEngine
         public static Object Load(string path) => Assets.TryGetValue(path, out Object o) ? o : null;
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live.Where(type.IsInstanceOfType).ToArray();
-        public static void UnloadUnusedAssets() { }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -191,21 +185,10 @@ namespace UnityEngine
     {
         /// <summary>Where the engine's log lines go; the host prints them.</summary>
         public static Action<LogType, string> Sink = (t, s) => Console.WriteLine(s);
-        internal static void Write(string line) => Sink(LogType.Log, line);
         public static void Log(object message) => Sink(LogType.Log, message?.ToString());
         public static void LogWarning(object message) => Sink(LogType.Warning, message?.ToString());
         public static void LogError(object message) => Sink(LogType.Error, message?.ToString());
         public static void LogException(Exception e) => Sink(LogType.Exception, e?.ToString());
-        public static void DrawLine(Vector3 a, Vector3 b) { }
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static string dataPath => AppDomain.CurrentDomain.BaseDirectory;
-        public static string persistentDataPath => Environment.CurrentDirectory;
-        public static string version => "1.0";
-        public static bool isBatchMode => true;
     }
 }
 
@@ -224,7 +207,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => _name ?? "";
         public int handle => _handle;
-        public int buildIndex => _handle;
         public string path => name;
         public bool isLoaded => _handle != 0 && (_handle == -1 || _handle == SceneManager.GetActiveScene()._handle);
         public bool IsValid() => _handle != 0;
@@ -242,9 +224,7 @@ namespace UnityEngine.SceneManagement
         public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
         public static event UnityEngine.Events.UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => _active.IsValid() ? 1 : 0;
         public static Scene GetActiveScene() => _active;
-        public static Scene GetSceneAt(int index) => _active;
         public static Scene GetSceneByName(string name) => _active.name == name ? _active : default;
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.transform.parent == null) go.OwnScene = scene; }
 
@@ -275,7 +255,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
         public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (UnityAction a in _calls.ToList()) a(); }
     }
 
