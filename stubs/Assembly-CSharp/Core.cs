@@ -22,7 +22,6 @@ public static class QuestEventDictionary
     private static readonly Dictionary<string, QuestEventSignature> Events = new Dictionary<string, QuestEventSignature>();
     public static QuestEventSignature GetQuestEvent(string uid) => uid != null && Events.TryGetValue(uid, out QuestEventSignature s) ? s : null;
     public static void RegisterEvent(QuestEventSignature signature) => Events[signature.EventUID] = signature;
-    public static IEnumerable<QuestEventSignature> All => Events.Values;
 }
 
 /// <summary>The world's clock: game time in hours since the start.</summary>
@@ -184,7 +183,7 @@ public partial class CharacterManager : MonoBehaviour
     public Character GetCharacter(string _charUID)
     {
         _characters.RemoveAll(c => c == null);
-        return _characters.FirstOrDefault(c => c.UID == _charUID) ?? Resources.FindObjectsOfTypeAll<Character>().FirstOrDefault(c => c.UID == _charUID);
+        return _characters.FirstOrDefault(c => c.UID == _charUID);
     }
 
     public Character GetFirstLocalCharacter() => PlayerCharacters.Values.Select(GetCharacter).FirstOrDefault(c => c != null && c.IsLocalPlayer);
