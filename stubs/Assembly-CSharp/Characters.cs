@@ -184,7 +184,12 @@ public partial class CharacterInventory : MonoBehaviour
 
     public void RemoveItem(int _itemID, int _quantity)
     {
-        foreach (Item item in Pouch.GetContainedItems().Where(i => i.ItemID == _itemID).Take(_quantity).ToList()) Destroy(item.gameObject);
+        // Taken out of the pouch at once; the object itself goes at the end of the frame.
+        foreach (Item item in Pouch.GetContainedItems().Where(i => i.ItemID == _itemID).Take(_quantity).ToList())
+        {
+            item.transform.SetParent(null, false);
+            Destroy(item.gameObject);
+        }
     }
 
     /// <summary>A dead character's pouch becomes a searchable container in the world.</summary>

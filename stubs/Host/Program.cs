@@ -81,11 +81,29 @@ namespace Host
                         Console.WriteLine("  " + d.Mesh.name + " | " + (d.Material != null ? d.Material.name : "no material") + " | at " + d.Position.ToString("F2"));
                     if (Graphics.Draws.Count == 0) Console.WriteLine("  No draws.");
                     break;
+                case "give": World.Player.Inventory.ReceiveItemReward(int.Parse(words[0]), words.Length > 1 ? int.Parse(words[1]) : 1, false); break;
+                case "take": World.Player.Inventory.RemoveItem(int.Parse(words[0]), words.Length > 1 ? int.Parse(words[1]) : 1); Inventory(); break;
+                case "money":
+                    {
+                        int amount = int.Parse(words[0]);
+                        if (amount >= 0) World.Player.Inventory.ReceiveMoneyReward(amount);
+                        else World.Player.Inventory.RemoveMoney(-amount, true);
+                        break;
+                    }
+                case "inventory": Inventory(); break;
                 case "talk": Talk.Start(arg); break;
                 case "choose": Talk.Choose(arg); break;
                 case "guest": PhotonNetwork.isNonMasterClientInRoom = arg == "on"; break;
                 default: Console.WriteLine("Unknown command: " + cmd); break;
             }
+        }
+
+        private static void Inventory()
+        {
+            CharacterInventory inventory = World.Player.Inventory;
+            Console.WriteLine("  Silver: " + inventory.AvailableMoney);
+            foreach (IGrouping<int, Item> stack in inventory.Pouch.GetContainedItems().GroupBy(i => i.ItemID))
+                Console.WriteLine("  " + stack.Key + " " + stack.First().Name + " x" + stack.Count());
         }
 
         internal static Character Find(string who) =>

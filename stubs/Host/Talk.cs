@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using Localizer;
 using NodeCanvas.DialogueTrees;
 using NodeCanvas.Framework;
 using UnityEngine;
@@ -15,6 +17,7 @@ namespace Host
         /// <summary>The most nodes passed without a stop for the player, so a loop of checks ends.</summary>
         private const int MaxSteps = 1000;
 
+        private static readonly FieldInfo VoiceField = typeof(DialogueLocalization).GetField("m_uniqueAudioName", BindingFlags.Instance | BindingFlags.NonPublic);
         private static readonly VicinityDialoguePanel Panel = new VicinityDialoguePanel();
         private static DialogueTree _tree;
         private static MultipleChoiceNodeExt _asking;
@@ -155,6 +158,9 @@ namespace Host
             {
                 string loc = LocalizationManager.Instance.GetDialogue(statement.meta);
                 if (loc != statement.meta) text = loc;
+                // The voice the game plays with the line, when its entry names one.
+                DialogueLocalization entry = LocalizationManager.Instance.GetDialogueData(statement.meta);
+                if (entry != null && VoiceField.GetValue(entry) is string voice && voice.Length > 0) text += " (voice " + voice + ")";
             }
             return text.Replace("[[PlayerName]]", World.Player.Name).Replace("[PlayerName]", World.Player.Name);
         }

@@ -32,6 +32,7 @@ namespace Host
             global.AddComponent<ItemManager>();
             foreach (string uid in Lines(Path.Combine(Data, "events.txt"))) QuestEventDictionary.RegisterEvent(new QuestEventSignature(uid));
             foreach (string line in Lines(Path.Combine(Data, "items.txt"))) Prefab(line);
+            foreach (string line in Lines(Path.Combine(Data, "loc.txt"))) Trees.Loc(line);
             LayerMask.NameLayer(20, "LargeEnvironment");
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
@@ -114,18 +115,20 @@ namespace Host
             loader.RequestedArea = null;
             Scene old = Engine.BeginScene(name);
             foreach (string line in Lines(file)) Build(line);
+            Trees.Finish();
             Console.WriteLine("Scene " + name + " loaded.");
             Engine.EndScene(old, SceneManager.GetActiveScene());
             loader.IsOverallLoadingDone = true;
             return true;
         }
 
-        /// <summary>One line of a scene file: "kind path | key=value ...".</summary>
+        /// <summary>One line of a scene file: "kind path | key=value ...", or a node of the tree above it.</summary>
         private static void Build(string line)
         {
             int space = line.IndexOf(' ');
             string kind = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1);
+            if (Trees.Node(kind, rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))) return;
             string[] halves = rest.Split(new[] { " | " }, 2, StringSplitOptions.None);
             string path = halves[0].Trim();
             Dictionary<string, string> args = Args(halves.Length > 1 ? halves[1] : "");
@@ -140,6 +143,13 @@ namespace Host
                 case "character":
                     MakeCharacter(path, args);
                     return;
+                case "tree":
+                    {
+                        GameObject owner = Make(path);
+                        if (args.ContainsKey("pos")) Place(owner, args);
+                        Trees.Start(owner, args);
+                        return;
+                    }
                 default:
                     Console.WriteLine("[Error:Host] Unknown scene line: " + line);
                     return;
