@@ -91,6 +91,7 @@ namespace Host
                         break;
                     }
                 case "inventory": Inventory(); break;
+                case "quest": World.Player.Inventory.QuestKnowledge.ReceiveQuest(int.Parse(words[0])); break;
                 case "goto": World.Player.transform.position = new Vector3(F(words[0]), F(words[1]), F(words[2])); Frames(1); break;
                 case "talk": Talk.Start(arg); break;
                 case "choose": Talk.Choose(arg); break;
