@@ -7,7 +7,7 @@ namespace VendavelRising.Tests
     /// <summary>Starts the host in its own process and folder, types the commands and returns what it printed.</summary>
     internal static class HostRun
     {
-        private static string HostDll
+        internal static string HostDll
         {
             get
             {
