@@ -247,7 +247,7 @@ namespace VendavelRising
             // A member without open schematics ends the talk with no line.
             b.Connect(ours, end);
             b.Connect(promised, readyToGo);
-            b.Connect(promised, prompt);
+            b.Connect(promised, repeat);
 
             // Burac's general answers lead to his section 1 dialogue
             answers.availableChoices.Insert(0, new MultipleChoiceNodeExt.Choice(DialogueText.Auto(AboutVendavel)) {

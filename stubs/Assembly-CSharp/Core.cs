@@ -148,6 +148,7 @@ public partial class Character : MonoBehaviour
     public void Die()
     {
         Debug.Log(Name + " is down.");
+        GetComponent<LootableOnDeath>()?.OnDeath(this);
         if (IsLocalPlayer && CharacterManager.Instance.Characters.Where(c => c.IsLocalPlayer).All(c => !c.Alive) && DefeatScenariosManager.Instance != null)
             DefeatScenariosManager.Instance.OnAllPlayersDefeated();
     }

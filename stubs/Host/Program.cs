@@ -76,6 +76,12 @@ namespace Host
                         Frames(1);
                         break;
                     }
+                case "defeat":
+                    // Every player falls, as a lost fight ends.
+                    World.Player.ReceiveHit(World.Player.Health, null);
+                    Frames(1);
+                    break;
+                case "loot": Figures.Search(arg); break;
                 case "draws":
                     foreach (MeshDraw d in Graphics.Draws)
                         Console.WriteLine("  " + d.Mesh.name + " | " + (d.Material != null ? d.Material.name : "no material") + " | at " + d.Position.ToString("F2"));

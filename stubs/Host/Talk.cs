@@ -29,10 +29,16 @@ namespace Host
         {
             DialogueTreeController controller = UnityEngine.Object.FindObjectsOfType<DialogueTreeController>().FirstOrDefault(c => Named(c.transform, name));
             if (controller == null) { Console.WriteLine("No one named " + name + " to talk to."); return; }
+            Run(controller, World.Player);
+        }
+
+        /// <summary>Runs the talk of a tree's owner with a character, as the game's dialogue screen does when an NPC is activated.</summary>
+        internal static void Run(DialogueTreeController controller, Character instigator)
+        {
             End();
             // The game runs the tree's instance, so the plug-in's postfixes graft onto the copy that is walked.
-            if (!(controller.GetInstance() is DialogueTree tree)) { Console.WriteLine(name + " has nothing to say."); return; }
-            controller.blackboard.SetVariableValue("gInstigator", World.Player);
+            if (!(controller.GetInstance() is DialogueTree tree)) { Console.WriteLine(controller.name + " has nothing to say."); return; }
+            controller.blackboard.SetVariableValue("gInstigator", instigator ?? World.Player);
             tree.StartGraph(controller, controller.blackboard);
             _tree = tree;
             Panel.ShowDialogue(NpcKey(controller));
@@ -42,7 +48,10 @@ namespace Host
         internal static void Choose(string arg)
         {
             if (_asking == null) { Console.WriteLine("Nothing to choose."); return; }
-            if (!int.TryParse(arg, out int n) || n < 1 || n > Offered.Count) { Console.WriteLine("Choose 1 to " + Offered.Count + "."); return; }
+            // An answer is picked by its number, or by words of its text.
+            if (!int.TryParse(arg, out int n))
+                n = Offered.FindIndex(i => Text(_asking.availableChoices[i].statement).Contains(arg)) + 1;
+            if (n < 1 || n > Offered.Count) { Console.WriteLine("Choose 1 to " + Offered.Count + ", or words of an answer."); return; }
             MultipleChoiceNodeExt asked = _asking;
             _asking = null;
             Walk(Next(asked, Offered[n - 1]));

@@ -30,10 +30,13 @@ namespace Host
             global.AddComponent<GlobalAudioManager>();
             global.AddComponent<ResourcesPrefabManager>();
             global.AddComponent<ItemManager>();
+            global.AddComponent<DefeatScenariosManager>();
             foreach (string uid in Lines(Path.Combine(Data, "events.txt"))) QuestEventDictionary.RegisterEvent(new QuestEventSignature(uid));
             foreach (string line in Lines(Path.Combine(Data, "items.txt"))) Prefab(line);
             foreach (string line in Lines(Path.Combine(Data, "loc.txt"))) Trees.Loc(line);
             LayerMask.NameLayer(20, "LargeEnvironment");
+            Figures.Boot();
+            NPCInteraction.DialogueScreen = Talk.Run;
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             UnityEngine.Object.DontDestroyOnLoad(camera);
@@ -89,6 +92,7 @@ namespace Host
             var sys = go.AddComponent<PlayerSystem>();
             Character c = Character.Create(go, "player0", "Player", Character.Factions.Player, 100f);
             c.OwnerPlayerSys = sys;
+            go.AddComponent<CharacterUI>();
             sys.ControlledCharacter = c;
             sys.UID = "playersystem0";
             CharacterManager.Instance.PlayerCharacters[sys.UID] = c.UID;
@@ -143,6 +147,20 @@ namespace Host
                 case "character":
                     MakeCharacter(path, args);
                     return;
+                case "snpc":
+                    {
+                        GameObject body = Make(path);
+                        Figures.Body(body, args);
+                        Place(body, args);
+                        return;
+                    }
+                case "prop":
+                    {
+                        GameObject prop = Make(path);
+                        Figures.Prop(prop, args);
+                        Place(prop, args);
+                        return;
+                    }
                 case "tree":
                     {
                         GameObject owner = Make(path);
@@ -208,6 +226,7 @@ namespace Host
             float health = args.TryGetValue("health", out string h) ? float.Parse(h, CultureInfo.InvariantCulture) : 100f;
             Character c = Character.Create(go, args.TryGetValue("uid", out string uid) ? uid : go.name, args.TryGetValue("name", out string name) ? name : go.name, faction, health);
             if (args.ContainsKey("ai")) go.AddComponent<CharacterAI>();
+            if (args.TryGetValue("loot", out string loot)) Figures.Loot(c, loot);
             return c;
         }
     }

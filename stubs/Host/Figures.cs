@@ -1,0 +1,140 @@
+// Stand-in for the game's assets and scene content that figures, props and bodies are made of: the trainer template, the visual presets, villagers' bodies, props and loot.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using NodeCanvas.DialogueTrees;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    internal static class Figures
+    {
+        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+
+        /// <summary>The game's assets: the trainer template under its resources path and the character visual presets.</summary>
+        internal static void Boot()
+        {
+            var template = Asset("TrainerTemplate");
+            template.AddComponent<DialogueActor>();
+            template.AddComponent<DialogueActorLocalize>();
+            template.AddComponent<EventActivator>();
+            var dialogue = new GameObject("Dialogue");
+            dialogue.transform.SetParent(template.transform, false);
+            var tree = new DialogueTreeExt { name = "TrainerTemplate" };
+            tree.actorParameters.Add(new DialogueTree.ActorParameter("Trainer", template.GetComponent<DialogueActor>()));
+            tree.AddNode<StatementNodeExt>().statement = new Statement("...");
+            dialogue.AddComponent<DialogueTreeController>().graph = tree;
+            var interaction = new GameObject("NPC");
+            interaction.transform.SetParent(template.transform, false);
+            interaction.AddComponent<NPCInteraction>();
+            interaction.AddComponent<InteractionTriggerBase>();
+            interaction.AddComponent<SphereCollider>();
+            Resources.Register("editor/templates/TrainerTemplate", template);
+
+            var skin = new Material(Shader.Find("Standard")) { name = "mat_cha_skin" };
+            CharacterManager.CharacterVisualsPresets = new CharacterVisualsPresets
+            {
+                Bodies = new[] { Part("mdl_cha_body_male"), Part("mdl_cha_body_female") },
+                Feet = new[] { Part("mdl_cha_feet_male"), Part("mdl_cha_feet_female") },
+                MHeadsWhite = new[] { Part("mdl_cha_head_white_male") },
+                MHeadsBlack = new[] { Part("mdl_cha_head_black_male") },
+                MHeadsAsian = new[] { Part("mdl_cha_head_asian_male") },
+                FHeadsWhite = new[] { Part("mdl_cha_head_white_female") },
+                FHeadsBlack = new[] { Part("mdl_cha_head_black_female") },
+                FHeadsAsian = new[] { Part("mdl_cha_head_asian_female") },
+                HairMaterials = new[] { new Material(Shader.Find("Standard")) { name = "mat_cha_hair" } },
+                MSkins = new[] { skin },
+                FSkins = new[] { skin },
+            };
+        }
+
+        /// <summary>An active object kept outside every scene, as a loaded asset is.</summary>
+        private static GameObject Asset(string name)
+        {
+            var go = new GameObject(name);
+            SceneManager.MoveGameObjectToScene(go, default(Scene));
+            return go;
+        }
+
+        /// <summary>A visual part: one skinned mesh of that name.</summary>
+        private static GameObject Part(string name)
+        {
+            GameObject go = Asset(name);
+            go.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = name };
+            return go;
+        }
+
+        /// <summary>
+        /// "snpc PATH | pos= rot= [female] [poses=A,B]": a villager's body standing in the scene, as standing figures are copied from:
+        /// the static NPC, its legacy animation with its poses, its visuals and its underwear head.
+        /// </summary>
+        internal static void Body(GameObject go, Dictionary<string, string> args)
+        {
+            go.AddComponent<SNPC>();
+            var animation = go.AddComponent<Animation>();
+            foreach (string pose in args.TryGetValue("poses", out string poses) ? poses.Replace(' ', '_').Split(',') : new string[0])
+                animation.AddClip(new AnimationClip { name = pose, legacy = true }, pose);
+            go.AddComponent<CharacterVisuals>();
+            var head = new GameObject("mdl_cha_head");
+            head.transform.SetParent(go.transform, false);
+            head.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = args.ContainsKey("female") ? "mdl_cha_underwearhead_female" : "mdl_cha_underwearhead_male" };
+        }
+
+        /// <summary>
+        /// "prop PATH | pos= rot= size=X,Y,Z [material=NAME] [light]": a drawn prop, a box of that size standing on its position,
+        /// with its material and, with light, a lamp in it.
+        /// </summary>
+        internal static void Prop(GameObject go, Dictionary<string, string> args)
+        {
+            Vector3 size = args.ContainsKey("size") ? World.Vec(args, "size") : Vector3.one;
+            float x = size.x / 2f, z = size.z / 2f;
+            var mesh = new Mesh { name = go.name };
+            mesh.SetVertices(new List<Vector3>
+            {
+                new Vector3(-x, 0f, -z), new Vector3(x, 0f, -z), new Vector3(x, 0f, z), new Vector3(-x, 0f, z),
+                new Vector3(-x, size.y, -z), new Vector3(x, size.y, -z), new Vector3(x, size.y, z), new Vector3(-x, size.y, z),
+            });
+            mesh.SetTriangles(new List<int> { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 }, 0);
+            mesh.RecalculateBounds();
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            // The scene file's values read '_' as a space; a material's name keeps its underscores.
+            string material = args.TryGetValue("material", out string m) ? m.Replace(' ', '_') : go.name;
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = material };
+            if (args.ContainsKey("light")) go.AddComponent<Light>();
+        }
+
+        /// <summary>"character ... loot=ID*N+ID*N": what the character carries for the one who searches his body once he is dead.</summary>
+        internal static void Loot(Character c, string drops)
+        {
+            c.gameObject.AddComponent<LootableOnDeath>();
+            var table = new GameObject("Loot_" + c.name);
+            table.transform.SetParent(c.transform, false);
+            table.AddComponent<Dropable>();
+            var guaranteed = table.AddComponent<GuaranteedDrop>();
+            var list = (List<BasicItemDrop>)typeof(GuaranteedDrop).GetField("m_itemDrops", Private).GetValue(guaranteed);
+            foreach (string drop in drops.Split('+'))
+            {
+                string[] idCount = drop.Split('*');
+                int count = idCount.Length > 1 ? int.Parse(idCount[1], CultureInfo.InvariantCulture) : 1;
+                list.Add(new BasicItemDrop { ItemID = int.Parse(idCount[0], CultureInfo.InvariantCulture), MinDropCount = count, MaxDropCount = count });
+            }
+        }
+
+        /// <summary>The player searches a dead character's body and takes what it holds.</summary>
+        internal static void Search(string who)
+        {
+            Character body = Program.Find(who);
+            if (body == null) { Console.WriteLine("No character " + who + "."); return; }
+            ItemContainer pouch = body.Inventory != null ? body.Inventory.Pouch : null;
+            if (body.Alive || pouch == null || !pouch.ForceInWorld) { Console.WriteLine(body.Name + " has nothing to search."); return; }
+            List<Item> items = pouch.GetContainedItems();
+            Console.WriteLine("You search " + body.Name + ": " + (items.Count == 0 && pouch.ContainedSilver == 0 ? "nothing." : string.Join(", ", items.Select(i => i.Name).Concat(pouch.ContainedSilver > 0 ? new[] { pouch.ContainedSilver + " silver" } : new string[0])) + "."));
+            foreach (Item item in items) World.Player.Inventory.Pouch.AddItem(item);
+            World.Player.Inventory.Pouch.AddSilver(pouch.ContainedSilver);
+            pouch.ContainedSilver = 0;
+        }
+    }
+}
