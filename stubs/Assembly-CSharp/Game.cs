@@ -400,7 +400,8 @@ public partial class Merchant : MonoBehaviour
 
     public void RefreshInventory()
     {
-        foreach (Item i in MerchantPouch.GetContainedItems()) Destroy(i.gameObject);
+        // Taken out of the pouch at once; the objects themselves go at the end of the frame.
+        foreach (Item i in MerchantPouch.GetContainedItems()) { i.transform.SetParent(null, false); Destroy(i.gameObject); }
         MerchantPouch.ContainedSilver = 0;
         if (DropableInventory != null) DropableInventory.GenerateContents(MerchantPouch);
     }
@@ -409,6 +410,8 @@ public partial class Merchant : MonoBehaviour
     {
         if (_character == null) return false;
         Debug.Log("(shop) " + _character.Name + " shops: " + MerchantPouch.ItemCount + " item(s) for sale.");
+        foreach (IGrouping<int, Item> stack in MerchantPouch.GetContainedItems().GroupBy(i => i.ItemID))
+            Debug.Log("(shop)   " + stack.Key + " " + stack.First().Name + " x" + stack.Count());
         return true;
     }
 }

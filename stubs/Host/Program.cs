@@ -95,6 +95,8 @@ namespace Host
                 case "talk": Talk.Start(arg); break;
                 case "choose": Talk.Choose(arg); break;
                 case "guest": PhotonNetwork.isNonMasterClientInRoom = arg == "on"; break;
+                case "save": Goods.Save(); break;
+                case "load": Goods.Load(); Frames(1); break;
                 default: Console.WriteLine("Unknown command: " + cmd); break;
             }
         }

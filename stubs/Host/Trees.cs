@@ -66,7 +66,8 @@ namespace Host
                 case "say":
                     var line = _tree.AddNode<StatementNodeExt>();
                     line.SetActorName(args[0] == "player" ? DTNode.INSTIGATOR : args[0]);
-                    line.statement = new Statement("") { meta = args[1] };
+                    // A key of several words is the line's own text, without a key (the game's unlocalized lines).
+                    line.statement = args.Length > 2 ? new Statement(string.Join(" ", args.Skip(1))) : new Statement("") { meta = args[1] };
                     node = line;
                     break;
                 case "ask":

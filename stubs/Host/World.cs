@@ -87,6 +87,7 @@ namespace Host
             var go = new GameObject("PlayerChar");
             UnityEngine.Object.DontDestroyOnLoad(go);
             var sys = go.AddComponent<PlayerSystem>();
+            go.AddComponent<CharacterUI>();
             Character c = Character.Create(go, "player0", "Player", Character.Factions.Player, 100f);
             c.OwnerPlayerSys = sys;
             sys.ControlledCharacter = c;
@@ -142,6 +143,9 @@ namespace Host
                     return;
                 case "character":
                     MakeCharacter(path, args);
+                    return;
+                case "merchant":
+                    Goods.Merchant(Make(path), args);
                     return;
                 case "tree":
                     {

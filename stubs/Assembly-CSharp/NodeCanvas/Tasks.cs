@@ -57,6 +57,13 @@ namespace NodeCanvas.Tasks.Actions
     {
         public BBParameter<Merchant> Merchant;
         public BBParameter<Character> PlayerCharacter;
+
+        /// <summary>Opens the merchant's shop for the one who started the talk.</summary>
+        protected override void OnExecute()
+        {
+            Character player = PlayerCharacter?.value ?? blackboard?.GetVariable<Character>("gInstigator")?.value;
+            EndAction(Merchant?.value != null && Merchant.value.StartShopping(player, this));
+        }
     }
 
     /// <summary>Whether the player may leave the running talk; the host's talks are only left by starting another, so there is nothing to lock.</summary>
