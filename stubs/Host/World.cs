@@ -79,6 +79,7 @@ namespace Host
             item.ItemID = int.Parse(w[1]);
             item.Name = name;
             go.name = item.ItemID + "_" + name.Replace(" ", "");
+            if (w[0] != "quest" && w[0] != "skill") Bodies.Look(item);
             ResourcesPrefabManager.Instance.AddItemPrefab(item);
         }
 
@@ -114,9 +115,11 @@ namespace Host
             NetworkLevelLoader loader = NetworkLevelLoader.Instance;
             loader.IsOverallLoadingDone = false;
             loader.RequestedArea = null;
+            Bodies.Keep();
             Scene old = Engine.BeginScene(name);
             foreach (string line in Lines(file)) Build(line);
             Trees.Finish();
+            Bodies.Restore(name);
             Console.WriteLine("Scene " + name + " loaded.");
             Engine.EndScene(old, SceneManager.GetActiveScene());
             loader.IsOverallLoadingDone = true;
@@ -147,6 +150,20 @@ namespace Host
                 case "merchant":
                     Goods.Merchant(Make(path), args);
                     return;
+                case "snpc":
+                    Place(Make(path), args);
+                    Bodies.Snpc(Make(path), args);
+                    return;
+                case "prop":
+                    Place(Make(path), args);
+                    Bodies.Prop(Make(path), args);
+                    return;
+                case "item":
+                    {
+                        string[] idParent = path.Split(new[] { ' ' }, 2);
+                        Bodies.WorldItem(SceneManager.GetActiveScene().name, idParent[0], idParent[1], args);
+                        return;
+                    }
                 case "tree":
                     {
                         GameObject owner = Make(path);
