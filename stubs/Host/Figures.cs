@@ -34,21 +34,7 @@ namespace Host
             interaction.AddComponent<SphereCollider>();
             Resources.Register("editor/templates/TrainerTemplate", template);
 
-            var skin = new Material(Shader.Find("Standard")) { name = "mat_cha_skin" };
-            CharacterManager.CharacterVisualsPresets = new CharacterVisualsPresets
-            {
-                Bodies = new[] { Part("mdl_cha_body_male"), Part("mdl_cha_body_female") },
-                Feet = new[] { Part("mdl_cha_feet_male"), Part("mdl_cha_feet_female") },
-                MHeadsWhite = new[] { Part("mdl_cha_head_white_male") },
-                MHeadsBlack = new[] { Part("mdl_cha_head_black_male") },
-                MHeadsAsian = new[] { Part("mdl_cha_head_asian_male") },
-                FHeadsWhite = new[] { Part("mdl_cha_head_white_female") },
-                FHeadsBlack = new[] { Part("mdl_cha_head_black_female") },
-                FHeadsAsian = new[] { Part("mdl_cha_head_asian_female") },
-                HairMaterials = new[] { new Material(Shader.Find("Standard")) { name = "mat_cha_hair" } },
-                MSkins = new[] { skin },
-                FSkins = new[] { skin },
-            };
+            CharacterManager.CharacterVisualsPresets = Bodies.Presets();
         }
 
         /// <summary>An active object kept outside every scene, as a loaded asset is.</summary>
@@ -57,30 +43,6 @@ namespace Host
             var go = new GameObject(name);
             SceneManager.MoveGameObjectToScene(go, default(Scene));
             return go;
-        }
-
-        /// <summary>A visual part: one skinned mesh of that name.</summary>
-        private static GameObject Part(string name)
-        {
-            GameObject go = Asset(name);
-            go.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = name };
-            return go;
-        }
-
-        /// <summary>
-        /// "snpc PATH | pos= rot= [female] [poses=A,B]": a villager's body standing in the scene, as standing figures are copied from:
-        /// the static NPC, its legacy animation with its poses, its visuals and its underwear head.
-        /// </summary>
-        internal static void Body(GameObject go, Dictionary<string, string> args)
-        {
-            go.AddComponent<SNPC>();
-            var animation = go.AddComponent<Animation>();
-            foreach (string pose in args.TryGetValue("poses", out string poses) ? poses.Replace(' ', '_').Split(',') : new string[0])
-                animation.AddClip(new AnimationClip { name = pose, legacy = true }, pose);
-            go.AddComponent<CharacterVisuals>();
-            var head = new GameObject("mdl_cha_head");
-            head.transform.SetParent(go.transform, false);
-            head.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = args.ContainsKey("female") ? "mdl_cha_underwearhead_female" : "mdl_cha_underwearhead_male" };
         }
 
         /// <summary>

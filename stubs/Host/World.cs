@@ -82,6 +82,7 @@ namespace Host
             item.ItemID = int.Parse(w[1]);
             item.Name = name;
             go.name = item.ItemID + "_" + name.Replace(" ", "");
+            if (w[0] != "quest" && w[0] != "skill") Bodies.Look(item);
             ResourcesPrefabManager.Instance.AddItemPrefab(item);
         }
 
@@ -90,9 +91,9 @@ namespace Host
             var go = new GameObject("PlayerChar");
             UnityEngine.Object.DontDestroyOnLoad(go);
             var sys = go.AddComponent<PlayerSystem>();
+            go.AddComponent<CharacterUI>();
             Character c = Character.Create(go, "player0", "Player", Character.Factions.Player, 100f);
             c.OwnerPlayerSys = sys;
-            go.AddComponent<CharacterUI>();
             sys.ControlledCharacter = c;
             sys.UID = "playersystem0";
             CharacterManager.Instance.PlayerCharacters[sys.UID] = c.UID;
@@ -117,9 +118,11 @@ namespace Host
             NetworkLevelLoader loader = NetworkLevelLoader.Instance;
             loader.IsOverallLoadingDone = false;
             loader.RequestedArea = null;
+            Bodies.Keep();
             Scene old = Engine.BeginScene(name);
             foreach (string line in Lines(file)) Build(line);
             Trees.Finish();
+            Bodies.Restore(name);
             Console.WriteLine("Scene " + name + " loaded.");
             Engine.EndScene(old, SceneManager.GetActiveScene());
             loader.IsOverallLoadingDone = true;
@@ -147,10 +150,13 @@ namespace Host
                 case "character":
                     MakeCharacter(path, args);
                     return;
+                case "merchant":
+                    Goods.Merchant(Make(path), args);
+                    return;
                 case "snpc":
                     {
                         GameObject body = Make(path);
-                        Figures.Body(body, args);
+                        Bodies.Snpc(body, args);
                         Place(body, args);
                         return;
                     }
@@ -158,7 +164,14 @@ namespace Host
                     {
                         GameObject prop = Make(path);
                         Figures.Prop(prop, args);
+                        Bodies.Parts(prop, args);
                         Place(prop, args);
+                        return;
+                    }
+                case "item":
+                    {
+                        string[] idParent = path.Split(new[] { ' ' }, 2);
+                        Bodies.WorldItem(SceneManager.GetActiveScene().name, idParent[0], idParent[1], args);
                         return;
                     }
                 case "tree":
