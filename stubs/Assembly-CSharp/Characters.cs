@@ -165,6 +165,8 @@ public partial class CharacterInventory : MonoBehaviour
 
     public void ReceiveItemReward(int _itemID, int _quantity, bool _tryToEquip)
     {
+        // A quest item is not carried: the character learns the quest.
+        if (ResourcesPrefabManager.Instance.GetItemPrefab(_itemID) is Quest) { QuestKnowledge.ReceiveQuest(_itemID); return; }
         for (int i = 0; i < _quantity; i++)
         {
             Item item = ItemManager.Instance.GenerateItem(_itemID);

@@ -58,7 +58,7 @@ public partial class CharacterVisualData
 public partial class CharacterVisuals : MonoBehaviour
 {
     public CharacterVisualData VisualData = new CharacterVisualData();
-    private readonly Dictionary<EquipmentSlot.EquipmentSlotIDs, ArmorVisuals> _equipped = new Dictionary<EquipmentSlot.EquipmentSlotIDs, ArmorVisuals>();
+    [System.NonSerialized] private readonly Dictionary<EquipmentSlot.EquipmentSlotIDs, ArmorVisuals> _equipped = new Dictionary<EquipmentSlot.EquipmentSlotIDs, ArmorVisuals>();
 
     public ArmorVisuals EquippedBodyVisuals => _equipped.TryGetValue(EquipmentSlot.EquipmentSlotIDs.Chest, out ArmorVisuals v) && v != null ? v : null;
     public Transform InstantiateVisuals(Transform _prefab, Transform _parent) => Instantiate(_prefab, _parent);

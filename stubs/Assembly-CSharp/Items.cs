@@ -122,7 +122,8 @@ public partial class QuestProgress : MonoBehaviour
 
     public List<QuestLogEntrySignature> EditorLogSignatures = new List<QuestLogEntrySignature>();
     public ProgressState State;
-    private readonly List<QuestLogEntry> m_logEntries = new List<QuestLogEntry>();
+    // The lines written while playing: each copy of a quest starts with none of its template's.
+    [System.NonSerialized] private readonly List<QuestLogEntry> m_logEntries = new List<QuestLogEntry>();
     private bool m_notificationPending;
     private bool m_notificationRequired;
 
@@ -169,7 +170,8 @@ public partial class QuestProgress : MonoBehaviour
     {
         if (!m_notificationPending || !m_notificationRequired) return;
         m_notificationPending = false;
-        Debug.Log("(journal) " + GetComponent<Quest>()?.Name + " updated.");
+        string what = State == ProgressState.Successful ? " completed." : State == ProgressState.Failed ? " failed." : " updated.";
+        Debug.Log("(journal) " + GetComponent<Quest>()?.Name + what);
     }
 }
 

@@ -92,6 +92,7 @@ namespace Host
                     }
                 case "inventory": Inventory(); break;
                 case "goto": World.Player.transform.position = new Vector3(F(words[0]), F(words[1]), F(words[2])); Frames(1); break;
+                case "journal": Journal.Print(); break;
                 case "talk": Talk.Start(arg); break;
                 case "choose": Talk.Choose(arg); break;
                 case "guest": PhotonNetwork.isNonMasterClientInRoom = arg == "on"; break;

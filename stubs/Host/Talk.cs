@@ -27,8 +27,11 @@ namespace Host
         /// <summary>Starts the talk of the dialogue tree whose object, or one of its parents, has the name.</summary>
         internal static void Start(string name)
         {
-            DialogueTreeController controller = UnityEngine.Object.FindObjectsOfType<DialogueTreeController>().FirstOrDefault(c => Named(c.transform, name));
+            DialogueTreeController controller = UnityEngine.Object.FindObjectsOfType<DialogueTreeController>().FirstOrDefault(c => Named(c.transform, name) || c.GetComponent<DialogueActor>()?.name == name);
             if (controller == null) { Console.WriteLine("No one named " + name + " to talk to."); return; }
+            // A person whose talk trigger is locked can't be talked to.
+            InteractionTriggerBase trigger = controller.GetComponentInChildren<InteractionTriggerBase>(true);
+            if (trigger != null && !trigger.enabled) { Console.WriteLine(name + " is busy talking."); return; }
             End();
             // The game runs the tree's instance, so the plug-in's postfixes graft onto the copy that is walked.
             if (!(controller.GetInstance() is DialogueTree tree)) { Console.WriteLine(name + " has nothing to say."); return; }

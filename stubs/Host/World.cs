@@ -33,6 +33,7 @@ namespace Host
             foreach (string uid in Lines(Path.Combine(Data, "events.txt"))) QuestEventDictionary.RegisterEvent(new QuestEventSignature(uid));
             foreach (string line in Lines(Path.Combine(Data, "items.txt"))) Prefab(line);
             foreach (string line in Lines(Path.Combine(Data, "loc.txt"))) Trees.Loc(line);
+            Bodies.Boot();
             LayerMask.NameLayer(20, "LargeEnvironment");
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
@@ -79,6 +80,7 @@ namespace Host
             item.ItemID = int.Parse(w[1]);
             item.Name = name;
             go.name = item.ItemID + "_" + name.Replace(" ", "");
+            if (item is Armor) Bodies.ArmorVisual(item);
             ResourcesPrefabManager.Instance.AddItemPrefab(item);
         }
 
@@ -142,6 +144,10 @@ namespace Host
                     return;
                 case "character":
                     MakeCharacter(path, args);
+                    return;
+                case "snpc":
+                    Place(Make(path), args);
+                    Bodies.Snpc(Make(path), args);
                     return;
                 case "tree":
                     {
