@@ -1,4 +1,4 @@
-// Stand-in for the game's assets and scene content that figures, props and bodies are made of: the trainer template, the visual presets, villagers' bodies, props and loot.
+// Stand-in for the game's scene props and loot: drawn props, what a body carries and searching it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,37 +13,6 @@ namespace Host
     internal static class Figures
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-
-        /// <summary>The game's assets: the trainer template under its resources path and the character visual presets.</summary>
-        internal static void Boot()
-        {
-            var template = Asset("TrainerTemplate");
-            template.AddComponent<DialogueActor>();
-            template.AddComponent<DialogueActorLocalize>();
-            template.AddComponent<EventActivator>();
-            var dialogue = new GameObject("Dialogue");
-            dialogue.transform.SetParent(template.transform, false);
-            var tree = new DialogueTreeExt { name = "TrainerTemplate" };
-            tree.actorParameters.Add(new DialogueTree.ActorParameter("Trainer", template.GetComponent<DialogueActor>()));
-            tree.AddNode<StatementNodeExt>().statement = new Statement("...");
-            dialogue.AddComponent<DialogueTreeController>().graph = tree;
-            var interaction = new GameObject("NPC");
-            interaction.transform.SetParent(template.transform, false);
-            interaction.AddComponent<NPCInteraction>();
-            interaction.AddComponent<InteractionTriggerBase>();
-            interaction.AddComponent<SphereCollider>();
-            Resources.Register("editor/templates/TrainerTemplate", template);
-
-            CharacterManager.CharacterVisualsPresets = Bodies.Presets();
-        }
-
-        /// <summary>An active object kept outside every scene, as a loaded asset is.</summary>
-        private static GameObject Asset(string name)
-        {
-            var go = new GameObject(name);
-            SceneManager.MoveGameObjectToScene(go, default(Scene));
-            return go;
-        }
 
         /// <summary>
         /// "prop PATH | pos= rot= size=X,Y,Z [material=NAME] [light]": a drawn prop, a box of that size standing on its position,

@@ -34,8 +34,8 @@ namespace Host
             foreach (string uid in Lines(Path.Combine(Data, "events.txt"))) QuestEventDictionary.RegisterEvent(new QuestEventSignature(uid));
             foreach (string line in Lines(Path.Combine(Data, "items.txt"))) Prefab(line);
             foreach (string line in Lines(Path.Combine(Data, "loc.txt"))) Trees.Loc(line);
+            Bodies.Boot();
             LayerMask.NameLayer(20, "LargeEnvironment");
-            Figures.Boot();
             NPCInteraction.DialogueScreen = Talk.Run;
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
