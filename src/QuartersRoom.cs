@@ -18,7 +18,7 @@ namespace VendavelRising
     {
         internal static bool Due()
         {
-            return false;
+            return VendavelEvents.IsMember() && GatheringWinds.QuestOver();
         }
         private const string FortScene = "Chersonese_Dungeon1";
         private const string Prefix = "Prirabex_Quarters_";

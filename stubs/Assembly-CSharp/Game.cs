@@ -17,10 +17,18 @@ public partial class Character
     public Sleepable Bed;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void EnterBed(Sleepable _sleepable) => Bed = _sleepable;
+    public void EnterBed(Sleepable _sleepable)
+    {
+        Bed = _sleepable;
+        Debug.Log(Name + " lies down in " + (_sleepable != null && _sleepable.Item != null ? _sleepable.Item.Name + " (" + _sleepable.Item.UID + ")" : "a bed") + ".");
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void ExitBed(bool _skipAnim) => Bed = null;
+    public void ExitBed(bool _skipAnim)
+    {
+        Bed = null;
+        Debug.Log(Name + " gets up.");
+    }
 
     public CharacterUI CharacterUI => GetComponent<CharacterUI>();
     public CharacterCamera CharacterCamera => GetComponent<CharacterCamera>();
@@ -113,6 +121,9 @@ public partial class CharacterManager
     {
         NetworkLevelLoader.Instance.RequestSwitchArea(_areaToSwitchTo.SceneName, _spawnPoint, _delay);
     }
+
+    /// <summary>The control maps follow what the screen shows, every frame.</summary>
+    public void Update() => UpdateActiveMapCategories();
 
     /// <summary>Turns the local players' control maps on or off for what the screen shows.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -267,6 +278,8 @@ public static partial class ControlsInput
     public static void SetCameraActive(int _playerID, bool _active) => Maps[(_playerID, "Camera")] = _active;
     public static void SetActionActive(int _playerID, bool _active) => Maps[(_playerID, "Action")] = _active;
     public static void SetQuickSlotActive(int _playerID, bool _active) => Maps[(_playerID, "QuickSlot")] = _active;
+    /// <summary>Whether a player's map (Movement, Camera, Action, QuickSlot) is on; a map never set is on.</summary>
+    public static bool IsMapActive(int _playerID, string _map) => !Maps.TryGetValue((_playerID, _map), out bool on) || on;
     internal static void SetAll(int _playerID, bool _active)
     {
         SetMovementActive(_playerID, _active);
@@ -317,12 +330,15 @@ public partial class Sleepable : InteractionBase
 {
     /// <summary>The bed item slept in.</summary>
     public Item Item => GetComponentInParent<Item>();
+
+    /// <summary>Using a bed lays the character down in it.</summary>
+    protected override void OnActivate() { if (LastCharacter != null) LastCharacter.EnterBed(this); }
 }
 
 /// <summary>A trigger a player stands in to activate its interactions.</summary>
 public partial class InteractionTriggerBase : MonoBehaviour
 {
-    private string m_UID;
+    private UID m_UID;
     private Object m_defaultTriggerManager;
     private float m_detectionColliderRadius = 1f;
     private bool m_generateColliderIfNone = true;
@@ -331,12 +347,30 @@ public partial class InteractionTriggerBase : MonoBehaviour
     private readonly List<Collider> _colliders = new List<Collider>();
 
     public void AddCollider(Collider _collider) => _colliders.Add(_collider);
+
+    /// <summary>A character uses the trigger: its activator runs its interaction, or a plain switch flips. False when it can't be used.</summary>
+    public bool TryActivate(Character _character)
+    {
+        if (!CanBeTriggered || !isActiveAndEnabled) return false;
+        EventActivator manager = m_defaultTriggerManager as EventActivator ?? GetComponent<EventActivator>();
+        if (manager is InteractionActivator interaction) return interaction.Activate(_character);
+        if (manager == null) return false;
+        manager.ActivateBasicInteraction(_character, 0);
+        return true;
+    }
 }
 
 /// <summary>Activates the scene interaction it holds.</summary>
-public partial class InteractionActivator : MonoBehaviour
+public partial class InteractionActivator : EventActivator
 {
     private InteractionBase m_sceneBasicInteraction;
+
+    public bool Activate(Character _character)
+    {
+        if (m_sceneBasicInteraction == null) return false;
+        m_sceneBasicInteraction.Activate(_character);
+        return true;
+    }
 }
 
 /// <summary>A switch of the scene with a state, such as a trapdoor's lever, synced and saved.</summary>
@@ -344,14 +378,16 @@ public partial class EventActivator : MonoBehaviour
 {
     private bool m_isNetworkSynced = true;
     private bool m_savable = true;
-    private string m_uid;
+    private UID m_uid;
     public int BasicState;
-    public EventActivator ParentActivator => transform.parent != null ? transform.parent.GetComponentInParent<EventActivator>() : null;
+    /// <summary>The switch this one belongs to, such as a trapdoor's commutator.</summary>
+    public EventActivator ParentActivator { get; set; }
 
     /// <summary>Flips the state, as using it does.</summary>
     public void ActivateBasicInteraction(Character _character, int _toState)
     {
         BasicState = BasicState == 0 ? 1 : 0;
+        Debug.Log(name + " is switched " + (BasicState == 0 ? "closed." : "open."));
     }
 }
 

@@ -26,7 +26,13 @@ public partial class Item : MonoBehaviour
     }
 
     public void SetStuck(bool _stuck) => IsStuck = _stuck;
-    public void SetHolderUID(UID _uid) => UID = _uid;
+    /// <summary>The item takes that UID, and is found by it from then on.</summary>
+    public void SetHolderUID(UID _uid)
+    {
+        string old = UID;
+        UID = _uid;
+        if (ItemManager.Instance != null) ItemManager.Instance.Rename(old, this);
+    }
 
     /// <summary>A look of its own for female wearers, loaded by path.</summary>
     public bool HasSpecialVisualFemalePrefab => !string.IsNullOrEmpty(SpecialVisualPrefabFemalePath);
@@ -212,6 +218,15 @@ public partial class ItemManager : MonoBehaviour
     public Item GenerateItemNetwork(int _itemID) => GenerateItem(_itemID);
 
     public Item GetItem(string _uid) => _uid != null && _world.TryGetValue(_uid, out Item i) && i != null ? i : null;
+
+    /// <summary>Every item made and not destroyed, wherever it is.</summary>
+    public IEnumerable<Item> Items => _world.Values.Where(i => i != null).ToList();
+
+    internal void Rename(string _oldUID, Item _item)
+    {
+        if (_oldUID != null && GetItem(_oldUID) == _item) _world.Remove(_oldUID);
+        if (_item.UID != null) _world[_item.UID] = _item;
+    }
 
     public void DestroyItem(string _itemUID)
     {

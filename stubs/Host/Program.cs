@@ -94,6 +94,10 @@ namespace Host
                 case "goto": World.Player.transform.position = new Vector3(F(words[0]), F(words[1]), F(words[2])); Frames(1); break;
                 case "talk": Talk.Start(arg); break;
                 case "choose": Talk.Choose(arg); break;
+                case "interact": Rest.Interact(arg); break;
+                case "bed": Rest.Bed(arg); break;
+                case "wake": Rest.Wake(); break;
+                case "controls": Rest.Controls(); break;
                 case "guest": PhotonNetwork.isNonMasterClientInRoom = arg == "on"; break;
                 default: Console.WriteLine("Unknown command: " + cmd); break;
             }

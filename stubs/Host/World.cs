@@ -32,6 +32,7 @@ namespace Host
             global.AddComponent<ItemManager>();
             foreach (string uid in Lines(Path.Combine(Data, "events.txt"))) QuestEventDictionary.RegisterEvent(new QuestEventSignature(uid));
             foreach (string line in Lines(Path.Combine(Data, "items.txt"))) Prefab(line);
+            Props.PutVisuals();
             foreach (string line in Lines(Path.Combine(Data, "loc.txt"))) Trees.Loc(line);
             LayerMask.NameLayer(20, "LargeEnvironment");
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -39,6 +40,7 @@ namespace Host
             UnityEngine.Object.DontDestroyOnLoad(camera);
 
             Player = MakePlayer();
+            Rest.Boot(Player);
 
             string root = Path.Combine(Environment.CurrentDirectory, "BepInEx");
             string plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
@@ -50,6 +52,7 @@ namespace Host
         private static void Prefab(string line)
         {
             string[] w = line.Split(new[] { ' ' }, 3);
+            if (w[0] == "visual") { Props.Visual(w); return; }
             var go = new GameObject(w[1]);
             go.SetActive(false);
             SceneManager.MoveGameObjectToScene(go, default(Scene));
@@ -67,6 +70,7 @@ namespace Host
             {
                 case "quest": item = go.AddComponent<Quest>(); go.AddComponent<QuestProgress>(); break;
                 case "skill": item = go.AddComponent<Skill>(); break;
+                case "bed": item = Rest.Bed(go); break;
                 case "weapon": item = go.AddComponent<Weapon>(); ((Weapon)item).EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand; break;
                 case "armor":
                     string[] slotName = name.Split(new[] { ' ' }, 2);
@@ -113,7 +117,9 @@ namespace Host
             NetworkLevelLoader loader = NetworkLevelLoader.Instance;
             loader.IsOverallLoadingDone = false;
             loader.RequestedArea = null;
+            Rest.KeepItems();
             Scene old = Engine.BeginScene(name);
+            Rest.RestoreItems(name);
             foreach (string line in Lines(file)) Build(line);
             Trees.Finish();
             Console.WriteLine("Scene " + name + " loaded.");
@@ -142,6 +148,23 @@ namespace Host
                     return;
                 case "character":
                     MakeCharacter(path, args);
+                    return;
+                case "prop":
+                    {
+                        GameObject go = Make(path);
+                        Place(go, args);
+                        Props.Prop(go, args);
+                        return;
+                    }
+                case "switch":
+                    {
+                        GameObject go = Make(path);
+                        Place(go, args);
+                        Props.Switch(go, args);
+                        return;
+                    }
+                case "item":
+                    Props.Item(path, args);
                     return;
                 case "tree":
                     {
