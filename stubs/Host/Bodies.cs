@@ -11,18 +11,6 @@ namespace Host
 {
     internal static class Bodies
     {
-        /// <summary>The items lying in each scene when it was left: the game's scene save.</summary>
-        private static readonly Dictionary<string, List<Kept>> KeptItems = new Dictionary<string, List<Kept>>();
-
-        private sealed class Kept
-        {
-            public int ItemID, Amount;
-            public string Parent;
-            public Vector3 Position;
-            public Quaternion Rotation;
-            public bool Stuck;
-        }
-
         /// <summary>The game's assets made at boot: the presets standing figures are dressed from and the trainer template.</summary>
         internal static void Boot()
         {
@@ -88,38 +76,6 @@ namespace Host
             Draw(visual);
         }
 
-        /// <summary>"item ID PARENT | pos= rot=": an item lying in the world under the object at PARENT ("-" for none); once the scene was left, what lay there then comes back instead.</summary>
-        internal static void WorldItem(string scene, string id, string parent, Dictionary<string, string> args)
-        {
-            if (KeptItems.ContainsKey(scene)) { if (parent != "-") World.Make(parent); return; }
-            Lay(new Kept { ItemID = int.Parse(id), Amount = 1, Parent = parent == "-" ? null : parent, Position = World.Vec(args, "pos"), Rotation = Quaternion.Euler(0f, args.TryGetValue("rot", out string rot) ? float.Parse(rot, CultureInfo.InvariantCulture) : 0f, 0f) });
-        }
-
-        private static void Lay(Kept kept)
-        {
-            Item item = ItemManager.Instance.GenerateItem(kept.ItemID);
-            if (item == null) { Console.WriteLine("[Error:Host] No item " + kept.ItemID + "."); return; }
-            item.ChangeParent(kept.Parent != null ? World.Make(kept.Parent).transform : null, kept.Position, kept.Rotation);
-            item.RemainingAmount = kept.Amount;
-            item.SetStuck(kept.Stuck);
-        }
-
-        /// <summary>Before a scene is left: the items lying in it are remembered.</summary>
-        internal static void Keep()
-        {
-            Scene scene = SceneManager.GetActiveScene();
-            if (scene.name == null) return;
-            KeptItems[scene.name] = UnityEngine.Object.FindObjectsOfType<Item>()
-                .Where(i => i.gameObject.scene.handle == scene.handle && i.IsInWorld && !(i is ItemContainer))
-                .Select(i => new Kept { ItemID = i.ItemID, Amount = i.RemainingAmount, Parent = i.transform.parent != null ? Program.PathOf(i.transform.parent) : null, Position = i.transform.position, Rotation = i.transform.rotation, Stuck = i.IsStuck })
-                .ToList();
-        }
-
-        /// <summary>After a scene's lines are built: what lay there when it was last left comes back.</summary>
-        internal static void Restore(string scene)
-        {
-            if (KeptItems.TryGetValue(scene, out List<Kept> kept)) foreach (Kept k in kept) Lay(k);
-        }
         /// <summary>An armour's look: a child named after it with its ArmorVisuals and skinned mesh, as GetItemVisual finds it.</summary>
         internal static void ArmorVisual(Item item)
         {

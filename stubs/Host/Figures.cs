@@ -32,8 +32,9 @@ namespace Host
             mesh.RecalculateBounds();
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             // The scene file's values read '_' as a space; a material's name keeps its underscores.
-            string material = args.TryGetValue("material", out string m) ? m.Replace(' ', '_') : go.name;
+            string material = args.TryGetValue("material", out string m) ? m.Replace(' ', '_') : go.name + "_mat";
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = material };
+            go.AddComponent<BoxCollider>().size = size;
             if (args.ContainsKey("light")) go.AddComponent<Light>();
         }
 

@@ -102,6 +102,10 @@ namespace Host
                 case "journal": Journal.Print(); break;
                 case "talk": Talk.Start(arg); break;
                 case "choose": Talk.Choose(arg); break;
+                case "interact": Rest.Interact(arg); break;
+                case "bed": Rest.Bed(arg); break;
+                case "wake": Rest.Wake(); break;
+                case "controls": Rest.Controls(); break;
                 case "guest": PhotonNetwork.isNonMasterClientInRoom = arg == "on"; break;
                 case "save": Goods.Save(); break;
                 case "load": Goods.Load(); Frames(1); break;

@@ -15,6 +15,10 @@ namespace Host
     {
         internal static string Data => Path.Combine(AppContext.BaseDirectory, "Scenes");
         internal static Character Player;
+        /// <summary>The item prefabs that are seen in the world, to be given a look once the table is read.</summary>
+        private static readonly List<Item> Looked = new List<Item>();
+        /// <summary>Whether the scene being loaded was visited before.</summary>
+        private static bool _revisit;
 
         internal static void Boot()
         {
@@ -33,6 +37,9 @@ namespace Host
             global.AddComponent<DefeatScenariosManager>();
             foreach (string uid in Lines(Path.Combine(Data, "events.txt"))) QuestEventDictionary.RegisterEvent(new QuestEventSignature(uid));
             foreach (string line in Lines(Path.Combine(Data, "items.txt"))) Prefab(line);
+            Props.PutVisuals();
+            // Items without a look of their own in the table get a plain one.
+            foreach (Item item in Looked) if (item.transform.Find("Visual") == null) Bodies.Look(item);
             foreach (string line in Lines(Path.Combine(Data, "loc.txt"))) Trees.Loc(line);
             Bodies.Boot();
             LayerMask.NameLayer(20, "LargeEnvironment");
@@ -42,6 +49,7 @@ namespace Host
             UnityEngine.Object.DontDestroyOnLoad(camera);
 
             Player = MakePlayer();
+            Rest.Boot(Player);
 
             string root = Path.Combine(Environment.CurrentDirectory, "BepInEx");
             string plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
@@ -53,6 +61,7 @@ namespace Host
         private static void Prefab(string line)
         {
             string[] w = line.Split(new[] { ' ' }, 3);
+            if (w[0] == "visual") { Props.Visual(w); return; }
             var go = new GameObject(w[1]);
             go.SetActive(false);
             SceneManager.MoveGameObjectToScene(go, default(Scene));
@@ -70,6 +79,7 @@ namespace Host
             {
                 case "quest": item = go.AddComponent<Quest>(); go.AddComponent<QuestProgress>(); break;
                 case "skill": item = go.AddComponent<Skill>(); break;
+                case "bed": item = Rest.Bed(go); break;
                 case "weapon": item = go.AddComponent<Weapon>(); ((Weapon)item).EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand; break;
                 case "armor":
                     string[] slotName = name.Split(new[] { ' ' }, 2);
@@ -82,7 +92,7 @@ namespace Host
             item.ItemID = int.Parse(w[1]);
             item.Name = name;
             go.name = item.ItemID + "_" + name.Replace(" ", "");
-            if (w[0] != "quest" && w[0] != "skill") Bodies.Look(item);
+            if (w[0] != "quest" && w[0] != "skill") Looked.Add(item);
             ResourcesPrefabManager.Instance.AddItemPrefab(item);
         }
 
@@ -118,11 +128,11 @@ namespace Host
             NetworkLevelLoader loader = NetworkLevelLoader.Instance;
             loader.IsOverallLoadingDone = false;
             loader.RequestedArea = null;
-            Bodies.Keep();
+            Rest.KeepItems();
             Scene old = Engine.BeginScene(name);
+            _revisit = Rest.RestoreItems(name);
             foreach (string line in Lines(file)) Build(line);
             Trees.Finish();
-            Bodies.Restore(name);
             Console.WriteLine("Scene " + name + " loaded.");
             Engine.EndScene(old, SceneManager.GetActiveScene());
             loader.IsOverallLoadingDone = true;
@@ -168,12 +178,17 @@ namespace Host
                         Place(prop, args);
                         return;
                     }
-                case "item":
+                case "switch":
                     {
-                        string[] idParent = path.Split(new[] { ' ' }, 2);
-                        Bodies.WorldItem(SceneManager.GetActiveScene().name, idParent[0], idParent[1], args);
+                        GameObject go = Make(path);
+                        Place(go, args);
+                        Props.Switch(go, args);
                         return;
                     }
+                case "item":
+                    // Items are laid on a scene's first visit; later visits get back what lay there when it was left.
+                    if (!_revisit) Props.Item(path, args);
+                    return;
                 case "tree":
                     {
                         GameObject owner = Make(path);
