@@ -59,6 +59,15 @@ public partial class CharacterBarListener : MonoBehaviour
 /// <summary>Talking to an NPC.</summary>
 public partial class NPCInteraction : InteractionBase
 {
+    /// <summary>The game's dialogue screen, which an activated NPC opens on the tree beside it: set by the host.</summary>
+    public static System.Action<NodeCanvas.DialogueTrees.DialogueTreeController, Character> OpenDialogue;
+
+    protected override void OnActivate()
+    {
+        var controller = GetComponentInParent<NodeCanvas.DialogueTrees.DialogueTreeController>() ?? GetComponentInChildren<NodeCanvas.DialogueTrees.DialogueTreeController>();
+        if (controller != null) OpenDialogue?.Invoke(controller, LastCharacter);
+    }
+
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     protected override string ProcessText(string _text) => base.ProcessText(_text);
 }

@@ -39,7 +39,7 @@ namespace Host
             switch (cmd)
             {
                 case "scene": World.LoadScene(arg); Frames(1); break;
-                case "travel": NetworkLevelLoader.Instance.RequestSwitchArea(arg, 0, 1.5f); Frames(1); break;
+                case "travel": CharacterManager.Instance.RequestAreaSwitch(World.Player, new Area(arg), 0, 0, 1.5f, null); Frames(1); break;
                 case "tick": Frames(words.Length > 0 ? int.Parse(words[0]) : 1); break;
                 case "wait": Frames(Mathf.CeilToInt(F(words[0]) / Engine.Step)); break;
                 case "hours": EnvironmentConditions.Instance.AddHours(F(words[0])); Frames(1); break;

@@ -27,12 +27,20 @@ namespace Host
         /// <summary>Starts the talk of the dialogue tree whose object, or one of its parents, has the name.</summary>
         internal static void Start(string name)
         {
-            DialogueTreeController controller = UnityEngine.Object.FindObjectsOfType<DialogueTreeController>().FirstOrDefault(c => Named(c.transform, name));
+            DialogueTreeController controller = UnityEngine.Object.FindObjectsOfType<DialogueTreeController>()
+                .FirstOrDefault(c => Named(c.transform, name) || c.GetComponent<DialogueActor>()?.name == name);
             if (controller == null) { Console.WriteLine("No one named " + name + " to talk to."); return; }
+            Open(controller, World.Player);
+        }
+
+        /// <summary>Opens the talk of a dialogue tree's owner, as activating the NPC does.</summary>
+        internal static void Open(DialogueTreeController controller, Character player)
+        {
             End();
+            string name = controller.name;
             // The game runs the tree's instance, so the plug-in's postfixes graft onto the copy that is walked.
             if (!(controller.GetInstance() is DialogueTree tree)) { Console.WriteLine(name + " has nothing to say."); return; }
-            controller.blackboard.SetVariableValue("gInstigator", World.Player);
+            controller.blackboard.SetVariableValue("gInstigator", player);
             tree.StartGraph(controller, controller.blackboard);
             _tree = tree;
             Panel.ShowDialogue(NpcKey(controller));

@@ -34,6 +34,8 @@ namespace Host
             foreach (string line in Lines(Path.Combine(Data, "items.txt"))) Prefab(line);
             foreach (string line in Lines(Path.Combine(Data, "loc.txt"))) Trees.Loc(line);
             LayerMask.NameLayer(20, "LargeEnvironment");
+            Figures.Boot();
+            NPCInteraction.OpenDialogue = Talk.Open;
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             UnityEngine.Object.DontDestroyOnLoad(camera);
@@ -89,6 +91,7 @@ namespace Host
             var sys = go.AddComponent<PlayerSystem>();
             Character c = Character.Create(go, "player0", "Player", Character.Factions.Player, 100f);
             c.OwnerPlayerSys = sys;
+            go.AddComponent<CharacterUI>();
             sys.ControlledCharacter = c;
             sys.UID = "playersystem0";
             CharacterManager.Instance.PlayerCharacters[sys.UID] = c.UID;
@@ -129,7 +132,8 @@ namespace Host
             string kind = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1);
             if (Trees.Node(kind, rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))) return;
-            string[] halves = rest.Split(new[] { " | " }, 2, StringSplitOptions.None);
+            // A line with no path ("player | pos=...") has its bar right after the kind.
+            string[] halves = (" " + rest).Split(new[] { " | " }, 2, StringSplitOptions.None);
             string path = halves[0].Trim();
             Dictionary<string, string> args = Args(halves.Length > 1 ? halves[1] : "");
             switch (kind)
@@ -138,8 +142,14 @@ namespace Host
                     Player.transform.position = Vec(args, "pos");
                     return;
                 case "object":
-                    Place(Make(path), args);
-                    return;
+                    {
+                        GameObject go = Make(path);
+                        Place(go, args);
+                        if (args.ContainsKey("snpc")) Figures.Body(go);
+                        if (args.TryGetValue("add", out string types))
+                            foreach (string type in types.Split(',')) go.AddComponent(Type.GetType(type + ", Assembly-CSharp", true));
+                        return;
+                    }
                 case "character":
                     MakeCharacter(path, args);
                     return;

@@ -15,7 +15,15 @@ namespace SideLoader
             Character c = Character.Create(go, uid, t.Name, t.Faction, t.Health);
             if (t.CharacterVisualsData != null) c.Sex = t.CharacterVisualsData.Gender;
             if (t.TargetableFactions != null) c.TargetingSystem.TargetableFactions = t.TargetableFactions;
-            if (t.AI != null) go.AddComponent<CharacterAI>();
+            if (t.AI != null)
+            {
+                // The AI walks the navmesh, and wanders or follows in its first state.
+                go.AddComponent<CharacterAI>();
+                go.AddComponent<UnityEngine.AI.NavMeshAgent>();
+                var states = new GameObject("AIStates");
+                states.transform.SetParent(go.transform, false);
+                states.AddComponent<AISWander>();
+            }
             foreach (int? id in new[] { t.Weapon_ID, t.Shield_ID, t.Helmet_ID, t.Chest_ID, t.Boots_ID, t.Backpack_ID })
             {
                 if (id.HasValue && id.Value > 0 && ItemManager.Instance.GenerateItem(id.Value) is Equipment gear) c.Inventory.Equip(gear);
