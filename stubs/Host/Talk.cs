@@ -50,6 +50,8 @@ namespace Host
         internal static void Choose(string arg)
         {
             if (_asking == null) { Console.WriteLine("Nothing to choose."); return; }
+            // An answer may also be picked by a piece of its words.
+            if (!int.TryParse(arg, out _)) arg = (Offered.FindIndex(i => Text(_asking.availableChoices[i].statement).Contains(arg)) + 1).ToString();
             if (!int.TryParse(arg, out int n) || n < 1 || n > Offered.Count) { Console.WriteLine("Choose 1 to " + Offered.Count + "."); return; }
             MultipleChoiceNodeExt asked = _asking;
             _asking = null;
