@@ -146,7 +146,8 @@ namespace Host
             string kind = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1);
             if (Trees.Node(kind, rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))) return;
-            string[] halves = rest.Split(new[] { " | " }, 2, StringSplitOptions.None);
+            // A line with no path ("player | pos=...") has its bar right after the kind.
+            string[] halves = (" " + rest).Split(new[] { " | " }, 2, StringSplitOptions.None);
             string path = halves[0].Trim();
             Dictionary<string, string> args = Args(halves.Length > 1 ? halves[1] : "");
             switch (kind)
@@ -155,8 +156,13 @@ namespace Host
                     Player.transform.position = Vec(args, "pos");
                     return;
                 case "object":
-                    Place(Make(path), args);
-                    return;
+                    {
+                        GameObject go = Make(path);
+                        Place(go, args);
+                        if (args.TryGetValue("add", out string types))
+                            foreach (string type in types.Split(',')) go.AddComponent(Type.GetType(type + ", Assembly-CSharp", true));
+                        return;
+                    }
                 case "character":
                     MakeCharacter(path, args);
                     return;
