@@ -76,6 +76,16 @@ namespace Host
                         Frames(1);
                         break;
                     }
+                case "hurt":
+                    {
+                        string who = string.Join(" ", words.Take(words.Length - 1));
+                        Character dealer = Find(who);
+                        if (dealer == null) { Console.WriteLine("No character " + who + "."); break; }
+                        World.Player.ReceiveHit(F(words[words.Length - 1]), dealer);
+                        Console.WriteLine(dealer.Name + " hits you: health " + World.Player.Health + ".");
+                        Frames(1);
+                        break;
+                    }
                 case "draws":
                     foreach (MeshDraw d in Graphics.Draws)
                         Console.WriteLine("  " + d.Mesh.name + " | " + (d.Material != null ? d.Material.name : "no material") + " | at " + d.Position.ToString("F2"));

@@ -29,10 +29,17 @@ namespace Host
         {
             DialogueTreeController controller = UnityEngine.Object.FindObjectsOfType<DialogueTreeController>().FirstOrDefault(c => Named(c.transform, name));
             if (controller == null) { Console.WriteLine("No one named " + name + " to talk to."); return; }
+            Open(controller, World.Player);
+        }
+
+        /// <summary>Runs the talk of a dialogue tree's owner with the character who started it.</summary>
+        internal static void Open(DialogueTreeController controller, Character instigator)
+        {
+            string name = controller.name;
             End();
             // The game runs the tree's instance, so the plug-in's postfixes graft onto the copy that is walked.
             if (!(controller.GetInstance() is DialogueTree tree)) { Console.WriteLine(name + " has nothing to say."); return; }
-            controller.blackboard.SetVariableValue("gInstigator", World.Player);
+            controller.blackboard.SetVariableValue("gInstigator", instigator ?? World.Player);
             tree.StartGraph(controller, controller.blackboard);
             _tree = tree;
             Panel.ShowDialogue(NpcKey(controller));

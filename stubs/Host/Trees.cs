@@ -18,7 +18,7 @@ namespace Host
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
-        private static DialogueTreeExt _tree;
+        private static Graph _tree;
         private static DialogueActor _actor;
         /// <summary>The current tree's nodes by their id in the file, and the links still to make once all are read.</summary>
         private static readonly Dictionary<string, Node> Nodes = new Dictionary<string, Node>();
@@ -44,9 +44,17 @@ namespace Host
             _actor = owner.GetComponent<DialogueActor>() ?? owner.AddComponent<DialogueActor>();
             _actor.SetName(actorName);
             if (args.TryGetValue("loc", out string key)) (owner.GetComponent<DialogueActorLocalize>() ?? owner.AddComponent<DialogueActorLocalize>()).LocKey = key;
-            _tree = new DialogueTreeExt { name = owner.name };
-            _tree.actorParameters.Add(new DialogueTree.ActorParameter(actorName, _actor));
-            owner.AddComponent<DialogueTreeController>().graph = _tree;
+            var tree = new DialogueTreeExt { name = owner.name };
+            tree.actorParameters.Add(new DialogueTree.ActorParameter(actorName, _actor));
+            owner.AddComponent<DialogueTreeController>().graph = _tree = tree;
+        }
+
+        /// <summary>"behaviour PATH": a behaviour tree of checks and actions run by the object at PATH; the node lines after it fill it.</summary>
+        internal static void Behaviour(GameObject owner)
+        {
+            Finish();
+            _actor = null;
+            _tree = owner.AddComponent<BehaviourTreeOwner>().graph = new BehaviourTree { name = owner.name };
         }
 
         /// <summary>
@@ -90,7 +98,7 @@ namespace Host
                     break;
                 default: node = _tree.AddNode<FinishNode>(); break;
             }
-            if (kind != "say") node.SetActorName(_actor.name);
+            if (kind != "say") node.SetActorName(_actor?.name);
             Nodes[id] = node;
             foreach (string to in next) Links.Add(() => _tree.ConnectNodes(node, Nodes[to]));
             return true;

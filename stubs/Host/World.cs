@@ -44,6 +44,7 @@ namespace Host
             string plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
             Chainloader.Start(root, plugins);
             SL.LoadPacks(plugins);
+            Assets.Boot();
         }
 
         /// <summary>One line of the item table: "KIND ID|IDENTIFIER [SLOT] NAME", kept as an inactive prefab outside any scene.</summary>
@@ -148,6 +149,16 @@ namespace Host
                         GameObject owner = Make(path);
                         if (args.ContainsKey("pos")) Place(owner, args);
                         Trees.Start(owner, args);
+                        return;
+                    }
+                case "behaviour":
+                    Trees.Behaviour(Make(path));
+                    return;
+                case "snpc":
+                    {
+                        GameObject body = Make(path);
+                        Place(body, args);
+                        Assets.Snpc(body, args);
                         return;
                     }
                 default:

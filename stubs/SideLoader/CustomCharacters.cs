@@ -16,6 +16,16 @@ namespace SideLoader
             if (t.CharacterVisualsData != null) c.Sex = t.CharacterVisualsData.Gender;
             if (t.TargetableFactions != null) c.TargetingSystem.TargetableFactions = t.TargetableFactions;
             if (t.AI != null) go.AddComponent<CharacterAI>();
+            // A melee AI fights from its combat state: how often it attacks, blocks and dodges.
+            if (t.AI is SL_CharacterAIMelee melee)
+            {
+                var combat = new GameObject("AISCombatMelee").AddComponent<AISCombatMelee>();
+                combat.transform.SetParent(go.transform, false);
+                combat.CanBlock = melee.CanBlock;
+                combat.CanDodge = melee.CanDodge;
+            }
+            // The health bar over him, in the layout of the body he is copied from.
+            go.AddComponent<CharacterBarManager>();
             foreach (int? id in new[] { t.Weapon_ID, t.Shield_ID, t.Helmet_ID, t.Chest_ID, t.Boots_ID, t.Backpack_ID })
             {
                 if (id.HasValue && id.Value > 0 && ItemManager.Instance.GenerateItem(id.Value) is Equipment gear) c.Inventory.Equip(gear);
