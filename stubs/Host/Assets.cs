@@ -1,4 +1,4 @@
-// Stand-in for the game's loaded assets and static NPC bodies the plug-in looks up: the trainer template, the bar layout, the co-op stats, the character presets and the bodies of a scene's SNPCs.
+// Stand-in for the game's loaded assets and static NPC bodies the plug-in looks up: the trainer template, the bar layout, the co-op stats, a pose, the character presets and the bodies of a scene's SNPCs.
 using System.Collections.Generic;
 using NodeCanvas.DialogueTrees;
 using UnityEngine;
@@ -13,6 +13,7 @@ namespace Host
             NPCInteraction.StartTalk = Talk.Open;
             new CoopStats { name = "DefaultCoopStats" };
             Asset("CharacterBar");
+            new AnimationClip { name = "idl_humanIdlePride_a", legacy = true };
             Resources.Register("editor/templates/TrainerTemplate", TrainerTemplate());
             if (CharacterManager.CharacterVisualsPresets == null) CharacterManager.CharacterVisualsPresets = Presets();
         }
