@@ -55,6 +55,7 @@ namespace Host
             string plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
             Chainloader.Start(root, plugins);
             SL.LoadPacks(plugins);
+            Assets.Boot();
         }
 
         /// <summary>One line of the item table: "KIND ID|IDENTIFIER [SLOT] NAME", kept as an inactive prefab outside any scene.</summary>
@@ -202,6 +203,9 @@ namespace Host
                         Trees.Start(owner, args);
                         return;
                     }
+                case "behaviour":
+                    Trees.Behaviour(Make(path));
+                    return;
                 default:
                     Console.WriteLine("[Error:Host] Unknown scene line: " + line);
                     return;
