@@ -5,6 +5,8 @@ public partial class LootableOnDeath
     internal void OnDeath(Character character)
     {
         if (m_lootable || character.Inventory == null) return;
+        // The room's host decides the loot; a guest's screen leaves the body as it fell.
+        if (PhotonNetwork.isNonMasterClientInRoom) return;
         m_lootable = true;
         if (EnabledPouch)
             foreach (LootDrop drop in LootDrops)

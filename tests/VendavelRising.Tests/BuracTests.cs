@@ -68,19 +68,28 @@ namespace VendavelRising.Tests
         }
 
         [Fact]
-        public void With_the_key_the_town_halls_study_is_redrawn_and_its_schematics_taken()
+        public void With_the_key_the_town_halls_schematics_are_taken_and_handed_to_Balira_who_lays_her_map()
         {
             string output = HostRun.Run(Briefed + "give 5600029; tick 2; draws; talk VendavelSchematicsReader; tick; inventory; events q2; draws; "
-                + "event prirabex.vendavel.q2.schematicsgiven; scene Chersonese_Dungeon1; tick");
+                + "scene Chersonese_Dungeon1; tick; talk UNPC_BaliraWitch_Vendavel; choose About my orders; choose defense schematics; choose That is all; "
+                + "inventory; events q2; scene Chersonese_Dungeon1; tick");
             Assert.Contains("Gathering Winds: the Cierzo Town Key is held; the vault can be searched.", output);
             Assert.Contains("  mdl_env_propMapAuraiA | mat_env_propMapAurai (schematics) | at (-390.86, -1510.19, 749.76)", output);
             Assert.Contains("  mdl_env_propFurnitureTableFancyA_LOD0 | mat_env_furnitureFancy | at (-390.86, -1511.09, 749.76)", output);
             Assert.Contains("Cierzo Defense Schematics: (You roll up the schematics and take them with you.)", output);
-            Assert.Contains("  -88210 Cierzo Defense Schematics x1", output);
             Assert.Contains("prirabex.vendavel.q2.schematics x1", output);
             // Once taken, the map is no longer drawn on the desk.
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, "mdl_env_propMapAuraiA \\|"));
-            Assert.Contains("Fortress: Balira's map of Cierzo lies on her table at (-10.96, 22.49, -8.59)", output);
+            // Balira takes them; her map is laid on the next visit to the fortress, not before.
+            int handIn = output.IndexOf("> choose defense schematics");
+            Assert.Contains("  -88210 Cierzo Defense Schematics x1", output.Substring(0, handIn));
+            Assert.DoesNotContain("Balira's map of Cierzo", output.Substring(0, handIn));
+            string after = output.Substring(handIn);
+            Assert.Contains("Balira: ...The north wall's drain. Fools. That is our way in.", after);
+            Assert.Contains("Schematics given to Balira: section 1 of Gathering Winds is done.", after);
+            Assert.DoesNotContain("-88210", after);
+            Assert.Contains("prirabex.vendavel.q2.schematicsgiven x1", after);
+            Assert.Contains("Fortress: Balira's map of Cierzo lies on her table at (-10.96, 22.49, -8.59)", after);
         }
 
         [Fact]

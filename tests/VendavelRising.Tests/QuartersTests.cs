@@ -1,27 +1,19 @@
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
 using Xunit;
 
 namespace VendavelRising.Tests
 {
     /// <summary>The officers' quarters, their beds and stash, and the guest's side.</summary>
-    [Collection("plug-in state")]
     public class QuartersTests
     {
         private const string OverAndMember = "scene Chersonese_Dungeon1; event prirabex.vendavel.joined; event prirabex.vendavel.q2.marched; tick 3";
-
-        static QuartersTests()
-        {
-            VendavelRisingPlugin.Log = new ManualLogSource("Vendavel Rising");
-            new Harmony("tests.sceneblack").CreateClassProcessor(typeof(SceneBlack.LockMaps)).Patch();
-        }
 
         [Fact]
         public void Quarters_are_built_once_Gathering_Winds_is_over_with_props_warps_stash_and_beds_kept_across_a_reload()
         {
             string output = HostRun.Run(OverAndMember + "; draws; interact Prirabex_Quarters_WarpEnter; interact Prirabex_Quarters_Stash; interact GateLever_YhHv-; scene Chersonese_Dungeon1; tick 3");
             Assert.Contains("[HOST] Fortress: the officers' quarters: 11 of 11 treasury pieces hidden, trapdoor was open, closed now; 28 props and 10 item models of 38 pieces (17 solid, 3 lights); door, two warps, stash;", output);
+            Assert.Contains("; the Adventurer Armor on the stand (1 part(s) shown, 3 hidden).", output);
+            Assert.DoesNotContain("[Error", output);
             Assert.Contains("mdl_env_propFurnitureBedSingleOrnateA_LOD0 | mdl_env_propFurnitureBedSingleOrnateA_LOD0_mat | at (-8.40, 0.00, -42.70)", output);
             Assert.Contains("Player now at (0.00, 0.05, -37.20).", output);
             Assert.Contains("Stash opened for Player: 0 item(s), 0 silver.", output);
@@ -65,45 +57,32 @@ namespace VendavelRising.Tests
             Assert.Contains("Player 0: Movement on, Camera on, Action on, QuickSlot on.", output);
         }
 
+        // Burac's ambush as far as his last line: the host takes the party to the gate, spawns the fighters and starts the fight.
+        private const string AmbushStarted = "scene CierzoNewTerrain; event prirabex.vendavel.joined; event prirabex.vendavel.q2.clock; event prirabex.vendavel.q2.tripalone; "
+            + "talk UNPC_BuracCarillonA; choose Vendavel; choose Let's go; tick 75; choose Nothing personal; ";
+
         [Fact]
-        public void A_black_screen_holds_the_local_players_controls_until_it_has_faded_back()
+        public void The_ambushs_black_screen_holds_the_local_players_controls_until_it_has_faded_back()
         {
-            var manager = new GameObject("Characters").AddComponent<CharacterManager>();
-            var ui = new GameObject("Screen").AddComponent<CharacterUI>();
-            ui.RewiredID = 3;
-            new GameObject("Split").AddComponent<SplitScreenManager>().LocalPlayers.Add(new SplitPlayer { CharUI = ui });
-
-            SceneBlack.ToBlack(ui, null);
-            manager.UpdateActiveMapCategories();
-            foreach (string map in new[] { "Movement", "Camera", "Action", "QuickSlot" }) Assert.False(ControlsInput.IsMapActive(3, map));
-
-            SceneBlack.Back(ui, 1f);
-            for (int i = 0; i < 20; i++) Engine.Frame();
-            manager.UpdateActiveMapCategories();
-            Assert.False(ControlsInput.IsMapActive(3, "Movement"));
-            for (int i = 0; i < 20; i++) Engine.Frame();
-            manager.UpdateActiveMapCategories();
-            foreach (string map in new[] { "Movement", "Camera", "Action", "QuickSlot" }) Assert.True(ControlsInput.IsMapActive(3, map));
+            string output = HostRun.Run(AmbushStarted + "tick 3; controls; tick 60; controls");
+            int black = output.IndexOf("(screen) fades to black"), back = output.IndexOf("(screen) fades back in");
+            Assert.True(black > 0 && back > black);
+            Assert.Contains("Player 0: Movement off, Camera off, Action off, QuickSlot off.", output.Substring(black, back - black));
+            Assert.Contains("Player 0: Movement on, Camera on, Action on, QuickSlot on.", output.Substring(back));
         }
 
         [Fact]
-        public void On_a_guest_a_dead_ambush_fighter_is_made_searchable_and_a_living_one_is_not()
+        public void On_a_guests_screen_the_fighters_are_revealed_and_a_dead_one_made_searchable_while_Buracs_death_is_left_to_the_host()
         {
-            new GameObject("Characters").AddComponent<CharacterManager>();
-            Engine.BeginScene("ChersoneseNewTerrain");
-            Character dead = Character.Create(new GameObject("Guard"), "prirabex.vendavel.fight.guard1", "Guard", Character.Factions.Vendavel, 100f);
-            Character alive = Character.Create(new GameObject("Bandit"), "prirabex.vendavel.fight.bandit0", "Bandit", Character.Factions.Bandits, 100f);
-            dead.ReceiveHit(200f, null);
-            try
-            {
-                BuracAmbush.SearchableOnGuest();
-                Assert.False(dead.Inventory.Pouch.ForceInWorld);
-                PhotonNetwork.isNonMasterClientInRoom = true;
-                BuracAmbush.SearchableOnGuest();
-                Assert.True(dead.Inventory.Pouch.ForceInWorld);
-                Assert.False(alive.Inventory.Pouch.ForceInWorld);
-            }
-            finally { PhotonNetwork.isNonMasterClientInRoom = false; }
+            // From the fade on, the screen is a guest's: the room's host has spawned the fighters and started the fight.
+            string output = HostRun.Run(AmbushStarted + "guest on; tick 60; hit prirabex.vendavel.fight.burac 500; tick 5; loot prirabex.vendavel.fight.burac; events q2");
+            string guest = output.Substring(output.IndexOf("> guest on"));
+            Assert.Contains("[GUEST] Burac's ambush: 4 pre-built fighter(s) revealed on this screen.", guest);
+            Assert.Contains("[GUEST] Burac's ambush: Burac (prirabex.vendavel.fight.burac)'s body made searchable on this screen, time 1", guest);
+            Assert.DoesNotContain("Bandit (prirabex.vendavel.fight.bandit0)'s body", guest);
+            Assert.Matches("You search Burac: .*Cierzo Town Key", guest);
+            Assert.DoesNotContain("[HOST]", guest);
+            Assert.DoesNotContain("prirabex.vendavel.q2.buracdead", guest);
         }
     }
 }
