@@ -204,7 +204,14 @@ public partial class CharacterInventory : MonoBehaviour
 public partial class CharacterEquipment : MonoBehaviour
 {
     private readonly Dictionary<EquipmentSlot.EquipmentSlotIDs, Equipment> _slots = new Dictionary<EquipmentSlot.EquipmentSlotIDs, Equipment>();
-    public void Equip(Equipment item) { _slots[item.EquipSlot] = item; item.transform.SetParent(transform, false); }
+    public void Equip(Equipment item)
+    {
+        _slots[item.EquipSlot] = item;
+        item.transform.SetParent(transform, false);
+        // Worn armour shows on the wearer's looks.
+        CharacterVisuals looks = GetComponentInChildren<CharacterVisuals>(true);
+        if (looks != null && item is Armor) looks.PutOn(item);
+    }
     public Equipment GetEquippedItem(EquipmentSlot.EquipmentSlotIDs _slot) => _slots.TryGetValue(_slot, out Equipment e) && e != null ? e : null;
     public List<Equipment> Worn => _slots.Values.Where(e => e != null).ToList();
 }

@@ -71,6 +71,14 @@ public partial class CharacterVisuals : MonoBehaviour
     public ArmorVisuals EquippedBodyVisuals => _equipped.TryGetValue(EquipmentSlot.EquipmentSlotIDs.Chest, out ArmorVisuals v) && v != null ? v : null;
     public Transform InstantiateVisuals(Transform _prefab, Transform _parent) => Instantiate(_prefab, _parent);
     public void EquipVisuals(EquipmentSlot.EquipmentSlotIDs _slot, ArmorVisuals _visuals) => _equipped[_slot] = _visuals;
+
+    /// <summary>An armour's visual on these looks: a chest piece on the body slot, the others under the looks.</summary>
+    internal void PutOn(Equipment _item)
+    {
+        BodyVisualSlot body = _item.EquipSlot == EquipmentSlot.EquipmentSlotIDs.Chest ? GetComponentInChildren<BodyVisualSlot>(true) : null;
+        if (body != null) { body.PutBackVisuals(); body.PositionVisuals(_item); return; }
+        EquipVisuals(_item.EquipSlot, InstantiateVisuals(_item.GetItemVisual(false), transform).GetComponent<ArmorVisuals>());
+    }
 }
 
 public partial class ArmorVisuals : ItemVisual
@@ -84,7 +92,13 @@ public partial class BodyVisualSlot : MonoBehaviour
 {
     private Transform _current;
     public void PutBackVisuals() { if (_current != null) Destroy(_current.gameObject); _current = null; }
-    public void PositionVisuals(Item _item) => _current = Instantiate(_item.GetItemVisual(false), transform);
+    public void PositionVisuals(Item _item)
+    {
+        _current = Instantiate(_item.GetItemVisual(false), transform);
+        // The looks the slot belongs to wear it as their body's visual.
+        CharacterVisuals looks = GetComponentInParent<CharacterVisuals>();
+        if (looks != null) looks.EquipVisuals(EquipmentSlot.EquipmentSlotIDs.Chest, _current.GetComponent<ArmorVisuals>());
+    }
 }
 
 /// <summary>The parts standing figures are put together from: bodies, feet, heads, hairs and skins.</summary>
@@ -434,6 +448,7 @@ public partial class Merchant : MonoBehaviour
 
     public Dropable DropableInventory => m_merchantInventoryTablePrefab != null ? m_merchantInventoryTablePrefab.GetComponent<Dropable>() : null;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RefreshInventory()
     {
         // Taken out of the pouch at once; the objects themselves go at the end of the frame.

@@ -1,4 +1,4 @@
-// Stand-in for SideLoader's character spawning: templates made into characters of the scene, and their removal.
+// Stand-in for SideLoader's character spawning: templates made into characters of the scene, with their looks, and their removal.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -14,6 +14,18 @@ namespace SideLoader
             go.transform.SetPositionAndRotation(position, rotation);
             Character c = Character.Create(go, uid, t.Name, t.Faction, t.Health);
             if (t.CharacterVisualsData != null) c.Sex = t.CharacterVisualsData.Gender;
+            // His looks, from the template's visual data, with the body slot a chest piece is worn on.
+            var looks = new GameObject("Visuals");
+            looks.transform.SetParent(go.transform, false);
+            CharacterVisuals visuals = looks.AddComponent<CharacterVisuals>();
+            if (t.CharacterVisualsData != null)
+            {
+                SL_Character.VisualData v = t.CharacterVisualsData;
+                visuals.VisualData = new CharacterVisualData { Gender = v.Gender, SkinIndex = v.SkinIndex, HeadVariationIndex = v.HeadVariationIndex, HairStyleIndex = v.HairStyleIndex, HairColorIndex = v.HairColorIndex };
+            }
+            var body = new GameObject("BodyVisualSlot");
+            body.transform.SetParent(looks.transform, false);
+            body.AddComponent<BodyVisualSlot>();
             if (t.TargetableFactions != null) c.TargetingSystem.TargetableFactions = t.TargetableFactions;
             if (t.AI != null)
             {

@@ -139,8 +139,21 @@ namespace SideLoader
         private static readonly List<SL_DropTableAddition> s_registeredDropTableSources = new List<SL_DropTableAddition>();
 
         public List<string> SelectorTargets = new List<string>();
+        /// <summary>The registered drop tables (SL_DropTable UIDs) each target also generates from.</summary>
+        public List<string> DropTableUIDsToAdd = new List<string>();
 
         public void ApplyTemplate() { if (!s_registeredDropTableSources.Contains(this)) s_registeredDropTableSources.Add(this); }
+
+        /// <summary>Generates every addition that targets the merchant into its restocked pouch.</summary>
+        internal static void ApplyTo(string merchantUID, ItemContainer pouch)
+        {
+            foreach (SL_DropTableAddition addition in s_registeredDropTableSources)
+            {
+                if (!addition.SelectorTargets.Contains(merchantUID)) continue;
+                foreach (string uid in addition.DropTableUIDsToAdd)
+                    if (SL_DropTable.Tables.TryGetValue(uid, out SL_DropTable table)) table.GenerateDrops(pouch.transform);
+            }
+        }
     }
 
     public abstract class SL_ItemExtension

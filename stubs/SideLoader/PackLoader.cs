@@ -1,4 +1,4 @@
-// Stand-in for SideLoader's pack loading: reads each plug-in folder's SideLoader pack of items and status effects.
+// Stand-in for SideLoader's pack loading: reads each plug-in folder's SideLoader pack of items, status effects and drop tables.
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -17,10 +17,10 @@ namespace SideLoader.Managers
             }
         }
 
-        /// <summary>A pack holds Items/NAME/*.xml and StatusEffects/NAME/*.xml, one template a file.</summary>
+        /// <summary>A pack holds Items/NAME/*.xml, StatusEffects/NAME/*.xml and DropTables/*.xml, one template a file.</summary>
         private static void Load(string pack)
         {
-            int items = 0, effects = 0;
+            int items = 0, effects = 0, tables = 0;
             foreach (XElement x in Files(pack, "Items"))
             {
                 var item = new SL_Item
@@ -46,8 +46,33 @@ namespace SideLoader.Managers
                 effect.ApplyTemplate();
                 effects++;
             }
-            SL.Log.LogMessage("Pack " + Path.GetFileName(Path.GetDirectoryName(pack)) + ": " + items + " item(s), " + effects + " status effect(s).");
+            // A drop table's file is an SL_DropTable (its guaranteed drops) or an SL_DropTableAddition (its targets and tables).
+            foreach (XElement x in Files(pack, "DropTables"))
+            {
+                if (x.Name == "SL_DropTableAddition")
+                    new SL_DropTableAddition
+                    {
+                        SelectorTargets = Strings(x, "SelectorTargets"),
+                        DropTableUIDsToAdd = Strings(x, "DropTableUIDsToAdd"),
+                    }.ApplyTemplate();
+                else
+                    new SL_DropTable
+                    {
+                        UID = (string)x.Element("UID"),
+                        GuaranteedDrops = x.Elements("GuaranteedDrops").Elements("SL_ItemDrop").Select(d => new SL_ItemDrop
+                        {
+                            DroppedItemID = (int)d.Element("DroppedItemID"),
+                            MinQty = (int?)d.Element("MinQty") ?? 1,
+                            MaxQty = (int?)d.Element("MaxQty") ?? 1,
+                        }).ToList(),
+                    }.ApplyTemplate();
+                tables++;
+            }
+            SL.Log.LogMessage("Pack " + Path.GetFileName(Path.GetDirectoryName(pack)) + ": " + items + " item(s), " + effects + " status effect(s)"
+                + (tables > 0 ? ", " + tables + " drop table(s) and addition(s)." : "."));
         }
+
+        private static System.Collections.Generic.List<string> Strings(XElement x, string list) => x.Elements(list).Elements("string").Select(e => (string)e).ToList();
 
         private static XElement[] Files(string pack, string kind)
         {

@@ -1,4 +1,4 @@
-// Stand-in for SideLoader's entry: loads the packs once the plug-ins have started and tells its listeners.
+// Stand-in for SideLoader's entry: hooks the game's merchants, loads the packs once the plug-ins have started and tells its listeners.
 using System;
 using BepInEx.Logging;
 
@@ -13,6 +13,7 @@ namespace SideLoader
         /// <summary>Loads the packs of every plug-in folder, then raises OnPacksLoaded.</summary>
         public static void LoadPacks(string pluginPath)
         {
+            MerchantRestock.Patch();
             Managers.PackLoader.LoadAll(pluginPath);
             PacksLoaded = true;
             OnPacksLoaded?.Invoke();

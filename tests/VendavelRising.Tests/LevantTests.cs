@@ -76,6 +76,10 @@ namespace VendavelRising.Tests
             string output = HostRun.Run(AtTheAltar + Draw + "hit Lord Edmund Whitcombe 50; hit Mirela Whitcombe 50; wait 4; "
                 + "event dFHmqMB8fEuUB0qRW-aMyg; tick 2; events q2");
             Assert.Contains("Lord Edmund Whitcombe gains Panic.", output);
+            // The pair stands in Berg's own poses; the fighters wear their templates' looks, Mirela her dress on the body slot.
+            Assert.DoesNotContain("not loaded here", output);
+            Assert.Contains("Gathering Winds: Mirela Whitcombe revealed (looks: Female, skin 1, head 4, hair 13).", output);
+            Assert.Contains("Gathering Winds: Mirela's dress visual reloaded on this screen (reveal;", output);
             Assert.Contains("Gathering Winds: Lord Edmund Whitcombe runs to the guard down the slope", output);
             Assert.Contains("Gathering Winds: the fight is over (lord dead, Mirela dead).", output);
             Assert.Contains("prirabex.vendavel.q2.attacked x1", output);
@@ -95,6 +99,8 @@ namespace VendavelRising.Tests
             Assert.Contains("Lord Edmund Whitcombe: That's them! They murdered my wife!", output);
             Assert.Contains("Berg's Guard: In the name of the Chamberlords, you're under arrest for the murder of Lady Whitcombe!", output);
             Assert.Contains("Scene Emercar loaded.", output);
+            // The lord stands as a witness in a pose Berg has loaded.
+            Assert.DoesNotContain("not loaded here", output);
             Assert.Contains("prirabex.vendavel.q2.lordescaped x1", output);
             Assert.Contains("prirabex.vendavel.q2.recognized x1", output);
             Assert.Contains("prirabex.vendavel.q2.lockout x1", output);

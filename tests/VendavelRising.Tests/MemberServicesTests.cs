@@ -48,6 +48,8 @@ namespace VendavelRising.Tests
             string folder = HostRun.NewFolder();
             string first = HostRun.Run(Member + "talk UNPC_Cook_Vendavel; choose 1; time 19; " + Ration + Ration + "save", folder);
             Assert.Contains("(shop)   5700075 Cooking recipe K x1", first);
+            // The host's other mod adds fish stew to Cierzo's chef: mirrored onto the cook.
+            Assert.Contains("(shop)   4100380 Fish Stew x", first);
             Assert.Contains("Cook: Stew. Eat it while it's hot.", first);
             Assert.Contains("Cook: You've had yours. Next pot's at sundown.", first);
 
