@@ -8,7 +8,7 @@ namespace VendavelRising.Tests
     {
         private const string Fortress = "scene Chersonese_Dungeon1; event UNoSRJHwIkKT0ZIrirMzsw; ";
         private const string Member = Fortress + "event prirabex.vendavel.joined; tick; ";
-        private const string Talks = "talk UNPC_CrockABourrin_Vendavel; talk UNPC_GateKeeper_Vendavel; talk UNPC_PrisonerC_Vendavel";
+        private const string Talks = "talk UNPC_CrockABourrin_Vendavel; talk UNPC_GateKeeper_Vendavel; talk UNPC_PrisonerC_Vendavel; talk UNPC_BaliraWitch_Vendavel; talk UNPC_Rospa_Vendavel";
 
         [Fact]
         public void Members_are_greeted_as_raiders_and_strangers_as_before()
@@ -17,6 +17,8 @@ namespace VendavelRising.Tests
             Assert.Contains("Crock: What now?\n  1. Your raids end here. Surrender.\n", stranger);
             Assert.Contains("Gatekeeper: Halt. State your business.", stranger);
             Assert.Contains("PrisonerC: Psst.", stranger);
+            Assert.Contains("Balira: Speak, and be brief.\n  1. Your raids end here. Surrender.\n", stranger);
+            Assert.Contains("Rospa: Aho! Who are you, to walk into Rospa's training room?\n  1. I'm here to put an end to your crew, pirate.\n", stranger);
             Assert.DoesNotContain("Nothing for now.", stranger);
 
             string member = HostRun.Run(Member + Talks + "; clear prirabex.vendavel.joined; tick");
@@ -25,6 +27,8 @@ namespace VendavelRising.Tests
             Assert.DoesNotContain("Your raids end here.", member);
             Assert.Contains("Gatekeeper: Ah, the new raider! Taspo, go on through. (voice OtherInns_BloodSun_06_voice)\n(The talk ends.)", member);
             Assert.Contains("PrisonerC: (The prisoner turns away from you.)", member);
+            Assert.Contains("Balira: Player. Make it quick, raider. I have little patience for idle talk.\n  1. Nothing for now.\n", member);
+            Assert.Contains("Rospa: Aho, Player! No Kazite, but one of ours now. What do you want from Rospa Akiyuki?\n  1. Nothing for now.\n", member);
             Assert.Contains("Fortress: a safe place to rest for a member", member);
             Assert.Contains("Fortress: no longer a member; resting here is dangerous again.", member);
         }
