@@ -1,4 +1,4 @@
-// Stand-in for the game's character art, prefabs and scene things: scene SNPC bodies, the visual presets, item visuals, legacy pose clips, the trainer template, props' parts and items lying in the world kept across visits.
+// Stand-in for the game's character art and loaded assets: scene SNPC bodies, the visual presets, item visuals, legacy pose clips, the trainer template, the co-op stats, the bar layout and props' drawn parts.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,11 +11,14 @@ namespace Host
 {
     internal static class Bodies
     {
-        /// <summary>The game's assets made at boot: the presets standing figures are dressed from and the trainer template.</summary>
+        /// <summary>The game's assets made at boot: the presets standing figures are dressed from, the trainer template, the co-op stats, the bar layout and a pose.</summary>
         internal static void Boot()
         {
             CharacterManager.CharacterVisualsPresets = Presets();
             Resources.Register("editor/templates/TrainerTemplate", TrainerTemplate());
+            new CoopStats { name = "DefaultCoopStats" };
+            Prefab("CharacterBar");
+            new AnimationClip { name = "idl_humanIdlePride_a", legacy = true };
         }
 
         /// <summary>
@@ -128,7 +131,7 @@ namespace Host
         }
 
         /// <summary>A prefab: an object kept out of every scene.</summary>
-        private static GameObject Prefab(string name)
+        internal static GameObject Prefab(string name)
         {
             var go = new GameObject(name);
             SceneManager.MoveGameObjectToScene(go, default(Scene));

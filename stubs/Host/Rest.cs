@@ -19,9 +19,8 @@ namespace Host
         {
             var split = new GameObject("SplitScreenManager");
             UnityEngine.Object.DontDestroyOnLoad(split);
-            CharacterUI ui = player.CharacterUI ?? player.gameObject.AddComponent<CharacterUI>();
-            split.AddComponent<SplitScreenManager>().LocalPlayers.Add(new SplitPlayer { CharUI = ui });
-            if (player.CharacterResting == null) player.gameObject.AddComponent<CharacterResting>();
+            split.AddComponent<SplitScreenManager>().LocalPlayers.Add(new SplitPlayer { CharUI = player.CharacterUI });
+            player.gameObject.AddComponent<CharacterResting>();
             var stash = new GameObject("Stash_" + player.UID);
             UnityEngine.Object.DontDestroyOnLoad(stash);
             player.Stash = stash.AddComponent<ItemContainer>();

@@ -39,7 +39,6 @@ namespace Host
         internal static void Run(DialogueTreeController controller, Character instigator)
         {
             End();
-            string name = controller.name;
             // The game runs the tree's instance, so the plug-in's postfixes graft onto the copy that is walked.
             if (!(controller.GetInstance() is DialogueTree tree)) { Console.WriteLine(controller.name + " has nothing to say."); return; }
             controller.blackboard.SetVariableValue("gInstigator", instigator ?? World.Player);

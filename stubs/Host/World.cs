@@ -55,7 +55,6 @@ namespace Host
             string plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
             Chainloader.Start(root, plugins);
             SL.LoadPacks(plugins);
-            Assets.Boot();
         }
 
         /// <summary>One line of the item table: "KIND ID|IDENTIFIER [SLOT] NAME", kept as an inactive prefab outside any scene.</summary>
