@@ -148,6 +148,8 @@ public partial class Character : MonoBehaviour
     public void Die()
     {
         Debug.Log(Name + " is down.");
+        // The fallen stop where they are.
+        if (GetComponent<UnityEngine.AI.NavMeshAgent>() is UnityEngine.AI.NavMeshAgent agent) agent.enabled = false;
         GetComponent<LootableOnDeath>()?.OnDeath(this);
         if (IsLocalPlayer && CharacterManager.Instance.Characters.Where(c => c.IsLocalPlayer).All(c => !c.Alive) && DefeatScenariosManager.Instance != null)
             DefeatScenariosManager.Instance.OnAllPlayersDefeated();

@@ -174,7 +174,7 @@ public partial class AISWander : AIState
     public void Update()
     {
         CharacterAI ai = GetComponentInParent<CharacterAI>();
-        if (ai != null && ai.CurrentAiState == this && !ai.Disabled && FollowTransform != null) ai.SetDestination(FollowTransform.position + FollowOffset, false);
+        if (ai != null && ai.CurrentAiState == this && !ai.Disabled && ai.Character.Alive && FollowTransform != null) ai.SetDestination(FollowTransform.position + FollowOffset, false);
     }
 }
 

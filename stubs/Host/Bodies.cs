@@ -36,7 +36,7 @@ namespace Host
 
             Animation anim = go.AddComponent<Animation>();
             // The scene file's values read '_' as a space; clip names keep theirs.
-            string clips = args.TryGetValue("clips", out string c) || args.TryGetValue("poses", out c) ? c.Replace(' ', '_') : "idl_humanIdleNeutral_a";
+            string clips = args.TryGetValue("clips", out string c) ? c.Replace(' ', '_') : "idl_humanIdleNeutral_a";
             foreach (string clip in clips.Split(','))
                 anim.AddClip(new AnimationClip { name = clip, legacy = true }, clip);
             anim.clip = anim.GetClip(clips.Split(',')[0]);

@@ -160,7 +160,7 @@ namespace Host
                         GameObject go = Make(path);
                         Place(go, args);
                         if (args.TryGetValue("add", out string types))
-                            foreach (string type in types.Split(',')) go.AddComponent(Type.GetType(type + ", Assembly-CSharp", true));
+                            foreach (string type in types.Split(',')) go.AddComponent(Type.GetType(type + ", Assembly-CSharp") ?? Type.GetType("UnityEngine." + type + ", UnityEngine", true));
                         return;
                     }
                 case "character":

@@ -6,7 +6,8 @@ namespace VendavelRising.Tests
     public class BuracTests
     {
         private const string Briefed = "scene CierzoNewTerrain; event prirabex.vendavel.joined; event prirabex.vendavel.q2.clock; ";
-        private const string Burac = "talk UNPC_BuracCarillonA; ";
+        // The town hall's door guard shows Burac at his desk.
+        private const string Burac = "talk UNPC_TownHallGuard; talk UNPC_BuracCarillonA; ";
         // The answers are shuffled: each is picked by its words.
         private const string Right1 = "choose Gaberry; ", Wrong1 = "choose Holy Mission; ";
         private const string Right2 = "choose Her husband; ", Wrong2 = "choose Cabal of Winds; ";
@@ -34,7 +35,7 @@ namespace VendavelRising.Tests
         public void The_ambush_won_leaves_Burac_dead_with_the_key_on_his_body_and_gone_from_Cierzo()
         {
             string output = HostRun.Run(ToTheGate + "hit prirabex.vendavel.fight.burac 500; tick 5; loot prirabex.vendavel.fight.burac; events q2; "
-                + "travel CierzoNewTerrain; tick 2; talk UNPC_TownHallGuard; objects UNPC_BuracCarillonA");
+                + "travel CierzoNewTerrain; tick 2; talk UNPC_BuracCarillonA; talk UNPC_TownHallGuard; objects UNPC_BuracCarillonA");
             Assert.Contains("Scene ChersoneseNewTerrain loaded.", output);
             Assert.Contains("Burac: It always is, with traitors.", output);
             Assert.Contains("(screen) fades to black", output);
@@ -43,7 +44,8 @@ namespace VendavelRising.Tests
             Assert.Matches("You search Burac: .*Cierzo Town Key", output);
             Assert.Contains("prirabex.vendavel.q2.buracdead x1", output);
             Assert.DoesNotContain("prirabex.vendavel.q2.tripactive", output);
-            // The guard's talk switches Burac's Cierzo NPC on; he stays hidden.
+            // Burac's Cierzo NPC is not there, and stays hidden when the guard's talk switches him on.
+            Assert.Contains("No one named UNPC_BuracCarillonA to talk to.", output);
             Assert.Contains("  UNPC_BuracCarillonA (off)", output);
         }
 

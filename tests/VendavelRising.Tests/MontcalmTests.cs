@@ -34,12 +34,14 @@ namespace VendavelRising.Tests
         [Fact]
         public void Held_at_ten_percent_the_player_loses_and_a_standing_Rastarte_sends_him_off()
         {
-            string output = HostRun.Run(Briefed + AtTheThrone + Talk + "choose 2; wait 3; hurt Rastarte 95; wait 8; characters; events q2");
+            string output = HostRun.Run(Briefed + AtTheThrone + Talk + "choose 2; wait 3; hurt Rastarte 95; wait 8; talk UNPC_RamzaA; characters; events q2");
             Assert.Contains("Montcalm: Rastarte's duel chosen: stronger (no punch).", output);
             Assert.Contains("Rastarte hits you: health 10.", output);
             Assert.Contains("Montcalm: Player is down to 10% health; Rastarte wins the duel", output);
             Assert.Contains("Rastarte built from UNPC_RamzaA", output);
             Assert.Contains("Rastarte: You hit like a merchant.", output);
+            // The throne figure's talk is off while the standing Rastarte is there.
+            Assert.Contains("No one named UNPC_RamzaA to talk to.", output);
             Assert.DoesNotContain("[prirabex.vendavel.fight.rastarte]", output.Substring(output.LastIndexOf("> characters")));
             Assert.Contains("prirabex.vendavel.q2.montcalmfailed x1", output);
         }

@@ -59,7 +59,7 @@ namespace VendavelRising.Tests
 
         // Burac's ambush as far as his last line: the host takes the party to the gate, spawns the fighters and starts the fight.
         private const string AmbushStarted = "scene CierzoNewTerrain; event prirabex.vendavel.joined; event prirabex.vendavel.q2.clock; event prirabex.vendavel.q2.tripalone; "
-            + "talk UNPC_BuracCarillonA; choose Vendavel; choose Let's go; tick 75; choose Nothing personal; ";
+            + "talk UNPC_TownHallGuard; talk UNPC_BuracCarillonA; choose Vendavel; choose Let's go; tick 75; choose Nothing personal; ";
 
         [Fact]
         public void The_ambushs_black_screen_holds_the_local_players_controls_until_it_has_faded_back()
