@@ -19,10 +19,18 @@ namespace VendavelRising.Tests
             }
         }
 
+        // Every run's folder sits under one root, which is removed when the test process ends.
+        private static readonly string Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vendavel-host-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        static HostRun()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(Root, true);
+        }
+
         /// <summary>A fresh folder for the host's config and saves.</summary>
         internal static string NewFolder()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "vendavel-host-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
