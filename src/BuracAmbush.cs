@@ -347,8 +347,9 @@ namespace VendavelRising
                 // The figures are built again whenever the list is empty before the fight, for
                 // example after a scene change.
                 if (_figures.Count == 0) BuildFigures();
-                // Fighters that drifted away from their spots before the fight are put back.
-                if (host && _spawned && Time.time - _spawnedAt > 6f && CharacterManager.Instance != null)
+                // Fighters that drifted away from their spots before the fight are put back; those
+                // parked on the scene's hidden floor stay there until the reveal.
+                if (host && _spawned && Time.time - _spawnedAt > 6f && CharacterManager.Instance != null && !LevantScenes.Parking().HasValue)
                     foreach (var uid in FighterUids)
                     {
                         var fighter = CharacterManager.Instance.GetCharacter(uid);

@@ -77,8 +77,8 @@ namespace VendavelRising
             new Line{ UID="prirabex.vendavel.q2.s4b", Text="Tell Balira the wounded are back on their feet.", Shown=InfirmaryDone, Completed=()=>Has("prirabex.vendavel.q2.infirmarytold")||Ended()},
             new Line{ UID="prirabex.vendavel.q2.f1", Text="Cierzo's defense schematics were never recovered.", Shown=()=>Ended()&&!SchematicsDone()&&!SchematicsFailedEarly(), Completed=()=>true},
             new Line{ UID="prirabex.vendavel.q2.f2", Text="Levant's weapons never came.", Shown=()=>Ended()&&!LevantDone()&&!LevantFailedEarly(), Completed=()=>true},
-            new Line{ UID="prirabex.vendavel.q2.f3", Text="The Montcalm Tribe was never won over.", Shown=()=>Ended()&&!MontcalmDone()&&!MontcalmLost(), Completed=()=>false},
-            new Line{ UID="prirabex.vendavel.q2.f4", Text="The wounded in the infirmary were left to fend for themselves.", Shown=()=>Ended()&&!InfirmaryDone(), Completed=()=>false},
+            new Line{ UID="prirabex.vendavel.q2.f3", Text="The Montcalm Tribe was never won over.", Shown=()=>Ended()&&!MontcalmDone()&&!MontcalmLost(), Completed=()=>true},
+            new Line{ UID="prirabex.vendavel.q2.f4", Text="The wounded in the infirmary were left to fend for themselves.", Shown=()=>Ended()&&!InfirmaryDone(), Completed=()=>true},
             new Line{ UID="prirabex.vendavel.q2.f0", Text="The time is up. The Vendavel marches on Cierzo with what it has.", Shown=()=>Expired()&&!Marched(), Completed=()=>false},
             new Line{ UID="prirabex.vendavel.q2.j5", Text="Balira gave the order. The Vendavel marches on Cierzo.", Shown=()=>Marched(), Completed=()=>false}
         };

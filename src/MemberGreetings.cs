@@ -215,8 +215,9 @@ namespace VendavelRising
         private static bool MembersFirst(DialogueTreeExt graph, ConditionNode member, string who)
         {
             Node prime = graph.primeNode;
-            // If prime is already this check, Insert has already made it the entry.
-            if (member == null || prime == null || prime == member) return false;
+            // If prime is already this check, Insert has already made it the entry, and it leads.
+            if (member != null && prime == member) return true;
+            if (member == null || prime == null) return false;
             var ahead = graph.AddNode<ConditionNode>();
             ahead.condition = new Check { Test = () => VendavelEvents.IsMember() };
             // The first link goes to member talk when the check passes, and the second to the old

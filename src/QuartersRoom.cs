@@ -658,7 +658,7 @@ namespace VendavelRising
                     if (found[i] != null) continue;
                     var bed = ItemManager.Instance.GenerateItem(BedItem);
                     if (bed == null) { SceneLog.Warn("Fortress: a quarters bed (item " + BedItem + ") could not be made."); continue; }
-                    bed.SetHolderUID(new UID(BedUids[i]));
+                    bed.UID = BedUids[i];
                     bed.ChangeParent(null, BedSpots[i], Quaternion.Euler(0, 90f, 0));
                     if (bed.gameObject.scene.name != FortScene)                      // pinned to this screen
                         SceneManager.MoveGameObjectToScene(bed.gameObject, SceneManager.GetSceneByName(FortScene));

@@ -26,13 +26,6 @@ public partial class Item : MonoBehaviour
     }
 
     public void SetStuck(bool _stuck) => IsStuck = _stuck;
-    /// <summary>The item takes that UID, and is found by it from then on.</summary>
-    public void SetHolderUID(UID _uid)
-    {
-        string old = UID;
-        UID = _uid;
-        if (ItemManager.Instance != null) ItemManager.Instance.Rename(old, this);
-    }
 
     /// <summary>A look of its own for female wearers, loaded by path.</summary>
     public bool HasSpecialVisualFemalePrefab => !string.IsNullOrEmpty(SpecialVisualPrefabFemalePath);
@@ -200,7 +193,7 @@ public partial class ResourcesPrefabManager : MonoBehaviour
 public partial class ItemManager : MonoBehaviour
 {
     public static ItemManager Instance;
-    private readonly Dictionary<string, Item> _world = new Dictionary<string, Item>();
+    private readonly List<Item> _world = new List<Item>();
 
     public void Awake() => Instance = this;
 
@@ -212,29 +205,25 @@ public partial class ItemManager : MonoBehaviour
         item.name = prefab.name;
         item.UID = UID.Generate();
         item.gameObject.SetActive(true);
-        _world[item.UID] = item;
+        _world.Add(item);
         return item;
     }
 
     /// <summary>Makes the item on every screen.</summary>
     public Item GenerateItemNetwork(int _itemID) => GenerateItem(_itemID);
 
-    public Item GetItem(string _uid) => _uid != null && _world.TryGetValue(_uid, out Item i) && i != null ? i : null;
+    /// <summary>The item made here whose own UID that is now.</summary>
+    public Item GetItem(string _uid) => _uid == null ? null : _world.FirstOrDefault(i => i != null && i.UID == _uid);
 
     /// <summary>Every item made and not destroyed, wherever it is.</summary>
-    public IEnumerable<Item> Items => _world.Values.Where(i => i != null).ToList();
-
-    internal void Rename(string _oldUID, Item _item)
-    {
-        if (_oldUID != null && GetItem(_oldUID) == _item) _world.Remove(_oldUID);
-        if (_item.UID != null) _world[_item.UID] = _item;
-    }
+    public IEnumerable<Item> Items => _world.Where(i => i != null).ToList();
 
     public void DestroyItem(string _itemUID)
     {
         Item item = GetItem(_itemUID);
-        _world.Remove(_itemUID ?? "");
-        if (item != null) Destroy(item.gameObject);
+        if (item == null) return;
+        _world.Remove(item);
+        Destroy(item.gameObject);
     }
 }
 

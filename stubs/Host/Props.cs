@@ -25,7 +25,7 @@ namespace Host
         {
             string[] w = idParent.Split(new[] { ' ' }, 2);
             global::Item item = ItemManager.Instance.GenerateItem(int.Parse(w[0]));
-            if (args.TryGetValue("uid", out string uid)) item.SetHolderUID(new UID(uid));
+            if (args.TryGetValue("uid", out string uid)) item.UID = uid;
             float yaw = args.TryGetValue("rot", out string rot) ? float.Parse(rot, CultureInfo.InvariantCulture) : 0f;
             item.ChangeParent(w.Length > 1 ? World.Make(w[1]).transform : null, World.Vec(args, "pos"), Quaternion.Euler(0f, yaw, 0f));
         }
