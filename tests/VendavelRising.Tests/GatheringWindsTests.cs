@@ -48,6 +48,8 @@ namespace VendavelRising.Tests
             Assert.Contains("Gathering Winds ended with the 40 days.", output.Substring(late));
             Assert.Contains("-88201 Gathering Winds: failed", output.Substring(late));
             Assert.Contains("    [ ] The time is up. The Vendavel marches on Cierzo with what it has.", output);
+            // An optional section never finished is ticked off at the end, like the main ones.
+            Assert.Contains("    [x] The Montcalm Tribe was never won over.", output);
         }
 
         [Fact]
