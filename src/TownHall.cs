@@ -193,7 +193,7 @@ namespace VendavelRising
             // Once the key is noted, or while the step is closed, the inventory is not checked.
             if (VendavelEvents.Has("prirabex.vendavel.q2.key") || !GatheringWinds.SchematicsOpen()) return;
             Character player = CharacterManager.Instance != null ? CharacterManager.Instance.GetFirstLocalCharacter() : null;
-            if (player != null && player.Inventory != null && player.Inventory.OwnsItem(5600029))
+            if (player != null && player.Inventory != null && player.Inventory.OwnsItem(VendavelEvents.CierzoTownKey))
             {
                 VendavelEvents.Set("prirabex.vendavel.q2.key");
                 VendavelRisingPlugin.Log.LogMessage("Gathering Winds: the Cierzo Town Key is held; the vault can be searched.");
