@@ -195,12 +195,12 @@ namespace VendavelRising
                 b.Connect(again, brief);
 
                 // Her three answers go right after the passing-by answer, or at the end.
-                var i = answers.availableChoices.FindIndex(c =>
+                var passingBy = answers.availableChoices.FindIndex(c =>
                     c.statement != null && c.statement.meta != null
                         && c.statement.meta.TrimEnd() == PassingByKey);
                 // If no passing-by answer is found, her answers are appended at the end of the
                 // list.
-                var greet = i >= 0 ? i + 1 : answers.availableChoices.Count;
+                var index = passingBy >= 0 ? passingBy + 1 : answers.availableChoices.Count;
                 // Exactly one of these three shows while she is offering: Join before she has
                 // asked, Letter after she has asked, and Vote once her vote is given.
                 var fresh = new[]
@@ -212,20 +212,20 @@ namespace VendavelRising
                     new MultipleChoiceNodeExt.Choice(DialogueText.Auto(AnswerVote))
                         { condition = new When { Test = () => Offered() && Done() } },
                 };
-                // Each new choice is inserted at greet+k, and its connection is created at the
+                // Each new choice is inserted at index+k, and its connection is created at the
                 // same index. Without that, the existing answers after it would lose their
                 // targets. All three answers lead to role, which picks the branch.
                 for (var k = 0; k < fresh.Length; k++)
                 {
-                    answers.availableChoices.Insert(greet + k, fresh[k]);
-                    graph.ConnectNodes(answers, role, greet + k, -1);
+                    answers.availableChoices.Insert(index + k, fresh[k]);
+                    graph.ConnectNodes(answers, role, index + k, -1);
                 }
                 // Positions in the log are 1-based.
                 VendavelRisingPlugin.Log.LogMessage("Balira's Initiation answers added (answers "
-                    + (greet + 1) + "-" + (greet + fresh.Length) + " of " + answers.availableChoices.Count + ").");
+                    + (index + 1) + "-" + (index + fresh.Length) + " of " + answers.availableChoices.Count + ").");
 
                 // The briefing and orders answers go directly after her three Initiation answers.
-                InjectBriefing(graph, b, answers, greet + fresh.Length);
+                InjectBriefing(graph, b, answers, index + fresh.Length);
             }
 
             // The Gathering Winds briefing, the orders with their reports, and the
@@ -476,10 +476,10 @@ namespace VendavelRising
             {
                 // This is read before baliradone is set. Without the hermitread flag, the vote was
                 // won by a lie.
-                var clean = !VendavelEvents.Has("prirabex.vendavel.init.hermitread");
+                var luckyLie = !VendavelEvents.Has("prirabex.vendavel.init.hermitread");
                 VendavelEvents.Set("prirabex.vendavel.init.baliradone");
                 VendavelRisingPlugin.Log.LogMessage("Balira's favour done"
-                    + (clean ? " by a lucky lie: the hermit's thread is closed." : " with the hermit's words."));
+                    + (luckyLie ? " by a lucky lie: the hermit's thread is closed." : " with the hermit's words."));
             }
 
             private static void Caught()
@@ -559,14 +559,14 @@ namespace VendavelRising
                 b.Chain(b1, b2, b3, b4, b5, b6, read, b.End());
                 // The answers node was found by this same key, so the index is at least 0. The
                 // letter answer therefore always lands directly after Balira's answer.
-                var who = answers.availableChoices.FindIndex(c => c.statement != null
+                var index = answers.availableChoices.FindIndex(c => c.statement != null
                     && c.statement.meta != null && c.statement.meta.TrimEnd() == BaliraAnswerKey) + 1;
-                answers.availableChoices.Insert(who, new MultipleChoiceNodeExt.Choice(DialogueText.Auto(AnswerGive))
+                answers.availableChoices.Insert(index, new MultipleChoiceNodeExt.Choice(DialogueText.Auto(AnswerGive))
                 { condition = new When { Test = Carrying } });
                 // The connection is inserted at the same index as the choice, so the answers after
                 // it keep their targets.
-                graph.ConnectNodes(answers, b1, who, -1);
-                VendavelRisingPlugin.Log.LogMessage("The hermit's letter answer added (answer " + (who + 1) + " of " + answers.availableChoices.Count + ").");
+                graph.ConnectNodes(answers, b1, index, -1);
+                VendavelRisingPlugin.Log.LogMessage("The hermit's letter answer added (answer " + (index + 1) + " of " + answers.availableChoices.Count + ").");
             }
         }
     }

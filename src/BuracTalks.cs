@@ -150,8 +150,8 @@ namespace VendavelRising
             //   A trip already promised -> he asks when.
             var promised = b.If(TripPromised);
             var readyToGo = b.Say(U10);
-            var letsGo2 = TripChoice(b);
-            b.Chain(readyToGo, letsGo2);
+            var trip = TripChoice(b);
+            b.Chain(readyToGo, trip);
             //   Otherwise his prompt and the answer set.
             var reminder = Find(graph, ReminderKey);
             if (reminder == null)
@@ -181,23 +181,23 @@ namespace VendavelRising
             var q3 = b.Say(U4);
             // A no-op join point: every answer of the last question, right or wrong, meets here
             // before the count is tested.
-            var legend = b.Do(_ => { });
+            var answered = b.Do(_ => { });
             b.Chain(mark1, addressed, q1);
             Question(b, q1, U2Answers, q2);
             Question(b, q2, U3Answers, q3);
-            Question(b, q3, U4Answers, legend);
+            Question(b, q3, U4Answers, answered);
             // Example: right, wrong, right gives 2, so the player hears U6 and Burac goes alone.
             var three = b.If(() => _right >= 3);
             var two = b.If(() => _right == 2);
             var one = b.If(() => _right == 1);
-            b.Connect(legend, three);
+            b.Connect(answered, three);
 
             //   3 right: convinced, the town key goes to the host.
             var convinced = b.Say(U5);
             // The town key is given before the convinced flag is set, both on the same path to the
             // end.
             var keyAct = graph.AddNode<ActionNode>();
-            keyAct.action = (ActionTask)TownHall.HostReward(5600029);
+            keyAct.action = TownHall.HostReward(VendavelEvents.CierzoTownKey);
             var mark3 = b.Do(_ => Convinced());
             b.Chain(convinced, keyAct, mark3, b.End());
             //   2 right: he goes alone.
@@ -223,21 +223,21 @@ namespace VendavelRising
             b.Connect(one, throwOut);
 
             // ask 2 (U9)
-            var convinced2 = b.Say(U9);
+            var help = b.Say(U9);
             // Asking for help sets the same tripguards flag as one right answer. TripPromised then
             // hides both help answers.
             var mark2Guards = b.Do(_ => Promise("prirabex.vendavel.q2.tripguards"));
-            b.Chain(convinced2, mark2Guards, TripChoice(b));
+            b.Chain(help, mark2Guards, TripChoice(b));
             // his own trip, once convinced
-            var readyToGo2 = b.Say(U9Convinced);
+            var helpConvinced = b.Say(U9Convinced);
             var mark2Tripped = b.Do(_ => Promise("prirabex.vendavel.q2.tripguards"));
-            b.Chain(readyToGo2, mark2Tripped, TripChoice(b));
+            b.Chain(helpConvinced, mark2Tripped, TripChoice(b));
 
             // The prompt's answers: the questions, asking for help,
             // asking for help once convinced, or farewell.
             b.Connect(prompt, mark1);
-            b.Connect(prompt, convinced2);
-            b.Connect(prompt, readyToGo2);
+            b.Connect(prompt, help);
+            b.Connect(prompt, helpConvinced);
             b.Connect(prompt, b.End());
 
             // Entry: failed, not ours, a trip promised, or the prompt
@@ -300,11 +300,11 @@ namespace VendavelRising
             var fresh = b.If(() => VendavelEvents.IsMember() && GatheringWinds.SchematicsOpen()
                 && !WorryHeard() && !Has("prirabex.vendavel.q2.buracfailed"));
             var worry = Again(b, worried);
-            var worried2 = Again(b, more);
+            var worryMore = Again(b, more);
             var mark = b.Do(_ => Worried());
             // After the worry, the talk goes straight to the Vendavel prompt instead of the
             // greeting.
-            b.Chain(worry, worried2, mark, routes);
+            b.Chain(worry, worryMore, mark, routes);
             int moved = Relink(graph, greeting, fresh);
             b.Connect(fresh, worry);
             b.Connect(fresh, greeting);

@@ -225,7 +225,7 @@ namespace VendavelRising
             // The trip flag is cleared so the same hours are not added twice. OnSceneChanged sets
             // it again when the players leave Berg while still wanted.
             VendavelEvents.Clear("prirabex.vendavel.q2.leftberg");
-            if (stack >= 168)
+            if (stack >= GatheringWinds.BergLockoutHours)
             {
                 VendavelEvents.SetStack("prirabex.vendavel.q2.awayhours", 0);
                 VendavelEvents.Set("prirabex.vendavel.q2.forgotten");
@@ -234,7 +234,7 @@ namespace VendavelRising
             else
             {
                 VendavelEvents.SetStack("prirabex.vendavel.q2.awayhours", stack);
-                SceneLog.Info("Gathering Winds: back in Berg after " + stack + " h away in all (forgotten at " + 168 + "): still wanted.");
+                SceneLog.Info("Gathering Winds: back in Berg after " + stack + " h away in all (forgotten at " + GatheringWinds.BergLockoutHours + "): still wanted.");
             }
         }
 
@@ -273,17 +273,17 @@ namespace VendavelRising
             // The check becomes the first node. True leads to the gossip and false to the inn's
             // old start, in the order they are connected below.
             NodeCanvas.DialogueTrees.ConditionNode check = b.If(WhitcombeTalkDue);
-            NodeCanvas.DialogueTrees.StatementNodeExt heard = b.Say(I1), heard2 = t.Say(I2), meet = b.Say(I3), meet2 = t.Say(I4);
+            NodeCanvas.DialogueTrees.StatementNodeExt heard = b.Say(I1), heardReply = t.Say(I2), meet = b.Say(I3), meetReply = t.Say(I4);
             DialogueText.VoiceLike(heard.statement, "OtherInns_BloodSun_07");
-            DialogueText.VoiceLike(heard2.statement, "OtherInns_BloodSun_04");
+            DialogueText.VoiceLike(heardReply.statement, "OtherInns_BloodSun_04");
             DialogueText.VoiceLike(meet.statement, "OtherInns_BloodSun_06");
-            DialogueText.VoiceLike(meet2.statement, "OtherInns_BloodSun_06");
+            DialogueText.VoiceLike(meetReply.statement, "OtherInns_BloodSun_06");
             NodeCanvas.DialogueTrees.ActionNode overheard = b.Do(player => Overheard());
             Node priorPrime = graph.primeNode;
             graph.primeNode = check;
             b.Chain(check, heard);
             b.Connect(check, priorPrime);
-            b.Chain(heard, heard2, meet, meet2, overheard, b.End());
+            b.Chain(heard, heardReply, meet, meetReply, overheard, b.End());
             return true;
         }
 
@@ -899,7 +899,7 @@ namespace VendavelRising
                     blockedTo = along;
                     continue;
                 }
-                Placed[(string)c.UID] = point;
+                Placed[c.UID] = point;
                 c.Internal_SendTeleport(point, heading.sqrMagnitude > 0.01f ? Quaternion.LookRotation(heading) : c.transform.rotation);
                 // Warp moves the agent together with the teleported body.
                 if (agent != null && agent.enabled && agent.isOnNavMesh) agent.Warp(point);
@@ -1408,7 +1408,7 @@ namespace VendavelRising
             return nearest;
         }
 
-        private static GameObject GuardNearPlayer(Vector3 hostPos, List<GameObject> guards)
+        private static GameObject GuardNearPlayer(Vector3 playerPosition, List<GameObject> guards)
         {
             GameObject nearPlayer = null;
             GameObject atFlee = null;
@@ -1425,7 +1425,7 @@ namespace VendavelRising
                 }
                 if (t.name.IndexOf("guard", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    float toPlayer = Vector3.Distance(t.position, hostPos);
+                    float toPlayer = Vector3.Distance(t.position, playerPosition);
                     if (toPlayer < playerBest)
                     {
                         playerBest = toPlayer;
@@ -1436,7 +1436,7 @@ namespace VendavelRising
             // A guard at the runaways' goal wins over a nearer named guard whenever he is within
             // the larger of 8 m and the best named distance. playerBest starts at GuardNear, so a
             // named guard more than 6 m from the player is never chosen.
-            if (atFlee != null && Vector3.Distance(atFlee.transform.position, hostPos) < Mathf.Max(playerBest, 8f)) nearPlayer = atFlee;
+            if (atFlee != null && Vector3.Distance(atFlee.transform.position, playerPosition) < Mathf.Max(playerBest, 8f)) nearPlayer = atFlee;
             return nearPlayer;
         }
 
@@ -1857,7 +1857,6 @@ namespace VendavelRising
             // With a delay, the change runs that long after the black, inside ChangeInTheDark.
             if (before > 0f)
             {
-                Action inner = atBlack;
                 Character player = LocalPlayer();
                 CharacterUI darkUi = player != null ? player.CharacterUI : null;
                 if (darkUi != null)
@@ -1865,10 +1864,10 @@ namespace VendavelRising
                     // _changing holds Pair back from starting another swap until this change has
                     // run.
                     _changing = true;
-                    SceneBlack.ToBlack(darkUi, () => VendavelRisingPlugin.Instance.StartCoroutine(ChangeInTheDark(darkUi, inner, before, hold, back)));
+                    SceneBlack.ToBlack(darkUi, () => VendavelRisingPlugin.Instance.StartCoroutine(ChangeInTheDark(darkUi, atBlack, before, hold, back)));
                     return;
                 }
-                inner();
+                atBlack();
                 return;
             }
             Character local = LocalPlayer();
@@ -1909,7 +1908,7 @@ namespace VendavelRising
             {
                 Character owner = __instance != null ? __instance.GetComponent<Character>() : null;
                 if (owner == null) return true;
-                string uid = (string)owner.UID;
+                string uid = owner.UID;
                 // Harmony skips the original when a prefix returns false, so only the two fighter
                 // UIDs lose the equip and unequip sound; every other character keeps it.
                 return uid != LordFighterUid && uid != MirelaFighterUid;
@@ -1924,7 +1923,7 @@ namespace VendavelRising
             private static bool Prefix(Character __instance)
             {
                 if (__instance == null) return true;
-                string uid = (string)__instance.UID;
+                string uid = __instance.UID;
                 if (uid != LordFighterUid && uid != MirelaFighterUid) return true;
                 // Footsteps stay off until Revealed holds the UID. Fight removes a respawned
                 // fighter from Revealed, so it goes silent again until its next reveal.
@@ -1944,7 +1943,7 @@ namespace VendavelRising
                 // 168 hours is the same week that CountTimeAway uses. When CheckEventExpire
                 // reports the lockout older than that, or there is no event manager, the switch
                 // goes ahead.
-                if (events == null || events.CheckEventExpire("prirabex.vendavel.q2.lockout", 168)) return true;
+                if (events == null || events.CheckEventExpire("prirabex.vendavel.q2.lockout", GatheringWinds.BergLockoutHours)) return true;
                 if (_character != null && _character.CharacterUI != null) _character.CharacterUI.ShowInfoNotification(N1);
                 // Returning false from a Harmony prefix skips RequestAreaSwitch, so the players
                 // stay where they are.

@@ -37,8 +37,8 @@ namespace VendavelRising
                 if (!bloodSun)
                     return;   // not an inn keeper's Blood under the Sun tree
 
-                bool inn = false;
-                bool interview = false;
+                bool conditionAdded = false;
+                bool talkAdded = false;
                 foreach (ConditionNode node in tree.allNodes.OfType<ConditionNode>())
                 {
                     if (!(node.condition is ConditionList list) || list.conditions == null)
@@ -46,21 +46,21 @@ namespace VendavelRising
                     // a node that already knows the Vendavel needs nothing
                     if (list.conditions.Any(c => c is When))
                         return;
-                    // Only the first list checking PathOpen gets the new condition, because inn
+                    // Only the first list checking PathOpen gets the new condition, because conditionAdded
                     // stops the rest.
-                    if (inn || !list.conditions.Any(
+                    if (conditionAdded || !list.conditions.Any(
                         c => c is Condition_QuestEventOccured q
                              && q.QuestEventRef != null
                              && q.QuestEventRef.EventUID == PathOpen))
                         continue;
                     Add(list, new When { Test = () => VendavelEvents.IsMember() && GatheringWinds.BriefingGiven() });
-                    inn = true;
+                    conditionAdded = true;
                 }
                 // The Whitcombe talk is tried even when the condition was not found.
-                interview = LevantScenes.InjectWhitcombeTalk(tree);
+                talkAdded = LevantScenes.InjectWhitcombeTalk(tree);
                 VendavelRisingPlugin.Log.LogMessage("Blood under the Sun's inn talk: open to briefed Vendavel members "
-                    + (inn ? "(added)" : "(NOT added: condition not found)") + ", the Whitcombe talk first while due in Berg "
-                    + (interview ? "(added)" : "(NOT added)") + ".");
+                    + (conditionAdded ? "(added)" : "(NOT added: condition not found)") + ", the Whitcombe talk first while due in Berg "
+                    + (talkAdded ? "(added)" : "(NOT added)") + ".");
             }
             catch (Exception e)
             {
