@@ -52,7 +52,7 @@ namespace VendavelRising
         private const float PlaceMargin = 0.8f;
 
         private const Character.SpellCastType SitDownCast = (Character.SpellCastType)41;
-        private const Character.SpellCastModifier SitDownModifier = (Character.SpellCastModifier)0;
+        private const Character.SpellCastModifier SitDownModifier = Character.SpellCastModifier.NONE;
         private const GlobalAudioManager.Sounds GhostRiseSound = (GlobalAudioManager.Sounds)13090;
 
         private static bool Has(string uid)
@@ -109,15 +109,15 @@ namespace VendavelRising
         {
             CharacterStats stats = c.Stats;
 
-            Stat[] array = stats != null && DamageTypeMultipliers != null ? DamageTypeMultipliers.GetValue(stats) as Stat[] : null;
+            Stat[] multipliers = stats != null && DamageTypeMultipliers != null ? DamageTypeMultipliers.GetValue(stats) as Stat[] : null;
 
-            if (array == null || array.Length <= (int)DamageType.Types.Raw || array[(int)DamageType.Types.Raw] == null)
+            if (multipliers == null || multipliers.Length <= (int)DamageType.Types.Raw || multipliers[(int)DamageType.Types.Raw] == null)
             {
                 SceneLog.Warn("Montcalm: Rastarte's damage multipliers were not found; his Thrust may deal no damage.");
                 return;
             }
 
-            Stat m = array[(int)DamageType.Types.Raw];
+            Stat m = multipliers[(int)DamageType.Types.Raw];
             m.Update();
             float before = m.CurrentValue;
 
@@ -132,12 +132,12 @@ namespace VendavelRising
             // This list is only written to the log.
             List<string> all = new List<string>();
 
-            for (int t = 0; t < array.Length; t++)
+            for (int t = 0; t < multipliers.Length; t++)
             {
-                if (array[t] != null)
+                if (multipliers[t] != null)
                 {
-                    array[t].Update();
-                    all.Add(((DamageType.Types)t).ToString() + " " + array[t].CurrentValue.ToString("0.##"));
+                    multipliers[t].Update();
+                    all.Add(((DamageType.Types)t).ToString() + " " + multipliers[t].CurrentValue.ToString("0.##"));
                 }
             }
 
@@ -220,9 +220,9 @@ namespace VendavelRising
             GhostTick();
 
             // Every screen stretches Disoriented once a second.
-            if (fighter != null && Running() && Time.time >= _nextLong)
+            if (fighter != null && Running() && Time.time >= _nextLongDisoriented)
             {
-                _nextLong = Time.time + 1f;
+                _nextLongDisoriented = Time.time + 1f;
                 LongDisoriented(fighter);
             }
 
@@ -321,9 +321,9 @@ namespace VendavelRising
 
         private static readonly List<Vector3> PlaceTargets = new List<Vector3>();   // where the players stood
 
-        private static float _nextLong = 0f;
+        private static float _nextLongDisoriented = 0f;
 
-        private static float _nextDisoriented;
+        private static float _nextDisorientedWarning;
 
         private static float _nextPacify = 0f;
 
@@ -505,7 +505,7 @@ namespace VendavelRising
                     seen = Time.time;
                 }
 
-                if (seen >= 0f && Time.time >= black + 1.2f && Time.time >= seen + (Host ? 0f : 1f))
+                if (seen >= 0f && Time.time >= black + SwapHold && Time.time >= seen + (Host ? 0f : 1f))
                 {
                     break;
                 }
@@ -610,9 +610,9 @@ namespace VendavelRising
                     LongDisoriented(fighter);
                     SceneLog.Info("Montcalm: Rastarte is disoriented for the duel (" + DisorientedTime.ToString("0") + " s).");
                 }
-                else if (Time.time >= _nextDisoriented)
+                else if (Time.time >= _nextDisorientedWarning)
                 {
-                    _nextDisoriented = Time.time + 10f;
+                    _nextDisorientedWarning = Time.time + 10f;
                     SceneLog.Warn("Montcalm: the Disoriented status is missing (Extra Statuses?); Rastarte is not confused.");
                 }
             }
@@ -670,7 +670,7 @@ namespace VendavelRising
 
             // He is knocked backward, and then the win is set, which ends Running for every check.
             c.AutoKnock(true, -c.transform.forward, null);
-            VendavelEvents.Set(new[] { "prirabex.vendavel.q2.montcalmwon" });
+            VendavelEvents.Set("prirabex.vendavel.q2.montcalmwon");
             SceneLog.Info("Montcalm: Rastarte falls at 10% health; the Montcalm Tribe will march (section 3 won).");
         }
 
@@ -1590,7 +1590,7 @@ namespace VendavelRising
                     return;
                 }
 
-                VendavelEvents.Set(new[] { "prirabex.vendavel.q2.montcalmfailed" });
+                VendavelEvents.Set("prirabex.vendavel.q2.montcalmfailed");
                 SceneLog.Info("Montcalm: " + owner.Name + " is down to 10% health; Rastarte wins the duel (section 3 fails, F3b).");
                 return;
             }
@@ -1654,7 +1654,7 @@ namespace VendavelRising
                     return;
                 }
 
-                VendavelEvents.Set(new[] { "prirabex.vendavel.q2.montcalmfailed" });
+                VendavelEvents.Set("prirabex.vendavel.q2.montcalmfailed");
                 SceneLog.Info("Montcalm: Rastarte bested the players; section 3 fails (F3b), the fort turns hostile.");
             }
         }

@@ -195,13 +195,13 @@ namespace VendavelRising
                     return; // already injected
 
                 // TrimEnd lets a key with trailing whitespace still match.
-                StatementNodeExt lostLine = statements.FirstOrDefault(n =>
+                StatementNodeExt firstLine = statements.FirstOrDefault(n =>
                     n.statement != null && n.statement.meta != null
                     && n.statement.meta.TrimEnd() == RastarteFirstKey);
-                if (lostLine == null)
+                if (firstLine == null)
                     return; // not the right character's tree
 
-                Inject(tree, lostLine);
+                Inject(tree, firstLine);
             }
             catch (Exception e)
             {
