@@ -217,11 +217,11 @@ namespace VendavelRising
                 foreach (var d in source.LootDrops)
                 {
                     if (d == null || d.Dropper == null) continue;
-                    var c = UnityEngine.Object.Instantiate(d.Dropper, ally.transform);
+                    var copy = UnityEngine.Object.Instantiate(d.Dropper, ally.transform);
                     // Each copy gets its own UID: _loot0, _loot1 and so on after the ally's UID.
-                    c.SetUID((string)ally.UID + "_loot" + (i++));
-                    c.gameObject.SetActive(true);
-                    if (VendavelRisingPlugin.Instance != null) VendavelRisingPlugin.Instance.StartCoroutine(FillWhenReady(ally, c, pouch));
+                    copy.SetUID((string)ally.UID + "_loot" + (i++));
+                    copy.gameObject.SetActive(true);
+                    if (VendavelRisingPlugin.Instance != null) VendavelRisingPlugin.Instance.StartCoroutine(FillWhenReady(ally, copy, pouch));
                 }
             }
             catch (Exception e) { VendavelRisingPlugin.Log.LogError("Burac's ambush: " + ally.Name + "'s loot could not be copied: " + e); }
@@ -370,7 +370,7 @@ namespace VendavelRising
         static void KeepAreaClear()
         {
             int cleared = 0, hostileTotal = 0;
-            var preventIt = "";
+            var clearedNames = "";
             foreach (var c in Resources.FindObjectsOfTypeAll<Character>())
             {
                 // Local players, non-AI characters and anything with a "prirabex." UID are
@@ -379,20 +379,20 @@ namespace VendavelRising
                 if (IsGateBandit(c))
                 {
                     // Gate-post bandits are switched off whatever their faction or distance.
-                    if (c.gameObject.activeSelf) { preventIt += c.Name + " (gate post); "; c.gameObject.SetActive(false); cleared++; }
+                    if (c.gameObject.activeSelf) { clearedNames += c.Name + " (gate post); "; c.gameObject.SetActive(false); cleared++; }
                     continue;
                 }
                 if (c.Faction != Character.Factions.Bandits) continue;
                 hostileTotal++;
                 float dist = Vector3.Distance(c.transform.position, ArrivalHost);
                 // Other bandits are switched off only within 150 m of the host's arrival spot.
-                if (c.gameObject.activeSelf && dist <= ClearRadius) { preventIt += c.Name + " " + dist.ToString("0") + " m; "; c.gameObject.SetActive(false); cleared++; }
+                if (c.gameObject.activeSelf && dist <= ClearRadius) { clearedNames += c.Name + " " + dist.ToString("0") + " m; "; c.gameObject.SetActive(false); cleared++; }
             }
             // The summary is logged when something was cleared, otherwise at most every 30 s.
             if (cleared > 0 || Time.time >= _nextClearLog)
             {
                 _nextClearLog = Time.time + 30f;
-                SceneLog.Info("Burac's ambush: " + cleared + " hostile bandit(s) switched off near the gate (" + hostileTotal + " hostile bandit(s) loaded)" + (preventIt != "" ? ": " + preventIt : "."));
+                SceneLog.Info("Burac's ambush: " + cleared + " hostile bandit(s) switched off near the gate (" + hostileTotal + " hostile bandit(s) loaded)" + (clearedNames != "" ? ": " + clearedNames : "."));
             }
         }
 

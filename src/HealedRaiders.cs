@@ -146,7 +146,7 @@ namespace VendavelRising
             public readonly List<Part> Parts = new List<Part>();
         }
 
-        private static readonly List<Moved> MovedChairs = new List<Moved>();
+        private static readonly List<Moved> MovedProps = new List<Moved>();
         private static Camera.CameraCallback _draw;
 
         private static bool Has(string uid)
@@ -163,7 +163,7 @@ namespace VendavelRising
             _draw = null;
             _checked = false;
             Built.Clear();
-            MovedChairs.Clear();
+            MovedProps.Clear();
         }
 
         private static bool _checked;
@@ -205,31 +205,31 @@ namespace VendavelRising
             GameObject crock = GameObject.Find(CrockPath);
             if (healed4 == null || crock == null)
                 return false;
-            Transform hand = null;
+            Transform cup = null;
             foreach (Transform t in crock.GetComponentsInChildren<Transform>(true))
                 if (t.name == CupName && t.parent != null && t.parent.name == "hand_left")
                 {
-                    hand = t;
+                    cup = t;
                     break;
                 }
-            if (hand == null)
+            if (cup == null)
                 return false;
-            string path = hand.parent.name;
+            string path = cup.parent.name;
             // The walk stops below Crock's root, so the path is relative, as Transform.Find on
             // healed4 expects. For example, with Crock/Root/Spine/hand_left the path is
             // "Root/Spine/hand_left". Both figures must share these bone names.
-            for (Transform t = hand.parent.parent; t != null && t != crock.transform; t = t.parent)
+            for (Transform t = cup.parent.parent; t != null && t != crock.transform; t = t.parent)
                 path = t.name + "/" + path;
             Transform socket = healed4.transform.Find(path);
             if (socket == null)
                 return false;
-            GameObject copy = Object.Instantiate(hand.gameObject);
+            GameObject copy = Object.Instantiate(cup.gameObject);
             copy.name = "Prirabex_HealedCup";
             copy.transform.SetParent(socket, false);
             // Crock's local pose is copied, so the cup sits in healed4's hand as it does in his.
-            copy.transform.localPosition = hand.localPosition;
-            copy.transform.localRotation = hand.localRotation;
-            copy.transform.localScale = hand.localScale;
+            copy.transform.localPosition = cup.localPosition;
+            copy.transform.localRotation = cup.localRotation;
+            copy.transform.localScale = cup.localScale;
             // The copied cup adds no collision to the seated figure.
             foreach (Collider c in copy.GetComponentsInChildren<Collider>(true))
                 c.enabled = false;
@@ -317,7 +317,7 @@ namespace VendavelRising
                 anchor.transform.position = copy.At;
                 anchor.transform.rotation = Quaternion.Euler(0f, copy.Yaw, 0f);
                 moved.Anchor = anchor.transform;
-                MovedChairs.Add(moved);
+                MovedProps.Add(moved);
                 made++;
             }
 
@@ -336,7 +336,7 @@ namespace VendavelRising
         /// </summary>
         private static void Draw(Camera cam)
         {
-            foreach (Moved m in MovedChairs)
+            foreach (Moved m in MovedProps)
             {
                 if (m.Anchor == null)
                     continue;

@@ -21,7 +21,7 @@ namespace VendavelRising
             return VendavelEvents.IsMember() && GatheringWinds.QuestOver();
         }
         private const string FortScene = "Chersonese_Dungeon1";
-        private const string Prefix = "Prirabex_Quarters_";
+        private const string NamePrefix = "Prirabex_Quarters_";
         private const string MannequinUid = "prirabex.vendavel.quarters.mannequin";
         private sealed class Drawn
         {
@@ -156,8 +156,8 @@ namespace VendavelRising
             {
                 // Lying down on any other spot drops the entry, so a later wake-up there grants no
                 // bonus.
-                if (IsOurBed(_sleepable)) Sleepers.Add((string)__instance.UID);
-                else Sleepers.Remove((string)__instance.UID);
+                if (IsOurBed(_sleepable)) Sleepers.Add(__instance.UID);
+                else Sleepers.Remove(__instance.UID);
             }
         }
 
@@ -171,10 +171,10 @@ namespace VendavelRising
             private static bool Prefix(Character __instance, bool _skipAnim)
             {
                 // Returning true lets the game's ExitBed run unchanged.
-                if (_skipAnim || !Sleepers.Contains((string)__instance.UID)) return true;
+                if (_skipAnim || !Sleepers.Contains(__instance.UID)) return true;
                 // The entry is removed before the container check, so each lie-down grants at most
                 // one bonus, and a rest in a container uses it up with none.
-                Sleepers.Remove((string)__instance.UID);
+                Sleepers.Remove(__instance.UID);
                 if (__instance.CharacterResting != null && __instance.CharacterResting.RestContainer != null) return true;
                 var effect = ResourcesPrefabManager.Instance.GetStatusEffectPrefab(RestBonus);
                 if (effect != null && __instance.StatusEffectMngr != null)
@@ -416,7 +416,7 @@ namespace VendavelRising
                 any = true;
             }
             if (!any) { SceneLog.Warn("Fortress: quarters prop " + p.What + " has nothing to draw; it is left out."); return false; }
-            var anchor = new GameObject(Prefix + p.What);
+            var anchor = new GameObject(NamePrefix + p.What);
             anchor.transform.position = p.Position;
             anchor.transform.rotation = Quaternion.Euler(p.Rotation);
             _made.Add(anchor);
@@ -453,7 +453,7 @@ namespace VendavelRising
             var visual = item != null ? item.GetItemVisual(false) : null;
             if (visual == null) { SceneLog.Warn("Fortress: quarters item model " + p.Item + " was not found; it is left out."); return false; }
             var copy = Object.Instantiate(visual);
-            copy.name = Prefix + p.Item;
+            copy.name = NamePrefix + p.Item;
             copy.position = p.Position;
             copy.rotation = Quaternion.Euler(p.Rotation);
             // The copy is activated in case the source model was inactive.
@@ -472,7 +472,7 @@ namespace VendavelRising
                 foreach (var r in copy.GetComponentsInChildren<Renderer>(true)) { Encapsulate(r.bounds, inv, ref min, ref max); any = true; }
                 if (any)
                 {
-                    var anchor = new GameObject(Prefix + p.Item + "_box");
+                    var anchor = new GameObject(NamePrefix + p.Item + "_box");
                     anchor.transform.position = copy.position;
                     anchor.transform.rotation = copy.rotation;
                     _made.Add(anchor);
@@ -520,7 +520,7 @@ namespace VendavelRising
             {
                 var drawn = _drawn[d];
                 if (drawn.Anchor == null) continue;
-                var o = drawn.Anchor.localToWorldMatrix;
+                var anchorToWorld = drawn.Anchor.localToWorldMatrix;
                 for (var k = 0; k < drawn.Parts.Count; k++)
                 {
                     var p = drawn.Parts[k];
@@ -532,7 +532,7 @@ namespace VendavelRising
                         if (p.Materials[i] == null || p.First + i >= p.Mesh.subMeshCount) continue;
                         // The anchor is the probe anchor, so light probes are sampled at the room
                         // and not where the source stands.
-                        Graphics.DrawMesh(p.Mesh, o * p.Rel, p.Materials[i], p.Layer, cam,
+                        Graphics.DrawMesh(p.Mesh, anchorToWorld * p.Rel, p.Materials[i], p.Layer, cam,
                             p.First + i, p.Blocks[i], ShadowCastingMode.On, true, drawn.Anchor, LightProbeUsage.BlendProbes, null);
                     }
                 }
@@ -589,20 +589,20 @@ namespace VendavelRising
             spawn.transform.rotation = Quaternion.Euler(0f, facing, 0f);
             _made.Add(spawn);
             var host = Interactable("Prirabex_Quarters_Warp" + side, at, "prirabex.vendavel.quarters.warp." + side.ToLowerInvariant());
-            var i = host.AddComponent<InteractionWarp>();
-            i.WarpName = DialogueText.Name(place);
-            i.SpawnPoint = spawn.transform;
-            i.SpawnOffset = 0f;
-            i.MarkerDetectable = false;
-            Wire(host, i);
+            var warp = host.AddComponent<InteractionWarp>();
+            warp.WarpName = DialogueText.Name(place);
+            warp.SpawnPoint = spawn.transform;
+            warp.SpawnOffset = 0f;
+            warp.MarkerDetectable = false;
+            Wire(host, warp);
         }
 
         // The stash interaction.
         private static void Stash(Vector3 at)
         {
             var host = Interactable("Prirabex_Quarters_Stash", at, "prirabex.vendavel.quarters.stash");
-            var i = host.AddComponent<QuartersStashInteraction>();
-            Wire(host, i);
+            var stash = host.AddComponent<QuartersStashInteraction>();
+            Wire(host, stash);
         }
 
         // An activator and a trigger on their own object, inactive until wired; not saved and

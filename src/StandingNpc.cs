@@ -73,7 +73,7 @@ internal static class StandingNpc
         {
             if (s == null || s is SNPCMoving) continue;
             // FindObjectsOfTypeAll also returns unloaded and other-scene objects; the name check
-            // skips copies this class made itself (see the name set at 42).
+            // skips copies this class made itself (see the name set in Build).
             if (s.gameObject.scene.name != scene || s.name.StartsWith("Wrango_")) continue;
             Animation anim = s.GetComponent<Animation>();
             if (anim == null || s.GetComponent<CharacterVisuals>() == null) continue;
@@ -166,14 +166,14 @@ internal static class StandingNpc
         CharacterVisuals cv = go.GetComponent<CharacterVisuals>();
         SkinnedMeshRenderer keepHead = FindHead(go);
         // the head renderer's bones are the frame every new piece binds to, so it stays out of
-        // riddance and is only switched off at 193.
+        // riddance and is only switched off below.
         Transform[] bones = keepHead.bones;
         Transform rootBone = keepHead.rootBone;
 
         // everything else the copied model carries goes
         List<GameObject> riddance = new List<GameObject>();
         // gathered before any item or part is added, so only what the copy came with is listed,
-        // skinned item visuals kept by Strip included; they are destroyed at 180, after the new
+        // skinned item visuals kept by Strip included; they are destroyed below, after the new
         // pieces exist.
         foreach (SkinnedMeshRenderer smr in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             if (smr != keepHead) riddance.Add(smr.gameObject);
@@ -186,7 +186,7 @@ internal static class StandingNpc
         if (look.Boots > 0) AddItem(cv, EquipmentSlot.EquipmentSlotIDs.Foot, look.Boots, bones, rootBone, outfit, look);
         else AddPart(go.transform, presets.Feet[gender], bones, rootBone);
 
-        foreach (GameObject g2 in riddance) if (g2 != null) UnityEngine.Object.DestroyImmediate(g2);
+        foreach (GameObject old in riddance) if (old != null) UnityEngine.Object.DestroyImmediate(old);
 
         // any worn item that hides the face or the hair hides it
         bool faceCovered = false, hairCovered = false;
@@ -199,8 +199,8 @@ internal static class StandingNpc
         // Face is counted from 1 and clamped, so with 3 faces Face 0 gives index 0 and Face 5
         // gives index 2.
         int faceId = Mathf.Clamp(look.Face - 1, 0, faces.Length - 1);
-        GameObject skeleton = null;
-        if (!faceCovered) skeleton = AddPart(go.transform, faces[faceId], bones, rootBone);
+        GameObject face = null;
+        if (!faceCovered) face = AddPart(go.transform, faces[faceId], bones, rootBone);
 
         keepHead.gameObject.SetActive(false);              // the face he came in with
         // HairStyle 1 or below is bald; HairStyle 3 picks Hairs[2]; Hairs[0] is never used, and a
@@ -219,7 +219,7 @@ internal static class StandingNpc
         foreach (SkinnedMeshRenderer smr in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             // renderers under the face part keep their own materials.
-            if (skeleton != null && smr.transform.IsChildOf(skeleton.transform)) continue;
+            if (face != null && smr.transform.IsChildOf(face.transform)) continue;
             // sharedMaterials hands back a copy, so the array has to be assigned back for the swap
             // to take.
             Material[] mats = smr.sharedMaterials;
