@@ -23,11 +23,11 @@ namespace VendavelRising
         /// <summary>
         /// Matched exactly against the name of the controller's own object or any of its parents.
         /// </summary>
-        private const string OwnerPath = "UNPC_CrockABourrin_Vendavel";
+        private const string OwnerName = "UNPC_CrockABourrin_Vendavel";
 
         // ---- Crock's favour item ids ----
-        private const int GaberryWine = 4100590; // Gaberry Wine
-        private const int MeatStew = 4100220;    // Meat Stew
+        internal const int GaberryWine = 4100590; // Gaberry Wine
+        internal const int MeatStew = 4100220;    // Meat Stew
 
         // ---- the Initiation's event keys ----
         private const string Started = "prirabex.vendavel.init.started";
@@ -94,7 +94,7 @@ namespace VendavelRising
             // Walking up the parents lets a controller on Crock's named object, or anywhere below
             // it, count.
             for (var t = controller.transform; t != null; t = t.parent)
-                if (t.name == OwnerPath) return true;
+                if (t.name == OwnerName) return true;
             return false;
         }
 
@@ -144,7 +144,7 @@ namespace VendavelRising
             // This is recorded only after C4 is shown, so a player who leaves during the
             // introduction hears it again. Once set, CrockFavourWaiting turns true, and the
             // greeting offers the favour answer instead of the join answer.
-            ActionNode markAsked = Run(_ => VendavelEvents.Set(new[] { Started, CrockMet, CrockAsked }), ref b);
+            ActionNode markAsked = Run(_ => VendavelEvents.Set(Started, CrockMet, CrockAsked), ref b);
             StatementNodeExt direction = Line(C5, ref b);
             FinishNode leftEarly = b.graph.AddNode<FinishNode>();
             Chain(new Node[] { title, greet, parole, intro, markAsked, direction, leftEarly }, ref b);
@@ -185,7 +185,7 @@ namespace VendavelRising
             b.graph.ConnectNodes(rospaLeft, carried);
 
             // All three agreed: Crock asks for the pledge himself.
-            StatementNodeExt done10 = Line(C10, ref b);
+            StatementNodeExt allAgreed = Line(C10, ref b);
 
             StatementNodeExt ask = Line(CrockQuestion, ref b);
             // Decline comes first and pledge second; the two connections below follow that order.
@@ -203,16 +203,16 @@ namespace VendavelRising
             // JoinAction needs no player, so a Run node is not used here.
             join.action = new JoinAction();
             StatementNodeExt welcome = Line(CrockWelcome, ref b);
-            StatementNodeExt bay = Line(C11, ref b);
+            StatementNodeExt settleIn = Line(C11, ref b);
             FinishNode leftQuiet = b.graph.AddNode<FinishNode>();
-            Chain(new Node[] { done10, ask, pledge }, ref b);
+            Chain(new Node[] { allAgreed, ask, pledge }, ref b);
             b.graph.ConnectNodes(pledge, goodbye);
             b.graph.ConnectNodes(pledge, turning);
             Chain(new Node[] { goodbye, aside }, ref b);
             Chain(new Node[] { turning, afterThought }, ref b);
             b.graph.ConnectNodes(afterThought, goodbye);
             b.graph.ConnectNodes(afterThought, join);
-            Chain(new Node[] { join, welcome, bay, leftQuiet }, ref b);
+            Chain(new Node[] { join, welcome, settleIn, leftQuiet }, ref b);
 
             // The entry checks: first connection when the condition holds, second when it does not.
             b.graph.ConnectNodes(met, done);
@@ -222,7 +222,7 @@ namespace VendavelRising
             b.graph.ConnectNodes(done, allDone);      // favour done: check the others' progress
             b.graph.ConnectNodes(done, waiting);      // favour not done: he's still waiting on his wine
 
-            b.graph.ConnectNodes(allDone, done10);    // all have agreed: he asks for the pledge
+            b.graph.ConnectNodes(allDone, allAgreed); // all have agreed: he asks for the pledge
             // Not all agreed: he says who is still left.
             b.graph.ConnectNodes(allDone, needRospa);
 
@@ -260,7 +260,7 @@ namespace VendavelRising
             // The items are removed before the favour is recorded.
             player.Inventory.RemoveItem(GaberryWine, 2);
             player.Inventory.RemoveItem(MeatStew, 1);
-            VendavelEvents.Set(new[] { CrockDone });
+            VendavelEvents.Set(CrockDone);
             VendavelRisingPlugin.Log.LogMessage("Crock's favour done: 2 Gaberry Wine and 1 Meat Stew taken from " + player.Name + ".");
         }
 
@@ -380,11 +380,10 @@ namespace VendavelRising
         protected override bool OnCheck()
         {
             var player = CrockJoin.Instigator(this);
-            // These ids must match GaberryWine and MeatStew in CrockJoin and the counts
-            // GiveCrocksFavour removes; change them together.
+            // These counts must match the ones GiveCrocksFavour removes; change them together.
             return player != null && player.Inventory != null
-                   && player.Inventory.ItemCount(4100590) >= 2
-                   && player.Inventory.ItemCount(4100220) >= 1;
+                   && player.Inventory.ItemCount(CrockJoin.GaberryWine) >= 2
+                   && player.Inventory.ItemCount(CrockJoin.MeatStew) >= 1;
         }
     }
 

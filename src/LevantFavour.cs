@@ -175,15 +175,15 @@ namespace VendavelRising
             var request = b.If(() => VendavelEvents.IsMember() && Has("prirabex.vendavel.q2.queen")
                 && !GatheringWinds.QuestOver() && !Has("prirabex.vendavel.q2.calixaforgets") && !BloodSunRewardDue());
             var returned = b.If(() => Has("prirabex.vendavel.q2.lorddead"));
-            var body = b.Say(Q5);
+            var rebuke = b.Say(Q5);
             var drop = b.Do(_ => Returned());
-            b.Chain(body, drop, b.End());
+            b.Chain(rebuke, drop, b.End());
 
             var turned = b.Say(Q6);
             b.Chain(turned, b.End());
             // After the kill, coming back fails the storyline. Before it, she only turns the
             // player away.
-            b.Connect(returned, body);
+            b.Connect(returned, rebuke);
             b.Connect(returned, turned);
 
             // This is reached only when the return gate fails. It opens the offer once Cyrene has
@@ -198,10 +198,10 @@ namespace VendavelRising
             var q3 = b.Say(Q3);
             var q4 = b.Say(Q4);
             var task = b.Answers(TreeBuilder.Choice(AnswerDone));
-            var fret = b.Do(_ => Tasked());
+            var tasked = b.Do(_ => Tasked());
 
             b.Chain(again, choice);
-            b.Chain(q1, q2, nameIt, q3, q4, task, fret, b.End());
+            b.Chain(q1, q2, nameIt, q3, q4, task, tasked, b.End());
 
             // Farewell walks away; the tree's coded tail is not forced back on.
             b.Connect(choice, q1);
@@ -209,13 +209,13 @@ namespace VendavelRising
 
             // This is captured before the swap so the failed offer gate can still reach the
             // vanilla opener.
-            var quest = graph.primeNode;
+            var opener = graph.primeNode;
             graph.primeNode = request;
             b.Connect(request, returned);
             b.Connect(request, first);
             b.Connect(first, again);
             // A non-member falls through to the vanilla opener as before.
-            b.Connect(first, quest);
+            b.Connect(first, opener);
             VendavelRisingPlugin.Log.LogMessage("Queen Calixa's section 2 lines added (before her greeting).");
         }
 
@@ -229,16 +229,16 @@ namespace VendavelRising
             var stop = b.Say(G5);
             b.Chain(stop, b.End());
 
-            var turn = graph.AddNode<ActionNode>();
-            turn.action = new MarkGuard();
-            var interest = b.Say(G1);
-            b.Chain(turn, interest);
+            var mark = graph.AddNode<ActionNode>();
+            mark.action = new MarkGuard();
+            var question = b.Say(G1);
+            b.Chain(mark, question);
 
             // The lies are offered in a shuffled order; only the courier's gets the answer.
             var shuffled = GuardAnswers.Select((text, i) => new { text, i })
                 .OrderBy(_ => Shuffle.Next()).ToList();
             var lines = b.Answers(shuffled.Select(o => TreeBuilder.Choice(o.text)).ToArray());
-            b.Connect(interest, lines);
+            b.Connect(question, lines);
 
             // Replies are connected in the same shuffled order the choices were built in, because
             // a choice's position picks the connection it follows. Index 0 is the courier, 1 the
@@ -263,7 +263,7 @@ namespace VendavelRising
             // A guard already asked only dismisses the player. Otherwise he is marked as asked
             // before his question.
             b.Connect(asked, stop);
-            b.Connect(asked, turn);
+            b.Connect(asked, mark);
 
             // Inserting at index 0 shifts every vanilla choice up by one. The connection made
             // below also goes in at slot 0, so each vanilla choice keeps its own reply.
@@ -376,10 +376,10 @@ namespace VendavelRising
             // For example, "HumanSNPC_BergGuard (3)" gives slot 3. A name with no bracketed number
             // counts as slot 0. An unparsable or out-of-range number, no speaker, or no active
             // guard nearby all give 9, so those cases share one asked flag.
-            int a = best.name.IndexOf('(');
-            int b = best.name.IndexOf(')');
-            if (a < 0 || b <= a) return 0;
-            return int.TryParse(best.name.Substring(a + 1, b - a - 1), out var slot) && slot >= 0 && slot < 9 ? slot : 9;
+            int open = best.name.IndexOf('(');
+            int close = best.name.IndexOf(')');
+            if (open < 0 || close <= open) return 0;
+            return int.TryParse(best.name.Substring(open + 1, close - open - 1), out var slot) && slot >= 0 && slot < 9 ? slot : 9;
         }
     }
 
