@@ -99,7 +99,7 @@ namespace VendavelRising
         // the game's own iron pieces go and the takeable steel is laid out
         private static void Stock()
         {
-            List<Item> items = new List<Item>();
+            List<Item> ironPieces = new List<Item>();
             int alreadyThere = 0;
             foreach (Item item in Resources.FindObjectsOfTypeAll<Item>())
             {
@@ -114,7 +114,7 @@ namespace VendavelRising
                 if (System.Array.IndexOf(Irons, item.ItemID) >= 0
                     && item.transform.parent != null && item.transform.parent.name == ItemsParent)
                 {
-                    items.Add(item);
+                    ironPieces.Add(item);
                 }
                 else if (item.IsInWorld && Lies(item))
                 {
@@ -125,7 +125,7 @@ namespace VendavelRising
             // If the event is already set and no iron is back under the armoury parent, the steel
             // from an earlier visit is still there. The count of pieces still in place is only
             // logged.
-            if (!firstTime && items.Count == 0)
+            if (!firstTime && ironPieces.Count == 0)
             {
                 SceneLog.Info("Fortress: the armory keeps its steel (" + alreadyThere + " of "
                     + Takeable.Length + " takeable pieces still in place).");
@@ -133,7 +133,7 @@ namespace VendavelRising
             }
             // Irons are collected first and destroyed only after the scan, so nothing is destroyed
             // while the object list is being walked.
-            foreach (Item iron in items)
+            foreach (Item iron in ironPieces)
             {
                 ItemManager.Instance.DestroyItem(iron.UID);
             }
@@ -165,10 +165,10 @@ namespace VendavelRising
             // means the area was reset.
             if (firstTime)
             {
-                VendavelEvents.Set(new[] { ArmoryUpgradedEvent });
+                VendavelEvents.Set(ArmoryUpgradedEvent);
             }
             SceneLog.Info("Fortress: Levant's steel in the armory"
-                + (firstTime ? " (first time)" : " (the area was reset)") + ": " + items.Count
+                + (firstTime ? " (first time)" : " (the area was reset)") + ": " + ironPieces.Count
                 + " iron piece(s) removed, " + laid + " of " + Takeable.Length + " takeable pieces laid.");
         }
 

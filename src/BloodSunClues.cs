@@ -27,12 +27,12 @@ namespace VendavelRising
             if (!VendavelEvents.IsMember() || !GatheringWinds.BriefingGiven() || !VendavelEvents.Has(FraticideTimer)) return;
             __instance.setTo = SetObjectActive.SetActiveMode.Activate;
             __state = true;
-            int scene = ((Component)t).gameObject.scene.handle;
+            int scene = t.gameObject.scene.handle;
             // Logged once per loaded scene; a reload gets a new handle.
             if (_loggedScene != scene)
             {
                 _loggedScene = scene;
-                SceneLog.Info("Blood under the Sun: the clue is shown for a briefed member (scene " + ((Component)t).gameObject.scene.name + ").");
+                SceneLog.Info("Blood under the Sun: the clue is shown for a briefed member (scene " + t.gameObject.scene.name + ").");
             }
         }
 

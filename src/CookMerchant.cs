@@ -93,7 +93,7 @@ namespace VendavelRising
             foreach (var list in Stock)
             {
                 var drop = table.AddComponent<GuaranteedDrop>();
-                ((ItemDropper)drop).ItemGenatorName = list.Name;
+                drop.ItemGenatorName = list.Name;
                 var items = new System.Collections.Generic.List<BasicItemDrop>();
                 foreach (var d in list.Drops)
                     items.Add(new BasicItemDrop { ItemID = d.Id, MinDropCount = d.Min, MaxDropCount = d.Max });
@@ -122,7 +122,7 @@ namespace VendavelRising
             owner.SetActive(true);
 
             Merchant = merchant;
-            ((MonoBehaviour)VendavelRisingPlugin.Instance).StartCoroutine(RestockWhenReady(merchant));
+            VendavelRisingPlugin.Instance.StartCoroutine(RestockWhenReady(merchant));
             VendavelRisingPlugin.Log.LogMessage("Cook merchant: built under " + actor.name + " (" + MerchantUid + "; Cierzo's chef's stock).");
         }
 

@@ -69,28 +69,28 @@ namespace VendavelRising
 
             // The first connection of a condition node is followed when its test passes and the
             // second when it fails. That is why asleep is connected before notOver.
-            ConditionNode mayVisit = tb.If(() => Has("prirabex.vendavel.q2.infirmaryhealed"));
+            ConditionNode healed = tb.If(() => Has("prirabex.vendavel.q2.infirmaryhealed"));
             // Whatever led to the greeting now leads to the healed check first.
             foreach (Node node in graph.allNodes.ToList())
-                if (!ReferenceEquals(node, mayVisit))
+                if (!ReferenceEquals(node, healed))
                     for (int i = 0; i < node.outConnections.Count; i++)
                     {
                         Connection connection = node.outConnections[i];
                         if (ReferenceEquals(connection.targetNode, greeting))
                         {
                             graph.RemoveConnection(connection);
-                            graph.ConnectNodes(node, mayVisit, i);
+                            graph.ConnectNodes(node, healed, i);
                         }
                     }
             // The entry point is redirected as well, so a talk that starts at the greeting also
             // passes the healed check.
             if (ReferenceEquals(graph.primeNode, greeting))
-                graph.primeNode = mayVisit;
+                graph.primeNode = healed;
 
             // Once healed: the beds are empty, then her services.
             StatementNodeExt asleep = tb.Say(N4);
             DialogueText.VoiceLike(asleep.statement, NurseVoice);
-            tb.Connect(mayVisit, asleep);
+            tb.Connect(healed, asleep);
             tb.Chain(asleep, MemberServices.NurseAnswers(tb));
 
             // The greeting itself leads straight to her services.
@@ -99,15 +99,15 @@ namespace VendavelRising
             tb.Chain(greeting, MemberServices.NurseAnswers(tb));
 
             ConditionNode notOver = tb.If(Open);
-            tb.Connect(mayVisit, notOver);
+            tb.Connect(healed, notOver);
 
             // The greeting's words again, leading to the errand's answers.
-            StatementNodeExt farewell = Copy(tb, greeting);
+            StatementNodeExt greetingCopy = Copy(tb, greeting);
 
             // Her asking is remembered for the rows below.
-            ActionNode entered = tb.Do(_ =>
+            ActionNode asked = tb.Do(_ =>
             {
-                VendavelEvents.Set(new[] { "prirabex.vendavel.q2.nurseasked" });
+                VendavelEvents.Set("prirabex.vendavel.q2.nurseasked");
                 SceneLog.Info("Gathering Winds: the nurse asked for 3 Bandages and 3 Life Potions (section 4).");
             });
 
@@ -133,12 +133,12 @@ namespace VendavelRising
             // If the recipe was already given, the talk goes straight on to the asking. Otherwise
             // it goes to the vanilla line or to the reward.
             ConditionNode gotIt = tb.If(() => Has(GotRecipe));
-            ActionNode concoction = graph.AddNode<ActionNode>();
-            concoction.action = TownHall.HostReward(LifePotionRecipe);
+            ActionNode reward = graph.AddNode<ActionNode>();
+            reward.action = TownHall.HostReward(LifePotionRecipe);
             ActionNode learned = tb.Do(_ => RecipeGiven());
-            tb.Chain(concoction, learned);
+            tb.Chain(reward, learned);
             tb.Chain(ask, gotIt);
-            tb.Connect(gotIt, entered);
+            tb.Connect(gotIt, asked);
             StatementNodeExt vanilla = VanillaRecipeLine(graph);
             if (vanilla != null)
             {
@@ -147,14 +147,14 @@ namespace VendavelRising
                 // reward.
                 theirs.statement = vanilla.statement;
                 tb.Connect(gotIt, theirs);
-                tb.Chain(theirs, concoction);
+                tb.Chain(theirs, reward);
             }
             else
             {
                 VendavelRisingPlugin.Log.LogWarning("Infirmary: the nurse's vanilla recipe line was not found; the recipe is given without it.");
-                tb.Connect(gotIt, concoction);
+                tb.Connect(gotIt, reward);
             }
-            tb.Chain(learned, entered, row);
+            tb.Chain(learned, asked, row);
             // "Sent" and "Nothing" show only before she has asked, and "Looking" only after. Ports
             // 0-4 below follow this order.
             MultipleChoiceNodeExt opening = tb.Answers(
@@ -170,11 +170,11 @@ namespace VendavelRising
             graph.ConnectNodes(opening, tb.End(), 4);
 
             // While the errand is open, the copied greeting leads to its answers.
-            tb.Connect(notOver, farewell);
+            tb.Connect(notOver, greetingCopy);
             // When the errand is closed, the original greeting, now leading to her services, is
             // used.
             tb.Connect(notOver, greeting);
-            tb.Chain(farewell, opening);
+            tb.Chain(greetingCopy, opening);
             VendavelRisingPlugin.Log.LogMessage("Infirmary: the nurse's section 4 talk added after her member greeting"
                 + (vanilla != null ? " (with her vanilla recipe line)." : "."));
         }
@@ -182,9 +182,9 @@ namespace VendavelRising
         /// <summary>A new statement node with the given line's words.</summary>
         private static StatementNodeExt Copy(TreeBuilder b, StatementNodeExt line)
         {
-            StatementNodeExt farewell = b.Say(N4);
-            farewell.statement = line.statement;
-            return farewell;
+            StatementNodeExt copy = b.Say(N4);
+            copy.statement = line.statement;
+            return copy;
         }
 
         // The statement that follows the vanilla action giving a reward.
@@ -203,7 +203,7 @@ namespace VendavelRising
 
         private static void RecipeGiven()
         {
-            VendavelEvents.Set(new[] { GotRecipe });
+            VendavelEvents.Set(GotRecipe);
             SceneLog.Info("Gathering Winds: the nurse gave the host the Life Potion recipe (once per world: Vendavel_GotHealthPotionReceipe set).");
         }
 
@@ -218,7 +218,7 @@ namespace VendavelRising
             }
             // Tick reads this event once per scene, so the beds empty only after the next area
             // load.
-            VendavelEvents.Set(new[] { "prirabex.vendavel.q2.infirmaryhealed" });
+            VendavelEvents.Set("prirabex.vendavel.q2.infirmaryhealed");
             SceneLog.Info($"Gathering Winds: {(player != null ? player.Name : "?")} gave the nurse 3 Bandages and 3 Life Potions: the wounded are healed (section 4 done; beds empty from the next area load).");
         }
 

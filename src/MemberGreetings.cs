@@ -181,8 +181,8 @@ namespace VendavelRising
         {
             // A null tree name becomes empty, so cook and nurse placeholders in that tree are
             // skipped.
-            var changes = graph.name == null ? "" : graph.name.ToLower();   // the tree copy carries the speaker's name
-            var inserted = false;
+            var treeName = graph.name == null ? "" : graph.name.ToLower();   // the tree copy carries the speaker's name
+            var lifted = false;
             foreach (var st in graph.allNodes.OfType<StatementNodeExt>().ToList())
             {
                 if (st.statement == null || st.statement.text == null || st.statement.text.Trim() != Placeholder) continue;
@@ -190,22 +190,22 @@ namespace VendavelRising
                 // line.
                 string speaker = ActorName == null ? "" : ActorName.GetValue(st) as string ?? "";
                 string who = speaker.ToLower();
-                if (who.Contains("cook") && !changes.Contains("cook")) continue;       // only in their own merchant's tree
-                if (who.Contains("nurse") && !changes.Contains("nurse")) continue;
+                if (who.Contains("cook") && !treeName.Contains("cook")) continue;       // only in their own merchant's tree
+                if (who.Contains("nurse") && !treeName.Contains("nurse")) continue;
                 // Nurse is tested before cook. Any other speaker gets the prisoner refusal.
                 string line = who.Contains("nurse") ? NurseLine : who.Contains("cook") ? CookLine : PrisonerLine;
                 // endAfter is true, so the greeting first ends in a FinishNode. The extensions
                 // below may rewire what follows it.
-                ConditionNode memberGate2; var rewired = Insert(graph, st, line, "the placeholder of " + who.Trim(), true, out memberGate2);
+                ConditionNode memberGate; var rewired = Insert(graph, st, line, "the placeholder of " + who.Trim(), true, out memberGate);
                 if (rewired != null && who.Contains("nurse"))
                     InfirmaryFavour.Extend(graph, rewired);     // the infirmary favour follows the nurse's greeting
                 if (rewired != null && who.Contains("cook"))
                     MemberServices.ExtendCook(graph, rewired);  // the cook's shop and ration follow his greeting
                 // Only one member check is lifted to the top. If lifting fails, the next
                 // placeholder tries again.
-                if (rewired != null && !inserted)
+                if (rewired != null && !lifted)
                 {
-                    inserted = MembersFirst(graph, memberGate2, who.Trim());    // the member check goes to the tree top
+                    lifted = MembersFirst(graph, memberGate, who.Trim());    // the member check goes to the tree top
                 }
             }
         }
@@ -245,10 +245,10 @@ namespace VendavelRising
 
             var t = new TreeBuilder(graph, greeting);
             member = t.If(() => VendavelEvents.IsMember());                       // members only — a prisoner's path below is vanilla
-            var congrats = t.Say(line);
+            var memberGreeting = t.Say(line);
             string emote;
             // Emotes are keyed by the exact line text, so rewording a line drops its voice.
-            if (Emotes.TryGetValue(line, out emote)) DialogueText.VoiceLike(congrats.statement, emote);   // the game's own emote
+            if (Emotes.TryGetValue(line, out emote)) DialogueText.VoiceLike(memberGreeting.statement, emote);   // the game's own emote
 
             // Every way into the greeting now arrives at the member check: links, GoTo nodes and the tree top.
             int moved = 0;
@@ -277,13 +277,13 @@ namespace VendavelRising
             }
             if (graph.primeNode == greeting) { graph.primeNode = member; moved++; }
 
-            t.Connect(member, congrats);                                 // member flow: greeting, then the continuation
+            t.Connect(member, memberGreeting);                           // member flow: greeting, then the continuation
             t.Connect(member, greeting);                                 // prisoner flow: straight to vanilla's line
-            t.Connect(congrats, continuation);
+            t.Connect(memberGreeting, continuation);
 
             VendavelRisingPlugin.Log.LogMessage("Member greeting added before " + key + " (" + moved + " link(s) moved).");
             // The member-only statement is returned so callers can attach more talk after it.
-            return congrats;
+            return memberGreeting;
         }
     }
 

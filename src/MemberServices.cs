@@ -69,8 +69,8 @@ namespace VendavelRising
         {
             // The first link, taken when Hurt passes, goes to the price. The second goes to the
             // taunt, so the order of the Connect calls below matters.
-            var healthy = b.Graph.AddNode<ConditionNode>();       // hurt: the price; not hurt: sent off
-            healthy.condition = new Hurt();
+            var hurt = b.Graph.AddNode<ConditionNode>();       // hurt: the price; not hurt: sent off
+            hurt.condition = new Hurt();
             var taunt = b.Say(NurseNotHurt);
             b.Chain(taunt, b.End());
 
@@ -85,22 +85,22 @@ namespace VendavelRising
             var heal = b.Graph.AddNode<ActionNode>();
             heal.action = new FadeHeal();
             var done = b.Say(NurseDone);
-            b.Chain(new Node[] { heal, done, b.End() });
+            b.Chain(heal, done, b.End());
 
-            var text = b.Say(NurseRefuse);
-            DialogueText.VoiceLike(text.statement, RefuseVoice);
-            b.Chain(text, b.End());
+            var refuse = b.Say(NurseRefuse);
+            DialogueText.VoiceLike(refuse.statement, RefuseVoice);
+            b.Chain(refuse, b.End());
 
             // With enough silver the player is healed; without it they get the refusal. The order
             // of these two connects decides which is which.
             b.Connect(silver, heal);
-            b.Connect(silver, text);
-            b.Chain(new Node[] { price, board });
+            b.Connect(silver, refuse);
+            b.Chain(price, board);
             b.Graph.ConnectNodes(board, silver, 0, -1);                   // 'Deal, here's your money.'
             b.Graph.ConnectNodes(board, b.End(), 1, -1);                  // 'Not now.'
-            b.Connect(healthy, price);
-            b.Connect(healthy, taunt);
-            return healthy;
+            b.Connect(hurt, price);
+            b.Connect(hurt, taunt);
+            return hurt;
         }
 
         // A vanilla answer: the English text with its loc key as meta.
@@ -158,26 +158,26 @@ namespace VendavelRising
 
             var sell = graph.AddNode<ActionNode>();              // the cook's shop
             sell.action = new CookShopAction();
-            b.Chain(new Node[] { sell, b.End() });
+            b.Chain(sell, b.End());
             // The shop, ration and exit connects use indices 0, 1 and 2, matching the order of the
             // choices above.
             graph.ConnectNodes(shop, sell, 0, -1);
-            var trade = graph.AddNode<ConditionNode>();
-            trade.condition = new RationReady();
+            var ready = graph.AddNode<ConditionNode>();
+            ready.condition = new RationReady();
             var gave = b.Do((Character c) => GiveRation(c));
             var eat = b.Say(CookGives);                          // 'Stew. Eat it while it's hot.'
-            b.Chain(new Node[] { gave, eat, b.End() });
+            b.Chain(gave, eat, b.End());
             var recent = b.Say(CookAlreadyFed);                  // 'You've had yours. Next pot's at sundown.'
-            b.Chain(new Node[] { recent, b.End() });
+            b.Chain(recent, b.End());
             // When RationReady passes, the stew is handed out. Otherwise the player gets the
             // already-fed line.
-            b.Connect(trade, gave);
-            b.Connect(trade, recent);
+            b.Connect(ready, gave);
+            b.Connect(ready, recent);
 
-            graph.ConnectNodes(shop, trade, 1, -1);              // 'I'm here for my rations.'
+            graph.ConnectNodes(shop, ready, 1, -1);              // 'I'm here for my rations.'
             graph.ConnectNodes(shop, b.End(), 2, -1);            // 'Nothing for now.'
 
-            b.Chain(new Node[] { greeting, shop });
+            b.Chain(greeting, shop);
 
             VendavelRisingPlugin.Log.LogMessage("Members: the cook's shop and ration answers added after his member greeting.");
         }

@@ -264,8 +264,8 @@ namespace VendavelRising
             // A condition node follows its first connection when the test passes and its second
             // otherwise. Connecting entry to idle before hook is what sends someone who has
             // already heard him to the short line.
-            Node entry = graph.AddNode<ConditionNode>();
-            ((ConditionNode)entry).condition = new Check { Test = () => VendavelEvents.Has("prirabex.vendavel.init.started") };
+            ConditionNode entry = graph.AddNode<ConditionNode>();
+            entry.condition = new Check { Test = () => VendavelEvents.Has("prirabex.vendavel.init.started") };
             graph.primeNode = entry;
 
             StatementNodeExt idle  = Say(B9);
@@ -283,17 +283,17 @@ namespace VendavelRising
             ask.availableChoices.Add(TreeBuilder.Choice(AnswerWhere, null));
             ask.availableChoices.Add(TreeBuilder.Choice(AnswerNo, null));
 
-            Node who_are_they = Say(B5);
-            Node refuse       = Say(B6);
-            Node where_to     = Say(B7);
-            Node farewell     = Say(B8);
+            Node whoAreThey = Say(B5);
+            Node refuse     = Say(B6);
+            Node whereTo    = Say(B7);
+            Node farewell   = Say(B8);
 
-            Node heard = graph.AddNode<ActionNode>();
-            ((ActionNode)heard).action = new Run { Body = _ => Heard() };
+            ActionNode heard = graph.AddNode<ActionNode>();
+            heard.action = new Run { Body = _ => Heard() };
 
             Node end = graph.AddNode<FinishNode>();
             // A separate finish node for the short branch keeps it apart from the full pitch.
-            Node end2 = graph.AddNode<FinishNode>();
+            Node idleEnd = graph.AddNode<FinishNode>();
 
 
             // Already heard: he only repeats the way to the fortress.
@@ -301,20 +301,20 @@ namespace VendavelRising
 
             // Not heard yet: the whole pitch, then the choices, each ending at the directions.
             graph.ConnectNodes(entry, hook);
-            graph.ConnectNodes(idle, end2);
+            graph.ConnectNodes(idle, idleEnd);
             graph.ConnectNodes(hook, proof);
             graph.ConnectNodes(proof, who);
             graph.ConnectNodes(who, ask);
             // Choices follow their connections in order, so these three must match the order of
             // the choices added above: Who, Where, No.
-            graph.ConnectNodes(ask, who_are_they);
-            graph.ConnectNodes(ask, where_to);
+            graph.ConnectNodes(ask, whoAreThey);
+            graph.ConnectNodes(ask, whereTo);
             graph.ConnectNodes(ask, refuse);
             // Every answer reaches the directions, so Heard runs after the farewell whichever
             // choice was made.
-            graph.ConnectNodes(who_are_they, where_to);
-            graph.ConnectNodes(refuse, where_to);
-            graph.ConnectNodes(where_to, farewell);
+            graph.ConnectNodes(whoAreThey, whereTo);
+            graph.ConnectNodes(refuse, whereTo);
+            graph.ConnectNodes(whereTo, farewell);
             graph.ConnectNodes(farewell, heard);
             graph.ConnectNodes(heard, end);
         }
