@@ -39,20 +39,19 @@ namespace VendavelRising
             // Laid only once Balira has given it over.
             if (!VendavelEvents.Has("prirabex.vendavel.q2.schematicsgiven")) return;
 
-            MeshRenderer map = null;
+            MeshRenderer source = null;
             // This includes inactive objects and assets; the scene check keeps only instances in
             // the fortress.
-            MeshRenderer[] all = Resources.FindObjectsOfTypeAll<MeshRenderer>();
-            foreach (var r in all)
+            foreach (var r in Resources.FindObjectsOfTypeAll<MeshRenderer>())
             {
                 if (r == null || r.gameObject.scene.name != FortScene) continue;
                 // Both the name and the full hierarchy path must match, so a same-named copy
                 // elsewhere is passed over.
                 if (r.name != SourceName || PathOf(r.transform) != SourcePath) continue;
-                map = r;
+                source = r;
                 break;
             }
-            if (map == null || map.sharedMaterial == null)
+            if (source == null || source.sharedMaterial == null)
             {
                 SceneLog.Warn("Fortress: the prison wing's map (" + SourcePath +
                     ") was not found; Balira's map has no material and is not laid.");
@@ -67,8 +66,8 @@ namespace VendavelRising
             if (_mesh == null || _texture == null) return;
 
             // The source's own material, with the Cierzo page in its place.
-            var material = new Material(map.sharedMaterial);
-            material.name = map.sharedMaterial.name + " (Balira)";
+            var material = new Material(source.sharedMaterial);
+            material.name = source.sharedMaterial.name + " (Balira)";
             material.mainTexture = _texture;
             // Reset so the page is mapped once across the mesh's UVs, whatever tiling the source
             // material used.
@@ -103,7 +102,7 @@ namespace VendavelRising
             var outUV = new List<Vector2>();
             var outN = new List<Vector3>();
             var tri = new List<int>();
-            var map = new Dictionary<string, int>();
+            var corners = new Dictionary<string, int>();
             CultureInfo ci = CultureInfo.InvariantCulture;
             foreach (string raw in File.ReadAllLines(file))
             {
@@ -124,7 +123,7 @@ namespace VendavelRising
                         int id;
                         // Corners are keyed by their exact token, so "3/5/2" used twice shares one
                         // vertex, while the same position with another UV or normal gets its own.
-                        if (!map.TryGetValue(t[i], out id))
+                        if (!corners.TryGetValue(t[i], out id))
                         {
                             string[] p = t[i].Split(new char[] { '/' });
                             // Wavefront indices start at 1.
@@ -137,7 +136,7 @@ namespace VendavelRising
                             // normal.
                             outUV.Add(pt >= 0 ? vt[pt] : Vector2.zero);
                             outN.Add(pn >= 0 ? vn[pn] : Vector3.up);
-                            map[t[i]] = id;
+                            corners[t[i]] = id;
                         }
                         ids[i - 1] = id;
                     }
@@ -151,17 +150,17 @@ namespace VendavelRising
                     }
                 }
             }
-            var me = new Mesh();
-            me.name = "BaliraMap (mdl_env_propMapAuraiA)";
-            me.SetVertices(outV);
-            me.SetUVs(0, outUV);
-            me.SetNormals(outN);
-            me.SetTriangles(tri, 0);
-            me.RecalculateBounds();
+            var mesh = new Mesh();
+            mesh.name = "BaliraMap (mdl_env_propMapAuraiA)";
+            mesh.SetVertices(outV);
+            mesh.SetUVs(0, outUV);
+            mesh.SetNormals(outN);
+            mesh.SetTriangles(tri, 0);
+            mesh.RecalculateBounds();
             // Tangents are built from the normals and UVs, so these must be set first.
-            me.RecalculateTangents();
-            UnityEngine.Object.DontDestroyOnLoad(me);
-            return me;
+            mesh.RecalculateTangents();
+            UnityEngine.Object.DontDestroyOnLoad(mesh);
+            return mesh;
         }
 
         // The map's page, loaded once and kept across scenes.

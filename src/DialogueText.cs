@@ -30,7 +30,7 @@ namespace VendavelRising
         // The game's localization tables, which are not public.
         private static readonly FieldInfo DialogueTable = AccessTools.Field(typeof(LocalizationManager), "m_dialogueLocalization");
         private static readonly FieldInfo GeneralTable = AccessTools.Field(typeof(LocalizationManager), "m_generalLocalization");
-        private static ConstructorInfo _entry;
+        private static ConstructorInfo _entryConstructor;
         /// <summary>
         /// Maps one of our keys to the game key whose voice data it borrows.
         /// </summary>
@@ -158,18 +158,18 @@ namespace VendavelRising
                 // lookup.
                 if (table == null) return;
                 // Cached after the first search, and chosen by its parameter count alone.
-                if (_entry == null) _entry = typeof(DialogueLocalization).GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(c => c.GetParameters().Length == 7);
-                if (_entry == null)
+                if (_entryConstructor == null) _entryConstructor = typeof(DialogueLocalization).GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(c => c.GetParameters().Length == 7);
+                if (_entryConstructor == null)
                 {
                     VendavelRisingPlugin.Log.LogError("Dialogue text: the game's dialogue entry could not be built; guests will not see our lines.");
                     return;
                 }
                 // The entry is built from its seven-argument constructor; a line with a borrowed voice
                 // gets the game line's audio, emote and animation data copied across.
-                Type animTags = _entry.GetParameters()[6].ParameterType;
+                Type animTags = _entryConstructor.GetParameters()[6].ParameterType;
                 // Arguments are the key, the text twice, three empty strings, and a fresh instance
                 // of the seventh parameter's type.
-                object entry = _entry.Invoke(new object[] { key, text, text, "", "", "", Activator.CreateInstance(animTags) });
+                object entry = _entryConstructor.Invoke(new object[] { key, text, text, "", "", "", Activator.CreateInstance(animTags) });
                 // The voice is copied only if the game key is already in the table at this moment.
                 if (Voices.TryGetValue(key, out string voiceKey) && table.Contains(voiceKey))
                 {

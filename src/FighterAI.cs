@@ -50,7 +50,7 @@ namespace VendavelRising
         {
             // A missing character is skipped without a log line.
             if (c == null) return;
-            int each = 0;
+            int count = 0;
             // Inactive children are included, so combat states that are switched off right now get
             // the profile too.
             foreach (AISCombatMelee melee in c.GetComponentsInChildren<AISCombatMelee>(true))
@@ -65,10 +65,10 @@ namespace VendavelRising
                 // both block and sidestep.
                 melee.CanBlock = true;
                 melee.CanDodge = true;
-                each++;
+                count++;
             }
             // A count of 0 means the character has no melee combat state, and nothing was changed.
-            SceneLog.Info(who + "'s combat AI set on " + each + " combat state(s): attack " + p.Attack
+            SceneLog.Info(who + "'s combat AI set on " + count + " combat state(s): attack " + p.Attack
                 + ", defend " + p.Defend + ", random block " + p.RandomDefend + ", open to defend "
                 + p.DefendAfterAttack + " s after attacking, block share " + p.BlockShare + ", dodge cooldown "
                 + p.DodgeCooldown + " s.");

@@ -21,7 +21,7 @@ namespace VendavelRising
         private const string RospaDoor = "oXPcm_C-TE-LyKsfCntXnw";
 
         /// The gatekeeper's extra line for a recruit.
-        private const string G1 = "And Captain Rospa will want a look at you too. He is in the training room, go left, then right, then up the stairs. Taspo!";
+        private const string RecruitLine = "And Captain Rospa will want a look at you too. He is in the training room, go left, then right, then up the stairs. Taspo!";
         /// <summary>
         /// Private fields copied by reflection. If a field is missing, the use in Inject throws,
         /// and Postfix catches and logs it.
@@ -81,7 +81,7 @@ namespace VendavelRising
             split.condition = new Check { Test = Recruiting };
 
             StatementNodeExt door = graph.AddNode<StatementNodeExt>();
-            door.statement = DialogueText.Auto(G1);
+            door.statement = DialogueText.Auto(RecruitLine);
             DialogueText.VoiceLike(door.statement, "OtherInns_BloodSun_07");
             // The line takes the actor of the gatekeeper's reply, so he is the one who speaks it.
             ActorName.SetValue(door, ActorName.GetValue(speaker));

@@ -104,8 +104,8 @@ namespace VendavelRising
                 End("left for " + scene);
             }
             // A missing key gives 0, so the first attempt is 1.
-            Attempts.TryGetValue(scene, out var value);
-            _attempt = value + 1;
+            Attempts.TryGetValue(scene, out var previous);
+            _attempt = previous + 1;
             Attempts[scene] = _attempt;
             _scene = scene;
             _start = Time.time;
@@ -166,22 +166,22 @@ namespace VendavelRising
                     Mark(watch.Key);
                 }
             }
-            string text = null;
+            string outcome = null;
             // A throwing ending check counts as not ended. Any non-null string ends the encounter
             // with that outcome.
             try
             {
                 if (_ending != null)
                 {
-                    text = _ending();
+                    outcome = _ending();
                 }
             }
             catch
             {
             }
-            if (text != null)
+            if (outcome != null)
             {
-                End(text);
+                End(outcome);
             }
         }
 
@@ -255,9 +255,9 @@ namespace VendavelRising
             if (!_raidMode.HasValue)
             {
                 _raidMode = false;
-                foreach (PluginInfo value in Chainloader.PluginInfos.Values)
+                foreach (PluginInfo plugin in Chainloader.PluginInfos.Values)
                 {
-                    BepInPlugin metadata = ((value != null) ? value.Metadata : null);
+                    BepInPlugin metadata = ((plugin != null) ? plugin.Metadata : null);
                     // Any plugin whose name or GUID contains "raid", ignoring case, counts.
                     if (metadata != null && ((metadata.Name ?? "").IndexOf("raid", StringComparison.OrdinalIgnoreCase) >= 0 || (metadata.GUID ?? "").IndexOf("raid", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
